@@ -1,0 +1,128 @@
+using Assets.Scripts.Units;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Assets.Scripts.UnitCommands
+{
+    /// <summary>
+    /// Assault = Move + охранение после движения.
+    ///
+    /// Юнит проходит путь, затем встаёт в охранение (тег "Guarding"). Если у AttackSimple есть
+    /// цель в текущем диапазоне, сразу запускается ответная атака в пассивном режиме.
+    /// Охранение, выставленное этой командой, снимается в конце раунда.
+    /// </summary>
+    internal class Assault : Move
+    {
+        public const int MinCooldown = 3;
+
+        [Tooltip("Команда атаки, которой юнит отстреливается из охранения. Если пусто — берётся AttackSimple с этого же юнита")]
+        public AttackSimple attackCommand;
+
+        [Tooltip("Оставлять юнита в охранении после того, как он отстрелялся по цели. false — как у обычного Guard: охранение расходуется на первую же атаку")]
+        public bool KeepGuardingAfterAttack = false;
+
+        // Remembers that this command added the "Guarding" tag, so OnTurnEnd removes it.
+        private bool guardingSetByAssault;
+
+        public override void Awake()
+        {
+            base.Awake();
+            if (Cooldown < MinCooldown) Cooldown = MinCooldown;
+            if (attackCommand == null) attackCommand = GetComponent<AttackSimple>();
+        }
+
+        public override List<HexCellRuntime> GetPossibleCells(int commandScore = -1)
+        {
+            if (getCurrentCooldown() > 0)
+            {
+                return new List<HexCellRuntime>();
+            }
+            return base.GetPossibleCells(commandScore);
+        }
+
+        public override CommandItem Prepare(HexCellRuntime targetCell, OptionClass options = null)
+        {
+            if (getCurrentCooldown() > 0) return null;
+            return base.Prepare(targetCell, options);
+        }
+
+        public override IEnumerator Execute(List<HexCellRuntime> way, OptionClass options = null)
+        {
+            if (attackCommand != null)
+            {
+                // priorityUnitToAttack из прошлого хода не должна влиять на выбор цели после пути.
+                attackCommand.priorityUnitToAttack = null;
+            }
+
+            yield return base.Execute(way, options);
+
+            if (ww == null || ww.isDead()) yield break;
+
+            EnterGuardMode();
+
+            if (!ww.unitTags.Contains("Guarding"))
+            {
+                yield break;
+            }
+
+            if (attackCommand == null || ww.DisfunctionalUnit) yield break;
+
+            if (attackCommand.GetAutoTarget() == null) yield break;
+
+            if (!KeepGuardingAfterAttack)
+            {
+                ww.unitTags.Remove("Guarding");
+            }
+
+            var assaultActive = new OptionClass { passiveMode = true };
+            Spawn(attackCommand.Execute(null, assaultActive), TaskKind.Active, attackCommand, -1f, "assault_reaction", null, assaultActive);
+        }
+
+        public override void ForceStopExecute()
+        {
+            base.ForceStopExecute();
+            if (ww == null || ww.isDead()) return;
+            EnterGuardMode();
+        }
+
+        /// <summary>
+        /// Ставит юниту тег "Guarding", если он боеспособен и стоит в своей клетке.
+        /// </summary>
+        private void EnterGuardMode()
+        {
+            if (ww.DisfunctionalUnit) return;
+            if (ww.location == null || ww.location.unitData != ww) return;
+            if (!ww.unitTags.Contains("Guarding"))
+            {
+                ww.unitTags.Add("Guarding");
+            }
+            guardingSetByAssault = true;
+        }
+
+        /// <summary>
+        /// Конец раунда: если охранение выставила эта команда — снимаем его.
+        /// </summary>
+        public override void OnTurnEnd()
+        {
+            base.OnTurnEnd();
+
+            if (!guardingSetByAssault) return;
+            guardingSetByAssault = false;
+            if (ww != null) ww.unitTags.Remove("Guarding");
+        }
+
+        /// <summary>
+        /// Визуализация: линия пути закрашивается цветом плана, чтобы было видно, куда
+        /// Assault доведёт юнита в этом раунде.
+        /// </summary>
+        public override void Visualise()
+        {
+            var possible = VisualisedCommand;
+            if (possible != null && possible.way != null && possible.way.Count > 0)
+            {
+                DrawPathLine(possible.way, PlanColor(0.6f));
+            }
+        }
+    }
+}

@@ -1,0 +1,150 @@
+using Assets.Scripts.MapDefiners;
+using Assets.Scripts.Units;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using Assets.Scripts;
+using Unity.Netcode;
+using Common;
+using Unity.Collections;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.UI;
+using Random = UnityEngine.Random;
+
+namespace Assets.Scripts.UnitCommands
+{
+    internal class Repair : UnitCommand
+    {
+        public float healAdd = 35;
+
+        public GameObject healEffect;
+        public Move moveCommand; // Ссылка на компонент Move
+        protected GameObject vfx;
+        private const int HealIterations = 4;
+
+        private UnitData unitForHeal = null;
+
+        public void Awake()
+        {
+            base.Awake();
+            if (moveCommand == null)
+                moveCommand = GetComponent<Move>();
+        }
+
+        protected override float LegacyEstimateDuration(List<HexCellRuntime> way, OptionClass options = null)
+        {
+            float moveEstimate = moveCommand != null ? moveCommand.EstimateDuration(way, options) : 0f;
+            return moveEstimate + HealIterations;
+        }
+
+        public override IEnumerator Execute(List<HexCellRuntime> way, OptionClass options = null)
+        {
+            Debug.Log(Time.time + " Heal courutine started. wayLength: " + way.Count + " objLocation: " + ww.location);
+
+            if (way.Count > 2)
+            {
+                List<HexCellRuntime> remainingWay = way.Take(way.Count - 1).ToList();
+                yield return moveCommand.Execute(remainingWay);
+            }
+
+            HexCellRuntime targetCell = way.Last();
+            Vector3 directionToTarget = (targetCell.transform.position - transform.position).normalized;
+            if (directionToTarget != Vector3.zero)
+            {
+                Quaternion lookRotation = Quaternion.LookRotation(directionToTarget);
+                transform.rotation = lookRotation;
+            }
+
+            for (int i = 0; i < HealIterations; i++)
+            {
+                yield return new WaitForSeconds(1f);
+                if (targetCell.unitData != null && targetCell.unitData.getPlayerTeam() == ww.getPlayerTeam())
+                {
+                    unitForHeal = targetCell.unitData;
+                    if (vfx == null)
+                    {
+                        vfx = Instantiate(healEffect, targetCell.transform.position, Quaternion.identity,
+                            unitForHeal.transform);
+                        vfx.layer = LayerMask.NameToLayer("EffectsLayer");
+                        vfx.GetComponent<SomeNetworkObject>().location = unitForHeal.location;
+                        vfx.GetComponent<SomeNetworkObject>().playerOwner = ww.getPlayerInfo();
+                        NetworkObject networkObject = vfx.GetComponent<NetworkObject>();
+                        if (networkObject != null) networkObject.SpawnWithOwnership(ww.getPlayerInfo().ClientId);
+                    }
+
+                    unitForHeal.DisfunctionalUnit = true;
+                    unitForHeal.ChangeHealth(healAdd, ww.getPlayerInfo(), false, "repair",
+                        ww);
+                }
+                else yield return new WaitForSeconds(.5f);
+            }
+
+            if (unitForHeal != null)
+            {
+                unitForHeal.DisfunctionalUnit = false;
+                unitForHeal = null;
+            }
+
+            if (vfx != null)
+            {
+                NetworkObject networkObject = vfx.GetComponent<NetworkObject>();
+                networkObject.Despawn();
+            }
+        }
+
+        public override List<HexCellRuntime> GetPossibleCells(int commandScore = -1)
+        {
+            return moveCommand.GetPossibleCells(commandScore);
+        }
+
+        public override CommandItem Prepare(HexCellRuntime targetCell, OptionClass options = null)
+        {
+            // Используем метод Prepare из Move, чтобы проверить возможность перемещения
+            CommandItem commandItem = moveCommand.Prepare(targetCell, options);
+            if (commandItem != null)
+            {
+                commandItem.CommandType = this;
+                commandItem.Cost += CostPerCell;
+            }
+
+            return commandItem;
+        }
+
+        public override void VisualisationHide()
+        {
+            moveCommand.VisualisationHide();
+        }
+
+        public override void Visualise()
+        {
+            moveCommand.Visualise();
+        }
+
+        public override void ShowAllyPlan(CommandItem item)
+        {
+            moveCommand.ShowAllyPlan(item);
+        }
+
+        public override void HideAllyPlan()
+        {
+            moveCommand.HideAllyPlan();
+        }
+
+        public override void ForceStopExecute()
+        {
+            if (unitForHeal != null)
+            {
+                unitForHeal.DisfunctionalUnit = false;
+                unitForHeal = null;
+            }
+
+            if (vfx != null)
+            {
+                NetworkObject networkObject = vfx.GetComponent<NetworkObject>();
+                networkObject.Despawn();
+            }
+        }
+    }
+}

@@ -1,0 +1,13 @@
+namespace Assets.Scripts.NakamaDir
+{
+    /// <summary>
+    /// Where an Itch access token came from.
+    /// </summary>
+    public enum ItchTokenSource
+    {
+        None,
+        ItchApp,
+        Browser,
+        Manual,
+    }
+}

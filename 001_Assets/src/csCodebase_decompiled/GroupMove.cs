@@ -1,0 +1,7 @@
+using Assets.Scripts.Units;
+
+namespace Assets.Scripts.UnitCommands.GroupCommands;
+
+internal class GroupMove : Move
+{
+}
