@@ -94,7 +94,7 @@ internal class GroupAttackFromBuilding : AttackSimple
 		if (options != null && options.passiveMode)
 		{
 			int step = 0;
-			ww.DeclareCharges(this, ChargesPerTurn(recalculate: true));
+			ww.DeclareCharges(this, ChargesPerTurn(true));
 			int allowed = ww.ChargesLeft(this);
 			if (allowed < 0)
 			{

@@ -27,10 +27,10 @@ public class HexCellRuntime : HexCell
         if (passability == CellPassability.Blocked)
             return false;
 
-        if (passability == CellPassability.Passable)
+        if (passability == CellPassability.All)
             return true;
 
-        return passability == CellPassability.CanForer && unit is SoldierSquad;
+        return passability == CellPassability.InfantryOnly && unit is SoldierSquad;
     }
 
     public bool ContainEffect(string effectName)

@@ -1,5 +1,4 @@
 using UnityEngine;
-using Assets.Scripts.ClientManager;
 using Assets.Scripts.MapDefiners;
 
 [RequireComponent(typeof(Camera))]

@@ -149,7 +149,7 @@ namespace Assets.Scripts.UnitCommands
             {
                 if (!cell.isOK()) continue; // пустые ячейки не подходят
                 if ((cell == ww.location)) continue; // текущая клетка юнита не подходит
-                if (cell.slopeDirection != HexCell.SlopeDirection.FLAT) continue;
+                if (cell.slopeDirection != HexMetrics.EdgeDirection.None) continue;
 
                 if ((cell.unitData != null) && (cell.unitData.isBuilding) && (!(cell.unitData is UnitContainer))) continue; // для перемещения нельзя выбирать ячейки с зданиями, кроме контейнеров
                 List<HexCellRuntime> way = GameMapController.getWay(ww.location, cell, CheckWayCells);
@@ -193,7 +193,7 @@ namespace Assets.Scripts.UnitCommands
                     if (!oneCell.isOK())
                     { return null; }
                 }
-                if ((targetCell.slopeDirection != HexCell.SlopeDirection.FLAT))
+                if ((targetCell.slopeDirection != HexMetrics.EdgeDirection.None))
                 {
                     return null;
                 }
@@ -218,7 +218,7 @@ namespace Assets.Scripts.UnitCommands
                 else return false;
             }
             else
-            if (to.passability == MapDefiners.HexCell.CellPassability.NoEntry)
+            if (to.passability == MapDefiners.HexCell.CellPassability.InfantryOnly)
             {
                 if (ww is Assets.Scripts.Units.SoldierSquad)// пехотный отряд проходит и такие клетки
                 {

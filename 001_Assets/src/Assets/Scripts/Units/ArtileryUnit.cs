@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace Assets.Scripts.Units
 {
-    internal class ArtileryUnit : UnitData
+    internal class ArtileryUnit : UnfoldUnit
     {
         public NetworkVariable<bool> IsUnfold = new NetworkVariable<bool>(false,
             NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Owner);
@@ -52,7 +52,7 @@ namespace Assets.Scripts.Units
             }
         }
 
-        public void FoldAction()
+        public override void FoldAction()
         {
             support.gameObject.SetActive(false);
             if (IsServer)
@@ -61,7 +61,7 @@ namespace Assets.Scripts.Units
             }
         }
 
-        public void UnFoldAction()
+        public override void UnFoldAction()
         {
             support.gameObject.SetActive(true);
             if (IsServer)

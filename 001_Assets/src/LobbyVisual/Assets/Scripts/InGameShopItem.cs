@@ -15,7 +15,6 @@ namespace Assets.Scripts.UI
 
         public void Awake()
         {
-            myCommandItem = GetComponent<CommandItem>();
             myButton = GetComponent<Button>();
 
             TextMeshProUGUI textMeshProUGUI = GetComponentInChildren<TextMeshProUGUI>();

@@ -8,5 +8,6 @@ namespace Assets.Scripts.UnitCommands
     {
         Active, // Задача выполняется по активации игроком
         Passive, // Задача выполняется автоматически
+        Command = Active, // командная задача хода — то же, что Active
     }
 }

@@ -1,0 +1,7 @@
+namespace Assets.Scripts
+{
+    // Импортируется ServerStageManager (using static); членов пока нет.
+    public static class MessageData
+    {
+    }
+}

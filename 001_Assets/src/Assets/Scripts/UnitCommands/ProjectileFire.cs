@@ -1,0 +1,8 @@
+namespace Assets.Scripts.UnitCommands
+{
+    // Зажигательный снаряд: поджигает клетку, куда упал
+    public class ProjectileFire : Projectile
+    {
+        public HexCellRuntime targetCell;
+    }
+}

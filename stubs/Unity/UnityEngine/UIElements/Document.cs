@@ -1,0 +1,76 @@
+// Stand-in for UI Toolkit's documents and panels: UIDocument shows a VisualTreeAsset (built from a UXML file)
+// in the panel of its PanelSettings; the player's console reads and clicks the shown trees.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine.UIElements
+{
+    public interface IPanel
+    {
+        VisualElement visualTree { get; }
+        VisualElement focusedElement { get; }
+    }
+
+    internal sealed class BasePanel : IPanel
+    {
+        public BasePanel(RootElement root) { visualTree = root; }
+        public VisualElement visualTree { get; }
+        public VisualElement focused;
+        public VisualElement focusedElement => focused;
+    }
+
+    internal sealed class RootElement : VisualElement
+    {
+        public RootElement() { Panel = new BasePanel(this); }
+        public BasePanel Panel { get; }
+    }
+
+    public class PanelSettings : ScriptableObject
+    {
+        public int sortingOrder { get; set; }
+    }
+
+    public class VisualTreeAsset : Object
+    {
+        private const string Pending = "The start: the stand-in engine runs the scenes, and the client opens on its login panel";
+        public TemplateContainer Instantiate() => throw new NotImplementedException(Pending);
+        public TemplateContainer CloneTree() => Instantiate();
+        public void CloneTree(VisualElement target) => throw new NotImplementedException(Pending);
+    }
+
+    public class UIDocument : MonoBehaviour
+    {
+        public VisualTreeAsset visualTreeAsset;
+        public PanelSettings panelSettings;
+        public float sortingOrder;
+        private RootElement m_Root;
+
+        // Every document shown now, in the order of their sorting (the console lists them).
+        public static IEnumerable<UIDocument> Shown =>
+            FindObjectsByType<UIDocument>(FindObjectsSortMode.InstanceID).Where(d => d.isActiveAndEnabled && d.m_Root != null)
+                .OrderBy(d => d.panelSettings != null ? d.panelSettings.sortingOrder : 0).ThenBy(d => d.sortingOrder);
+
+        public VisualElement rootVisualElement
+        {
+            get
+            {
+                if (m_Root == null) m_Root = new RootElement { name = gameObject.name + "-container" };
+                return m_Root;
+            }
+        }
+
+        // Unity rebuilds the tree each time the document is enabled.
+        private void OnEnable()
+        {
+            m_Root = new RootElement { name = gameObject.name + "-container" };
+            if (visualTreeAsset != null) visualTreeAsset.CloneTree(m_Root);
+        }
+
+        private void OnDisable()
+        {
+            m_Root?.Clear();
+            m_Root = null;
+        }
+    }
+}
