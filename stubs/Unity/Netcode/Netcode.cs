@@ -149,9 +149,11 @@ namespace Unity.Netcode
         public event Action<ulong> OnClientConnectedCallback;
         public event Action<ulong> OnClientDisconnectCallback;
 
+        // Unity's NetworkManager keeps itself across scene loads (its DontDestroy option, on by default).
         private void Awake()
         {
             if (Singleton == null) Singleton = this;
+            DontDestroyOnLoad(gameObject);
         }
 
         public bool StartServer() => throw new NotImplementedException(Pending.Title);

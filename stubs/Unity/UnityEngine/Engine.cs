@@ -71,6 +71,7 @@ namespace UnityEngine
                 if (b is MonoBehaviour && IsAlive(b) && b.isActiveAndEnabled) Call(b, "Update");
             RunCoroutines(false);
             AfterUpdate?.Invoke();
+            UIElements.ScheduledItem.RunDue();
             foreach (Behaviour b in s_Behaviours.ToArray())
                 if (b is MonoBehaviour && IsAlive(b) && b.isActiveAndEnabled) Call(b, "LateUpdate");
             foreach (Behaviour b in s_Behaviours.ToArray())
@@ -531,6 +532,7 @@ namespace UnityEngine
             s_PendingStart.Clear();
             s_Coroutines.Clear();
             s_Later.Clear();
+            UIElements.ScheduledItem.s_Active.Clear();
             s_Behaviours.Clear();
             s_Awoken.Clear();
             s_EnabledNotified.Clear();

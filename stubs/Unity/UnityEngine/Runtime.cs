@@ -53,7 +53,8 @@ namespace UnityEngine
 
     public static class Application
     {
-        public static string version { get; set; } = "0.1.0";
+        // the player sets it from the game's version (Unity's Player Settings)
+        public static string version { get; set; } = "";
         public static bool isFocused => true;
 
         // Ends the player at the end of the current frame.

@@ -253,19 +253,19 @@ namespace UnityEngine
         // Folder of the Resources files: the build copies the game's Resources folder next to the binaries.
         public static string Root { get; set; } = Path.Combine(AppContext.BaseDirectory, "Resources");
 
-        // Each asset type that a file can become registers how to read it (UXML, panel settings, ...).
-        private static readonly Dictionary<Type, (string extension, Func<string, Object> load)> s_Loaders =
-            new Dictionary<Type, (string, Func<string, Object>)>();
-
-        public static void RegisterLoader<T>(string extension, Func<string, T> load) where T : Object =>
-            s_Loaders[typeof(T)] = (extension, path => load(path));
-
+        // A .uxml file becomes a VisualTreeAsset; a ScriptableObject (panel settings, ...) is read from the
+        // JSON of its .asset file. Other asset kinds (art) are not shipped.
         public static T Load<T>(string path) where T : Object
         {
-            if (!s_Loaders.TryGetValue(typeof(T), out var loader)) return null;
-            string file = Path.Combine(Root, path.Replace('/', Path.DirectorySeparatorChar) + loader.extension);
-            if (!File.Exists(file)) return null;
-            Object asset = loader.load(file);
+            string file = Path.Combine(Root, path.Replace('/', Path.DirectorySeparatorChar));
+            Object asset = null;
+            if (typeof(T) == typeof(UIElements.VisualTreeAsset) && File.Exists(file + ".uxml"))
+                asset = UIElements.VisualTreeAsset.LoadFromFile(file + ".uxml");
+            else if (typeof(ScriptableObject).IsAssignableFrom(typeof(T)) && File.Exists(file + ".asset"))
+            {
+                asset = (Object)Activator.CreateInstance(typeof(T), true);
+                JsonUtility.FromJsonOverwrite(File.ReadAllText(file + ".asset"), asset);
+            }
             if (asset != null) asset.name = Path.GetFileName(path);
             return (T)asset;
         }

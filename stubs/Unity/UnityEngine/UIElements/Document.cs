@@ -31,14 +31,6 @@ namespace UnityEngine.UIElements
         public int sortingOrder { get; set; }
     }
 
-    public class VisualTreeAsset : Object
-    {
-        private const string Pending = "The start: the stand-in engine runs the scenes, and the client opens on its login panel";
-        public TemplateContainer Instantiate() => throw new NotImplementedException(Pending);
-        public TemplateContainer CloneTree() => Instantiate();
-        public void CloneTree(VisualElement target) => throw new NotImplementedException(Pending);
-    }
-
     public class UIDocument : MonoBehaviour
     {
         public VisualTreeAsset visualTreeAsset;

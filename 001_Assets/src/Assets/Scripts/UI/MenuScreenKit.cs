@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Threading.Tasks;
 using Assets.Scripts.NakamaDir;
+using UnityEngine;
 using UnityEngine.UIElements;
 
 namespace Assets.Scripts.UI
@@ -25,8 +26,13 @@ namespace Assets.Scripts.UI
             label.EnableInClassList(StatusErrorClass, isError);
         }
 
-        public static void RequestQuit(VisualElement panel, Label status) =>
-            throw new NotImplementedException("Nakama backend stand-in, MyNakamaManager and sign-in: login and main menu work");
+        /// <summary>Выход из игры: панель блокируется, пока приложение закрывается.</summary>
+        public static void RequestQuit(VisualElement panel, Label status)
+        {
+            SetStatus(status, "Quitting...");
+            panel?.SetEnabled(false);
+            Application.Quit();
+        }
 
         /// <summary>«12 500 cr» — разряды через пробел.</summary>
         public static string Credits(long amount)
