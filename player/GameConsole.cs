@@ -123,6 +123,8 @@ namespace HexaWars.Player
             string line = null;
             if (go.GetComponent<UnityEngine.UI.Button>() is UnityEngine.UI.Button b)
                 line = "Button" + (b.interactable ? "" : " (disabled)");
+            else if (go.GetComponent<UnityEngine.UI.Toggle>() is UnityEngine.UI.Toggle toggle)
+                line = "Toggle = " + (toggle.isOn ? "on" : "off");
             else if (go.GetComponent<TMP_InputField>() is TMP_InputField input)
                 line = "InputField = \"" + input.text + "\"";
             else if (go.GetComponent<TMP_Dropdown>() is TMP_Dropdown dropdown)
@@ -213,6 +215,11 @@ namespace HexaWars.Player
                 case IntegerField integer when int.TryParse(value, out int iv):
                     integer.value = iv;
                     return "";
+            }
+            if (go != null && go.GetComponent<UnityEngine.UI.Toggle>() is UnityEngine.UI.Toggle checkBox)
+            {
+                checkBox.isOn = value == "on" || value == "true";
+                return "";
             }
             if (go != null && go.GetComponent<TMP_Dropdown>() is TMP_Dropdown tmp)
             {

@@ -327,6 +327,7 @@ namespace UnityEngine
                     if (pair.Key is Component src && !(src is Transform))
                         CopyFields(src, pair.Value, map);
                 clone.name = srcGo.name + "(Clone)";
+                clone.m_SourcePrefab = srcGo.m_IsAsset ? srcGo : srcGo.m_SourcePrefab;
                 if (parent != null) clone.transform.SetParent(parent, worldPositionStays);
                 if (position.HasValue) clone.transform.position = position.Value;
                 if (rotation.HasValue) clone.transform.rotation = rotation.Value;

@@ -157,6 +157,8 @@ namespace UnityEngine
         internal bool m_ActiveSelf = true;
         internal Scene m_Scene;
         internal bool m_IsAsset;
+        // The prefab (asset) this object was instantiated from; null for an object placed in a scene.
+        internal GameObject m_SourcePrefab;
         private Transform m_Transform;
 
         public GameObject() : this("New Game Object") { }

@@ -47,6 +47,11 @@ namespace UnityEngine.UI
         }
     }
 
+    public class Toggle : Selectable
+    {
+        public bool isOn { get; set; }
+    }
+
     public class GraphicRaycaster : BaseRaycaster { }
 }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Assets.Scripts.GameLog;
 using Assets.Scripts.Units;
 using Unity.Netcode;
+using Unity.Netcode.Transports.UTP;
 using UnityEngine;
 
 // Клиентская сторона матча: подключение к игровому серверу, список игроков, план хода,
@@ -22,6 +23,8 @@ public class ClientManager : NetworkBehaviour
     public string LobbyChatTarget { get; private set; } = "";
     public string TeamChatTarget { get; private set; } = "";
     public bool SurrenderedLocally { get; private set; }
+
+    private int[] helloOptions = new int[0];
 
     public event Action OnGameServerConnected;
     public event Action LobbyStartedAction;
@@ -53,10 +56,41 @@ public class ClientManager : NetworkBehaviour
         return InfoAboutMe.TeamId;
     }
 
-    public void ConnectToGameServer(string host, ushort port, int[] options) => throw new NotImplementedException(NetcodeJoin);
+    // Подключение к игровому серверу; после подключения — hello с опциями сервера.
+    public void ConnectToGameServer(string host, ushort port, int[] options)
+    {
+        helloOptions = options ?? new int[0];
+        NetworkManager.Singleton.GetComponent<UnityTransport>().SetConnectionData(host, port);
+        NetworkManager.Singleton.OnClientConnectedCallback -= OnConnectedToGameServer;
+        NetworkManager.Singleton.OnClientConnectedCallback += OnConnectedToGameServer;
+        NetworkManager.Singleton.StartClient();
+    }
 
+    private void OnConnectedToGameServer(ulong clientId)
+    {
+        if (clientId != NetworkManager.Singleton.LocalClientId)
+            return;
+        NetworkManager.Singleton.OnClientConnectedCallback -= OnConnectedToGameServer;
+        InfoAboutMe.ClientId = clientId;
+        ServerGameManager.Instance.HelloMessageServerRpc(InfoAboutMe.PlayerGlobalId, InfoAboutMe.Name, InfoAboutMe.ClanTag, helloOptions);
+        OnGameServerConnected?.Invoke();
+    }
+
+    // Конец HelloStage: все игроки матча; свои команда и цвет — как у сервера.
     [ClientRpc]
-    public void SendPlayersListClientRpc(PlayerInfo[] players) => throw new NotImplementedException(NetcodeJoin);
+    public void SendPlayersListClientRpc(PlayerInfo[] players)
+    {
+        playersList = new List<PlayerInfo>(players ?? new PlayerInfo[0]);
+        foreach (PlayerInfo player in playersList)
+        {
+            if (player.PlayerGlobalId != InfoAboutMe.PlayerGlobalId)
+                continue;
+            InfoAboutMe.TeamId = player.TeamId;
+            InfoAboutMe.ColorId = player.ColorId;
+            InfoAboutMe.ClientId = player.ClientId;
+        }
+        LobbyStartedAction?.Invoke();
+    }
 
     [ClientRpc]
     public void GameFinishedClientRpc(int winnerTeamId) => throw new NotImplementedException(MatchEnd);
