@@ -21,7 +21,7 @@ namespace HexaWars.Player
             catch (ArgumentException e)
             {
                 Console.Error.WriteLine(e.Message);
-                Console.Error.WriteLine("usage: dotnet run --project player -- [--scene LobbyMenuScene|\"Intro Scene\"] [--profile DIR]");
+                Console.Error.WriteLine("usage: dotnet run --project player -- [--scene LobbyMenuScene|\"Intro Scene\"] [--profile DIR] [--nakama HOST:PORT] [--google-client-id ID]");
                 return 2;
             }
 

@@ -150,6 +150,7 @@ namespace UnityEngine
                 foreach (Type t in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
                     if (t != null && go.GetComponent(t) == null) AddComponent(go, t);
             var c = (Component)Activator.CreateInstance(type, true);
+            InitSerializedFields(c, 0);
             c.m_GameObject = go;
             go.m_Components.Add(c);
             if (!go.m_IsAsset && s_SuspendLifecycle == 0 && go.activeInHierarchy) Awaken(c);
@@ -393,6 +394,28 @@ namespace UnityEngine
             type.IsValueType || type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
                 ? Activator.CreateInstance(type, true)
                 : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
+
+        // Unity's serializer leaves no serialized field null: strings are "", lists and arrays empty,
+        // [Serializable] classes created (to a limited depth).
+        internal static void InitSerializedFields(object target, int depth)
+        {
+            if (depth > 7) return;
+            foreach (FieldInfo f in SerializedFields(target.GetType()))
+            {
+                if (f.GetValue(target) != null) continue;
+                Type t = f.FieldType;
+                if (t == typeof(string)) f.SetValue(target, "");
+                else if (t.IsArray) f.SetValue(target, Array.CreateInstance(t.GetElementType(), 0));
+                else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) f.SetValue(target, Activator.CreateInstance(t));
+                else if (!t.IsValueType && !t.IsAbstract && !typeof(Object).IsAssignableFrom(t) && !typeof(Delegate).IsAssignableFrom(t)
+                         && t.IsDefined(typeof(SerializableAttribute), false))
+                {
+                    object value = NewSerialized(t);
+                    InitSerializedFields(value, depth + 1);
+                    f.SetValue(target, value);
+                }
+            }
+        }
 
         internal static void CopyFields(object src, object dst, Dictionary<object, object> map)
         {

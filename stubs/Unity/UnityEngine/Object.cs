@@ -78,7 +78,12 @@ namespace UnityEngine
 
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
+        public static T CreateInstance<T>() where T : ScriptableObject
+        {
+            var instance = (T)Activator.CreateInstance(typeof(T), true);
+            Engine.InitSerializedFields(instance, 0);
+            return instance;
+        }
     }
 
     public class Component : Object

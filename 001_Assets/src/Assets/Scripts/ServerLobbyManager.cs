@@ -1,4 +1,5 @@
 using Assets.Scripts;
+using Assets.Scripts.GameEvents;
 using Unity.Netcode;
 using UnityEngine;
 
@@ -6,6 +7,8 @@ using UnityEngine;
 public class ServerLobbyManager : NetworkBehaviour
 {
     public static ServerLobbyManager Instance { get; private set; }
+
+    private static readonly Vector2Int NoCell = new Vector2Int(-1, -1);
 
     private void Awake()
     {
@@ -27,6 +30,31 @@ public class ServerLobbyManager : NetworkBehaviour
         {
             Debug.LogWarning($"[ServerLobbyManager] unit choice from unknown client {rpcParams.Receive.SenderClientId} — ignored.");
             return;
+        }
+        // Расстановка (BuyUnitsOnMapStage): только в своей зоне высадки, в ещё не занятую клетку.
+        // Выбор до неё клетки не задаёт: (-1,-1).
+        bool placement = ServerStageManager.GetCurrentStage() == "BuyUnitsOnMapStage";
+        if (!placement)
+            location = NoCell;
+        else
+        {
+            if (player.getPlayerSpawnPoint() == null || !player.getPlayerSpawnPoint().hexCells.Contains(location))
+            {
+                Debug.LogWarning($"[ServerLobbyManager] {player.Name}: клетка {location} вне его зоны высадки — отклонено.");
+                return;
+            }
+            if (player.selectedUnits.Exists(u => u.location == location))
+            {
+                Debug.LogWarning($"[ServerLobbyManager] {player.Name}: клетка {location} уже занята — отклонено.");
+                return;
+            }
+            // юнит, выбранный раньше без клетки, встаёт на выбранную клетку
+            SelectedUnitInfo chosen = player.selectedUnits.Find(u => u.unitTypeId == unitID && u.location == NoCell);
+            if (chosen != null)
+            {
+                chosen.location = location;
+                return;
+            }
         }
         if (player.selectedUnits.Count >= ServerSettings.Instance.maxUnitsPerPlayer.Value)
         {

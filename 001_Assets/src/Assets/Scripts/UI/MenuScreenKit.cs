@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Threading.Tasks;
 using Assets.Scripts.NakamaDir;
+using Assets.Scripts.Units;
 using UnityEngine;
 using UnityEngine.UIElements;
 
@@ -41,8 +42,30 @@ namespace Assets.Scripts.UI
         }
 
         /// <summary>Шапка карточки: портрет типа (unitType ≤ 0 — без портрета), заголовок, подзаголовок, значок.</summary>
-        public static VisualElement CardHead(int unitType, string title, string subtitle, string badge) =>
-            throw new NotImplementedException("Hangar, workshop and shop work against the backend stand-in");
+        public static VisualElement CardHead(int unitType, string title, string subtitle, string badge)
+        {
+            var head = new VisualElement();
+            head.AddToClassList("mm-card-head");
+            if (unitType > 0)
+            {
+                var portrait = new Image { sprite = UnitSelectCatalog.IconFor(unitType) };
+                portrait.AddToClassList("mm-card-portrait");
+                head.Add(portrait);
+            }
+            AddLabel(head, title, "mm-card-title");
+            AddLabel(head, subtitle, "mm-card-subtitle");
+            AddLabel(head, badge, "mm-card-badge");
+            return head;
+        }
+
+        private static void AddLabel(VisualElement parent, string text, string className)
+        {
+            if (string.IsNullOrEmpty(text))
+                return;
+            var label = new Label(text);
+            label.AddToClassList(className);
+            parent.Add(label);
+        }
 
         /// <summary>Позывной юнита, а если его нет — имя типа.</summary>
         public static string CallSign(InventoryUnit unit)
@@ -59,8 +82,25 @@ namespace Assets.Scripts.UI
         }
 
         /// <summary>Догружает в UnitManager все известные серверу типы юнитов; не бросает.</summary>
-        public static Task EnsureUnitCatalogAsync() =>
-            throw new NotImplementedException("Hangar, workshop and shop work against the backend stand-in");
+        public static async Task EnsureUnitCatalogAsync()
+        {
+            try
+            {
+                UnitCatalogResponse catalog = await MyNakamaManager.Instance.GetUnitCatalogAsync("");
+                if (catalog?.units == null || UnitManager.Instance == null)
+                    return;
+                foreach (UnitCatalogEntry entry in catalog.units)
+                {
+                    // Префабы всех типов уже в UnitManager; незнакомый тип показывается как «Unit N».
+                    if (UnitManager.Instance.GetUnitByID(entry.unit_type) == null)
+                        Debug.LogWarning($"[MenuScreenKit] unit type {entry.unit_type} of the server has no prefab in this build");
+                }
+            }
+            catch (Exception ex)
+            {
+                Debug.LogWarning("[MenuScreenKit] unit catalog: " + ex.Message);
+            }
+        }
 
         /// <summary>Сколько ждать бесплатного ремонта: бои или время, что раньше.</summary>
         public static string RepairWait(InventoryUnit unit, long secondsLeft)
@@ -104,12 +144,35 @@ namespace Assets.Scripts.UI
         }
 
         /// <summary>Шкала прочности с отметкой минимума, ниже которого юнит не идёт в бой.</summary>
-        public static VisualElement DurabilityBar(int dur, int minDur, int maxDur) =>
-            throw new NotImplementedException("Hangar, workshop and shop work against the backend stand-in");
+        public static VisualElement DurabilityBar(int dur, int minDur, int maxDur)
+        {
+            float max = Math.Max(1, maxDur);
+            var bar = new VisualElement();
+            bar.AddToClassList("mm-durability");
+            bar.EnableInClassList("mm-durability--low", dur < minDur);
+            var fill = new VisualElement();
+            fill.AddToClassList("mm-durability-fill");
+            fill.style.width = Length.Percent(Mathf.Clamp01(dur / max) * 100f);
+            bar.Add(fill);
+            var minMark = new VisualElement();
+            minMark.AddToClassList("mm-durability-min");
+            minMark.style.left = Length.Percent(Mathf.Clamp01(minDur / max) * 100f);
+            bar.Add(minMark);
+            bar.Add(new Label($"{dur} / {maxDur}"));
+            return bar;
+        }
 
         /// <summary>Характеристики типа одной строкой; может быть "".</summary>
-        public static string TypeAttributes(int unitType) =>
-            throw new NotImplementedException("Hangar, workshop and shop work against the backend stand-in");
+        public static string TypeAttributes(int unitType)
+        {
+            UnitData unit = UnitManager.Instance != null ? UnitManager.Instance.GetUnitByID(unitType) : null;
+            if (unit == null)
+                return "";
+            var parts = new List<string> { $"HP {Mathf.RoundToInt(unit.maxHealth)}", $"vision {unit.visibilityRadius}" };
+            if (unit.unitTags != null)
+                parts.AddRange(unit.unitTags);
+            return JoinParts(parts.ToArray());
+        }
 
         /// <summary>Непустые части через « · ».</summary>
         public static string JoinParts(params string[] parts)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Specialized;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -33,14 +34,37 @@ namespace Assets.Scripts.NakamaDir
             return new ItchToken { Token = key, Source = ItchTokenSource.ItchApp };
         }
 
+        /// <summary>Страница авторизации itch.io (настройка: стенд указывает её на свой сервер).</summary>
+        public static string AuthorizeUrl = "https://itch.io/user/oauth";
+
+        private const string CallbackPath = "/itch/callback/";
+
         /// <summary>Отмена через ct — OperationCanceledException.</summary>
-        public static Task<ItchToken> SignInWithBrowserAsync(string clientId, int redirectPort,
-            Action<string> onStatus, CancellationToken ct) =>
-            throw new NotImplementedException("Nakama backend stand-in, MyNakamaManager and sign-in: login and main menu work");
+        public static async Task<ItchToken> SignInWithBrowserAsync(string clientId, int redirectPort,
+            Action<string> onStatus, CancellationToken ct)
+        {
+            if (string.IsNullOrWhiteSpace(clientId))
+                throw new InvalidOperationException("itch.io client id is not set");
+            int port = redirectPort > 0 ? redirectPort : LoopbackRedirect.FreePort();
+            string redirect = $"http://127.0.0.1:{port}{CallbackPath}";
+            Task<NameValueCollection> wait = LoopbackRedirect.WaitAsync(port, CallbackPath, "access_token", ct);
+            UnityEngine.Application.OpenURL(AuthorizeUrl + "?client_id=" + Uri.EscapeDataString(clientId)
+                + "&scope=profile&response_type=token&redirect_uri=" + Uri.EscapeDataString(redirect));
+            onStatus?.Invoke("Sign in on the itch.io page in your browser...");
+            NameValueCollection answer = await wait;
+            if (answer["error"] != null)
+                throw new Exception("itch.io refused: " + answer["error"]);
+            return new ItchToken { Token = answer["access_token"], Source = ItchTokenSource.Browser };
+        }
 
         /// <summary>Открывает страницу itch.io, которая показывает токен для ручного ввода.</summary>
-        public static void OpenManualAuthorizePage(string clientId) =>
-            throw new NotImplementedException("Nakama backend stand-in, MyNakamaManager and sign-in: login and main menu work");
+        public static void OpenManualAuthorizePage(string clientId)
+        {
+            if (string.IsNullOrWhiteSpace(clientId))
+                throw new InvalidOperationException("itch.io client id is not set");
+            UnityEngine.Application.OpenURL(AuthorizeUrl + "?client_id=" + Uri.EscapeDataString(clientId)
+                + "&scope=profile&response_type=token");
+        }
 
         /// <summary>
         /// Голый токен или целиком вставленный адрес редиректа (…#access_token=…&amp;…).

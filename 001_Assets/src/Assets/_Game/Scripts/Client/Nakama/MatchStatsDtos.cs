@@ -86,4 +86,18 @@ namespace Assets.Scripts.NakamaDir
         public int durability_lost;
         public int experience_gained;
     }
+
+    /// <summary>Строка истории матчей (match:list).</summary>
+    [Serializable]
+    public class MatchHistoryEntry
+    {
+        public string match_id;
+        public string map_id;
+        public string map_name;
+        public string status;
+        public long started_at;
+        public long finished_at;
+        public string end_reason;
+        public string players;
+    }
 }
