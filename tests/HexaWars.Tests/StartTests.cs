@@ -12,11 +12,12 @@ namespace HexaWars.Tests
     public class StartTests
     {
         // Loads BootstrapScene as the player does and steps frames until the menu scene is up.
-        internal static GameConsole StartClient(string menuScene = Scenes.LobbyMenu)
+        internal static GameConsole StartClient(string menuScene = Scenes.LobbyMenu, PlayerOptions options = null)
         {
             Engine.Reset();
-            string profile = Path.Combine(Path.GetTempPath(), "hexawars-tests", Path.GetRandomFileName());
-            Scenes.Register(new PlayerOptions { MenuScene = menuScene, ProfileDir = profile });
+            options ??= new PlayerOptions { ProfileDir = Path.Combine(Path.GetTempPath(), "hexawars-tests", Path.GetRandomFileName()) };
+            options.MenuScene = menuScene;
+            Scenes.Register(options);
             SceneManager.LoadScene(Scenes.Bootstrap);
             Engine.RunUntil(() => SceneManager.GetSceneByName(menuScene).isLoaded);
             Engine.RunFrames(2);
