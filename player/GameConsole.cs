@@ -1,4 +1,4 @@
-// The player's screen and input, as text: `ui` prints what is shown, `click`, `type`, `choose` and `key`
+// The player's screen and input, as text: `ui` prints what is shown, `click`, `type`, `choose`, `key` and `cell`
 // act on it as a user would (a hidden or disabled element refuses), `wait` lets frames run, `quit` ends.
 using System;
 using System.Collections.Generic;
@@ -33,6 +33,7 @@ namespace HexaWars.Player
                 case "type": return arg1 == null ? "usage: type NAME TEXT" : Type(arg1, rest ?? "");
                 case "choose": return arg1 == null || rest == null ? "usage: choose NAME VALUE" : Choose(arg1, rest);
                 case "key": return arg1 == null ? "usage: key KEY" : Key(arg1);
+                case "cell": return arg1 == null || rest == null ? "usage: cell X Y" : Cell(arg1, rest);
                 case "wait":
                     if (arg1 == null || !float.TryParse(arg1, NumberStyles.Float, CultureInfo.InvariantCulture, out float seconds))
                         return "usage: wait SECONDS";
@@ -41,7 +42,7 @@ namespace HexaWars.Player
                 case "quit":
                     Application.Quit();
                     return "";
-                default: return "unknown command: " + parts[0] + " (ui, click, type, choose, key, wait, quit)";
+                default: return "unknown command: " + parts[0] + " (ui, click, type, choose, key, cell, wait, quit)";
             }
         }
 
@@ -235,12 +236,33 @@ namespace HexaWars.Player
         {
             if (!Enum.TryParse(keyName, true, out KeyCode key)) return "key: unknown key " + keyName;
             Input.PressKey(key);
+            // Shift and Alt stay held for the next click (Shift+click appends to a path)
+            if (key == KeyCode.LeftShift || key == KeyCode.RightShift || key == KeyCode.LeftAlt || key == KeyCode.RightAlt)
+                Input.HoldKeyForNextClick(key);
             foreach (VisualElement root in ShownRoots())
             {
                 VisualElement focused = root.panel?.focusedElement;
                 if (focused != null && IsShown(focused))
                     focused.SendEvent(new KeyDownEvent { keyCode = key });
             }
+            return "";
+        }
+
+        // A left click on the screen point of the cell's centre, so that the game's own picking finds the cell;
+        // the next command waits for the frame of the click.
+        private string Cell(string xText, string yText)
+        {
+            if (!int.TryParse(xText, out int x) || !int.TryParse(yText, out int y)) return "usage: cell X Y";
+            Camera camera = Camera.main;
+            if (camera == null) return "cell: no camera";
+            HexCellRuntime cell = HexGridManagerRuntime.Instance != null ? HexGridManagerRuntime.Instance.GetHexCell(x, y) : null;
+            if (cell == null) return $"cell: no cell {x} {y}";
+            Vector3 point = camera.WorldToScreenPoint(cell.transform.position);
+            if (point.z <= 0f || point.x < 0f || point.x >= Screen.width || point.y < 0f || point.y >= Screen.height)
+                return $"cell: {x} {y} is not on screen";
+            Input.mousePosition = new Vector3(point.x, point.y, 0f);
+            Input.PressMouseButton(0);
+            WaitSeconds = 0.001f;
             return "";
         }
     }

@@ -1,6 +1,7 @@
 // Stand-in for Unity's Camera, Physics and Input. Camera and Physics do their geometry for real: a pinhole
-// camera from the transform and the field of view, and rays against the world bounds of enabled colliders.
-// Input is fed by the player's console (PressKey, Click, MoveMouse).
+// camera from the transform and the field of view, and rays against the world bounds of enabled colliders
+// (a mesh collider: its triangles).
+// Input is fed by the player's console (PressKey, HoldKeyForNextClick, PressMouseButton, mousePosition).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -49,6 +50,9 @@ namespace UnityEngine
         public bool isTrigger { get; set; }
         internal virtual Bounds LocalBounds => new Bounds(Vector3.zero, Vector3.one);
 
+        // Where a ray meets the collider: its world bounds.
+        internal virtual bool Raycast(Ray ray, out float distance) => bounds.IntersectRay(ray, out distance);
+
         public Bounds bounds
         {
             get
@@ -87,10 +91,43 @@ namespace UnityEngine
                 if (v == null || v.Length == 0) return new Bounds(Vector3.zero, Vector3.zero);
                 Vector3 lo = v[0], hi = v[0];
                 foreach (Vector3 p in v) { lo = Vector3.Min(lo, p); hi = Vector3.Max(hi, p); }
-                // a flat hex is given some thickness, so that a ray from above meets it
-                if (hi.y - lo.y < 0.01f) { lo.y -= 0.005f; hi.y += 0.005f; }
                 return new Bounds((lo + hi) * 0.5f, hi - lo);
             }
+        }
+
+        // A mesh collider is its triangles (either side; none without a mesh), so that a ray past the corner
+        // of one hex cell reaches the next one.
+        internal override bool Raycast(Ray ray, out float distance)
+        {
+            distance = float.MaxValue;
+            if (sharedMesh == null) return false;
+            Vector3[] v = sharedMesh.vertices;
+            int[] t = sharedMesh.triangles;
+            for (int i = 0; i + 2 < t.Length; i += 3)
+            {
+                if (RayTriangle(ray, transform.TransformPoint(v[t[i]]), transform.TransformPoint(v[t[i + 1]]), transform.TransformPoint(v[t[i + 2]]), out float d))
+                    distance = Mathf.Min(distance, d);
+            }
+            return distance < float.MaxValue;
+        }
+
+        // Moller-Trumbore, with a little tolerance: a ray through a shared vertex or edge meets the triangles.
+        private static bool RayTriangle(Ray ray, Vector3 a, Vector3 b, Vector3 c, out float distance)
+        {
+            const float tolerance = 1E-4f;
+            distance = 0f;
+            Vector3 e1 = b - a, e2 = c - a;
+            Vector3 p = Vector3.Cross(ray.direction, e2);
+            float det = Vector3.Dot(e1, p);
+            if (Mathf.Abs(det) < 1E-8f) return false;
+            Vector3 s = ray.origin - a;
+            float u = Vector3.Dot(s, p) / det;
+            if (u < -tolerance || u > 1f + tolerance) return false;
+            Vector3 q = Vector3.Cross(s, e1);
+            float w = Vector3.Dot(ray.direction, q) / det;
+            if (w < -tolerance || u + w > 1f + tolerance) return false;
+            distance = Vector3.Dot(e2, q) / det;
+            return distance >= 0f;
         }
     }
 
@@ -138,7 +175,7 @@ namespace UnityEngine
             {
                 if (!c.enabled || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
                 if (c.isTrigger && query == QueryTriggerInteraction.Ignore) continue;
-                if (c.bounds.IntersectRay(ray, out float distance) && distance <= maxDistance)
+                if (c.Raycast(ray, out float distance) && distance <= maxDistance)
                     hits.Add(new RaycastHit { collider = c, distance = distance, point = ray.GetPoint(distance) });
             }
             return hits.ToArray();
@@ -199,56 +236,48 @@ namespace UnityEngine
     {
         None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
         A = 97, D = 100, E = 101, Q = 113, R = 114, S = 115, W = 119,
-        KeypadEnter = 271, LeftShift = 304, LeftAlt = 308,
+        KeypadEnter = 271, RightShift = 303, LeftShift = 304, RightAlt = 307, LeftAlt = 308,
         Mouse0 = 323, Mouse1 = 324, Mouse2 = 325,
     }
 
-    // The console feeds it: a key pressed is down for the next frame, a mouse position stays until moved.
+    // The console feeds it: a key or a mouse button pressed is down (and held) during the next frame; a key
+    // held for the next click stays held until that click's frame has passed; the mouse stays where it was moved.
     public static class Input
     {
-        private static readonly HashSet<KeyCode> s_Held = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> s_Down = new HashSet<KeyCode>();
-        private static readonly HashSet<int> s_Buttons = new HashSet<int>();
-        private static readonly HashSet<int> s_ButtonsDown = new HashSet<int>();
-        private static int s_Frame = -1;
+        private static readonly Dictionary<KeyCode, int> s_DownFrame = new Dictionary<KeyCode, int>();
+        private static readonly Dictionary<KeyCode, int> s_HeldUntil = new Dictionary<KeyCode, int>();
+        private static readonly HashSet<KeyCode> s_HeldForClick = new HashSet<KeyCode>();
+        private static readonly Dictionary<int, int> s_ButtonFrame = new Dictionary<int, int>();
 
         public static Vector3 mousePosition { get; set; } = new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0f);
         public static Vector2 mouseScrollDelta { get; set; }
 
-        private static void Sync()
-        {
-            if (s_Frame == -1 || Time.frameCount <= s_Frame) return;
-            // a press lasts one frame
-            s_Down.Clear();
-            s_ButtonsDown.Clear();
-            s_Held.Clear();
-            s_Buttons.Clear();
-            mouseScrollDelta = Vector2.zero;
-            s_Frame = -1;
-        }
+        private static int NextFrame => Time.frameCount + 1;
 
-        // The console: the key is down (and held) during the next frame.
         public static void PressKey(KeyCode key)
         {
-            s_Down.Add(key);
-            s_Held.Add(key);
-            s_Frame = Time.frameCount + 1;
-        }
-        public static void HoldKey(KeyCode key, bool held)
-        {
-            if (held) s_Held.Add(key); else s_Held.Remove(key);
-        }
-        public static void PressMouseButton(int button)
-        {
-            s_ButtonsDown.Add(button);
-            s_Buttons.Add(button);
-            s_Frame = Time.frameCount + 1;
+            s_DownFrame[key] = NextFrame;
+            s_HeldUntil[key] = Math.Max(NextFrame, s_HeldUntil.TryGetValue(key, out int until) ? until : 0);
         }
 
-        public static bool GetKeyDown(KeyCode key) { Sync(); return s_Down.Contains(key); }
-        public static bool GetKey(KeyCode key) { Sync(); return s_Held.Contains(key); }
-        public static bool GetMouseButton(int button) { Sync(); return s_Buttons.Contains(button); }
-        public static bool GetMouseButtonDown(int button) { Sync(); return s_ButtonsDown.Contains(button); }
+        // Held from now on, until the frame of the next mouse click has passed (Shift or Alt with a click).
+        public static void HoldKeyForNextClick(KeyCode key)
+        {
+            s_HeldUntil[key] = int.MaxValue;
+            s_HeldForClick.Add(key);
+        }
+
+        public static void PressMouseButton(int button)
+        {
+            s_ButtonFrame[button] = NextFrame;
+            foreach (KeyCode key in s_HeldForClick) s_HeldUntil[key] = NextFrame;
+            s_HeldForClick.Clear();
+        }
+
+        public static bool GetKeyDown(KeyCode key) => s_DownFrame.TryGetValue(key, out int frame) && frame == Time.frameCount;
+        public static bool GetKey(KeyCode key) => s_HeldUntil.TryGetValue(key, out int until) && Time.frameCount <= until;
+        public static bool GetMouseButton(int button) => GetMouseButtonDown(button);
+        public static bool GetMouseButtonDown(int button) => s_ButtonFrame.TryGetValue(button, out int frame) && frame == Time.frameCount;
         public static float GetAxis(string axisName) => 0f;
     }
 }

@@ -236,7 +236,7 @@ namespace Assets.Scripts.UI.GameInterface
             }
 
             UpdatePlacementTexts(unitsLeft);
-            SetDisplayed(_placeAllButton, _randomPlacementAllowed && unitsLeft > 0);
+            SetDisplayed(_placeAllButton, _randomPlacementAllowed && (unitsLeft > 0 || !ClientSquadSelection.HasSelection));
             SetPlacementPick(_pickedUnitId); // подсветка восстанавливается на новом наборе плиток
         }
 

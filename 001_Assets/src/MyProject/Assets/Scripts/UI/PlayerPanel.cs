@@ -150,7 +150,7 @@ namespace Assets.Scripts.UI
                     if (uc.canExecute.Value && uc.iconPos>0)
                     {
                         posButtons[uc.iconPos-1].image.sprite = uc.icon1;
-                        posButtons[uc.iconPos-1].GetComponentInChildren<Text>().text = uc.GetType().Name;
+                        posButtons[uc.iconPos-1].GetComponentInChildren<Text>(true).text = uc.GetType().Name;
                         posButtons[uc.iconPos-1].tag = "placed";
 
                         posButtons[uc.iconPos-1].onClick.RemoveAllListeners();
