@@ -326,7 +326,10 @@ namespace UnityEngine
                 clone = CloneHierarchy(srcGo, map);
                 foreach (var pair in map.ToList())
                     if (pair.Key is Component src && !(src is Transform))
+                    {
                         CopyFields(src, pair.Value, map);
+                        CopyBuiltInProperties(src, pair.Value, map);
+                    }
                 clone.name = srcGo.name + "(Clone)";
                 clone.m_SourcePrefab = srcGo.m_IsAsset ? srcGo : srcGo.m_SourcePrefab;
                 if (parent != null) clone.transform.SetParent(parent, worldPositionStays);
@@ -387,6 +390,22 @@ namespace UnityEngine
                     yield return f;
                 }
             }
+        }
+
+        // A built-in component (a collider, a renderer, a uGUI graphic) keeps its values in properties, which
+        // Unity serializes too: the clone gets the plain values and object references among them
+        // (Behaviour.enabled is set by CloneHierarchy).
+        private static void CopyBuiltInProperties(Component src, object dst, Dictionary<object, object> map)
+        {
+            if (src is MonoBehaviour || src.GetType().Assembly != typeof(Component).Assembly) return;
+            for (Type t = src.GetType(); t != typeof(Component) && t != typeof(Behaviour); t = t.BaseType)
+                foreach (PropertyInfo p in t.GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly))
+                {
+                    Type type = p.PropertyType;
+                    if (!p.CanRead || p.GetSetMethod() == null || p.GetIndexParameters().Length > 0) continue;
+                    if (type.IsValueType || type == typeof(string) || typeof(Object).IsAssignableFrom(type))
+                        p.SetValue(dst, CloneValue(p.GetValue(src), null, map));
+                }
         }
 
         // Unity runs the parameterless constructor when there is one; otherwise the fields start empty.

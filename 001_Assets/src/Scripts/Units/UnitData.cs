@@ -25,6 +25,7 @@ using static Assets.Scripts.MapDefiners.HexMetrics;
                 public bool UnitInShop = true;
                 public bool Defense = true;
                 public bool isBuilding = false;
+                public bool isImmortal = false; // бессмертный: не получает ни урона, ни ремонта (UnitDefinition.isImmortal)
                 public List<string> unitTags = new List<string>();
 
                 [NonSerialized]
@@ -421,6 +422,8 @@ using static Assets.Scripts.MapDefiners.HexMetrics;
                 {
                     if (IsServer)
                     {
+                        if (isImmortal)
+                            deltaHealthPoints = 0;
                         // После начала Collapse лечение не применяется.
                         if (_collapseStarted && deltaHealthPoints > 0)
                             return;

@@ -1,4 +1,4 @@
-using System;
+using Assets.Scripts.Units;
 using UnityEngine;
 
 namespace Assets.Scripts.SoldierControllers
@@ -6,10 +6,18 @@ namespace Assets.Scripts.SoldierControllers
     // Визуал пехотного отряда: модели бойцов по слотам
     public class SquadView : MonoBehaviour
     {
+        [Tooltip("Высота ствола бойца над землёй")]
+        public float muzzleHeight = 8f;
+
+        private SoldierSquad squad;
+
         // точка вылета пули бойца в слоте [slotIndex]
         public Vector3 GetMuzzlePosition(int slotIndex)
         {
-            throw new NotImplementedException("Units: the unit catalog and prefabs, spawning, and the unit classes that are missing");
+            if (squad == null)
+                squad = GetComponent<SoldierSquad>();
+            Vector3 slot = squad != null ? squad.GetSlotPosition(slotIndex) : transform.position;
+            return slot + Vector3.up * muzzleHeight;
         }
     }
 }

@@ -1,18 +1,18 @@
-using System;
-
 namespace Assets.Scripts.Units
 {
     // Юнит, который разворачивается и сворачивается (команда Unfold)
     public class UnfoldUnit : UnitData
     {
+        // свернуться: по умолчанию — анимация "fold"
         public virtual void FoldAction()
         {
-            throw new NotImplementedException("Units: the unit catalog and prefabs, spawning, and the unit classes that are missing");
+            RunAnimation("fold");
         }
 
+        // развернуться: по умолчанию — анимация "unfold"
         public virtual void UnFoldAction()
         {
-            throw new NotImplementedException("Units: the unit catalog and prefabs, spawning, and the unit classes that are missing");
+            RunAnimation("unfold");
         }
     }
 }

@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using Unity.Netcode;
 using UnityEngine;
 
 namespace Assets.Scripts.Units
 {
     /// <summary>
     /// Юнит, в котором есть бойцы: здание-гарнизон или пехотный отряд.
+    /// Список бойцов ведёт сервер; клиентам уходит только их число.
     /// </summary>
     public abstract class UnitContainer : UnitData
     {
@@ -17,12 +19,23 @@ namespace Assets.Scripts.Units
 
         public List<SoldierState> soldiers = new List<SoldierState>();
 
+        // число бойцов для клиентов (планирование команд: LeaveContainer, GroupAttackFromBuilding)
+        public NetworkVariable<int> soldiersCount = new NetworkVariable<int>(0,
+            NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server);
+
         // на сервере: состав бойцов изменился
         public event Action OnSoldiersChanged;
 
+        public override void OnNetworkSpawn()
+        {
+            if (IsServer)
+                soldiersCount.Value = soldiers.Count;
+            base.OnNetworkSpawn();
+        }
+
         public int GetSoldierCount()
         {
-            return soldiers.Count;
+            return IsServer || !IsSpawned ? soldiers.Count : soldiersCount.Value;
         }
 
         /// <summary>
@@ -54,10 +67,18 @@ namespace Assets.Scripts.Units
 
             if (moved > 0)
             {
-                OnSoldiersChanged?.Invoke();
-                target.OnSoldiersChanged?.Invoke();
+                SoldiersChanged();
+                target.SoldiersChanged();
             }
             return moved;
+        }
+
+        // сервер: после каждой перемены в soldiers
+        protected void SoldiersChanged()
+        {
+            if (IsServer && IsSpawned)
+                soldiersCount.Value = soldiers.Count;
+            OnSoldiersChanged?.Invoke();
         }
 
         // первый незанятый слот

@@ -1,5 +1,5 @@
-using System;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace Assets.Scripts.Units
 {
@@ -8,25 +8,42 @@ namespace Assets.Scripts.Units
     /// </summary>
     public class UnitViewUI : MonoBehaviour
     {
+        public Image healthFill;                        // заливка полоски здоровья
+        public Image ownerRing;                         // кольцо цвета владельца
+        public Vector3 offset = new Vector3(0f, 14f, 0f); // высота над юнитом
+
+        private UnitData unit;
+
         // следовать за юнитом и сразу показать его здоровье
         public void AttachTo(UnitData unit)
         {
-            throw new NotImplementedException("Units: the unit catalog and prefabs, spawning, and the unit classes that are missing");
+            this.unit = unit;
+            transform.position = unit.transform.position + offset;
+            changeHealth(unit.maxHealth > 0f ? unit.getHealth() / unit.maxHealth : 0f);
+        }
+
+        private void LateUpdate()
+        {
+            if (unit != null)
+                transform.position = unit.transform.position + offset;
         }
 
         public void changeHealth(float fraction01)
         {
-            throw new NotImplementedException("Units: the unit catalog and prefabs, spawning, and the unit classes that are missing");
+            if (healthFill != null)
+                healthFill.fillAmount = Mathf.Clamp01(fraction01);
         }
 
         public void setRingVisible(bool visible)
         {
-            throw new NotImplementedException("Units: the unit catalog and prefabs, spawning, and the unit classes that are missing");
+            if (ownerRing != null)
+                ownerRing.enabled = visible;
         }
 
         public void setOwnerColor(Color color)
         {
-            throw new NotImplementedException("Units: the unit catalog and prefabs, spawning, and the unit classes that are missing");
+            if (ownerRing != null)
+                ownerRing.color = color;
         }
     }
 }
