@@ -60,8 +60,21 @@ namespace HexaWars.Player
             return false;
         }
 
-        public static VisualElement Find(string name) =>
-            ShownRoots().SelectMany(r => r.Query<VisualElement>(name).ToList()).OrderByDescending(IsShown).FirstOrDefault();
+        // By name; an element that code made without a name is found by its text ("Buy"), the Nth shown one
+        // of several by "Buy#N" (in the order `ui` lists them).
+        public static VisualElement Find(string name)
+        {
+            VisualElement named = ShownRoots().SelectMany(r => r.Query<VisualElement>(name).ToList()).OrderByDescending(IsShown).FirstOrDefault();
+            if (named != null) return named;
+            int hash = name.LastIndexOf('#');
+            bool numbered = hash > 0 && int.TryParse(name.Substring(hash + 1), out int n) && n > 0;
+            int index = numbered ? int.Parse(name.Substring(hash + 1)) : 1;
+            string text = numbered ? name.Substring(0, hash) : name;
+            IEnumerable<VisualElement> all = ShownRoots().SelectMany(r => r.Query<VisualElement>().ToList()).Where(IsShown);
+            return text.StartsWith(".")
+                ? all.Where(e => e.ClassListContains(text.Substring(1))).ElementAtOrDefault(index - 1)
+                : all.Where(e => e is TextElement t && t.text == text).ElementAtOrDefault(index - 1);
+        }
 
         private static GameObject FindObject(string name) =>
             Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.InstanceID)
@@ -96,6 +109,7 @@ namespace HexaWars.Player
             {
                 sb.Append(' ', depth * 2).Append(e.GetType().Name);
                 if (!string.IsNullOrEmpty(e.name)) sb.Append(' ').Append(e.name);
+                else if (value != null && e.GetClasses().FirstOrDefault() is string cls) sb.Append(" .").Append(cls);
                 if (!string.IsNullOrEmpty(text)) sb.Append(" \"").Append(text.Replace("\n", "\\n")).Append('"');
                 if (value != null) sb.Append(" = ").Append(value);
                 if (!e.enabledInHierarchy) sb.Append(" (disabled)");

@@ -159,32 +159,31 @@ namespace HexaWars.Tests
             if (token != null) Assert.Equal(token, parsed.Token);
         }
 
+        // A sign-in saved in the profile by an earlier run, with the session lifetimes the server has now.
+        private void SaveSignIn(string id)
+        {
+            var client = new Client("http", server.Host, server.Port, "defaultkey", HttpRequestAdapter.WithGzip(), autoRefreshSession: false);
+            ISession session = client.AuthenticateCustomAsync(id, null, true).Result;
+            PlayerPrefs.FilePath = Path.Combine(profile, "PlayerPrefs.json");
+            PlayerPrefs.SetString("hexawars.login", $"{{\"auth_token\":\"{session.AuthToken}\",\"refresh_token\":\"{session.RefreshToken}\"}}");
+        }
+
         [Fact]
         public void SavedSession_ExpiredTokenIsRefreshed_ExpiredRefreshIsForgotten()
         {
             server.SessionLifetime = TimeSpan.FromSeconds(-10);
-            GameConsole console = Start();
-            console.Execute("click ManualTokenToggleButton");
-            console.Execute("type ManualTokenField tok-9");
-            console.Execute("click ManualTokenSignInButton");
-            Assert.True(MapTests.RunUntil(() => MyNakamaManager.Instance.Session != null));
-
+            SaveSignIn("itch:saved-1");
             server.SessionLifetime = TimeSpan.FromHours(1);
             Start();
             Assert.True(MainMenuUp());
             Assert.False(MyNakamaManager.Instance.Session.IsExpired);
 
-            MyNakamaManager.Instance.SignOutAsync();
-            server.SessionLifetime = TimeSpan.FromSeconds(-10);
             server.RefreshLifetime = TimeSpan.FromSeconds(-10);
-            console = Start();
-            console.Execute("click ManualTokenToggleButton");
-            console.Execute("type ManualTokenField tok-10");
-            console.Execute("click ManualTokenSignInButton");
-            Assert.True(MapTests.RunUntil(() => MyNakamaManager.Instance.Session != null));
+            SaveSignIn("itch:saved-2");
             Start();
             Assert.True(MapTests.RunUntil(() => Text("LoginStatusLabel").StartsWith("Your saved sign-in has expired")));
             Assert.False(MyNakamaManager.Instance.HasSavedSession);
+            Assert.Null(MyNakamaManager.Instance.Session);
         }
     }
 }
