@@ -89,7 +89,7 @@ namespace HexaWars.Tests
         }
 
         // A game server in this process, with the slots prepared as the developer menu does.
-        private static ServerGameManager StartServer(params ExpectedPlayerSlot[] slots)
+        internal static ServerGameManager StartServer(params ExpectedPlayerSlot[] slots)
         {
             StartTests.StartClient();
             NetworkManager.Singleton.GetComponent<UnityTransport>().SetConnectionData("127.0.0.1", 0);
@@ -99,9 +99,9 @@ namespace HexaWars.Tests
             return ServerGameManager.Instance;
         }
 
-        private static ExpectedPlayerSlot Slot(string id, int team) => new ExpectedPlayerSlot("", id, team, team, team - 1, false);
+        internal static ExpectedPlayerSlot Slot(string id, int team) => new ExpectedPlayerSlot("", id, team, team, team - 1, false);
 
-        private static void Hello(ServerGameManager server, ulong clientId, string playerId) =>
+        internal static void Hello(ServerGameManager server, ulong clientId, string playerId) =>
             server.HelloMessageServerRpc(playerId, "name-" + playerId, "", new int[0],
                 new ServerRpcParams { Receive = new ServerRpcReceiveParams { SenderClientId = clientId } });
 

@@ -78,9 +78,13 @@ public class ClientStageManager : NetworkBehaviour
             Bootstrap.Instance.LoadSelectedMap(ServerSettings.Instance.mapUrl, ServerSettings.Instance.mapId.Value.ToString());
         else if (newStage == BuyUnitsOnMapStage)
             BeginPlacement();
-        else if (newStage == GameStartedStage)
-            OwnUnitsPanelController.Instance?.ExitPlacementMode();
         ClientStageChanged?.Invoke(newStage);
+        if (newStage == GameStartedStage)
+        {
+            // расстановка закончена: панели переходят к планированию хода
+            OwnUnitsPanelController.Instance?.ExitPlacementMode();
+            ClientGameModeChanged?.Invoke(ServerGameManager.ExecuteMode.Value);
+        }
     }
 
     public static void ResetForNextMatch()
