@@ -29,7 +29,7 @@ namespace HexaWars.Player
             switch (parts[0])
             {
                 case "ui": return Ui();
-                case "click": return arg1 == null ? "usage: click NAME" : Click(arg1);
+                case "click": return arg1 == null ? "usage: click NAME" : Click(rest == null ? arg1 : arg1 + " " + rest); // a text may hold spaces
                 case "type": return arg1 == null ? "usage: type NAME TEXT" : Type(arg1, rest ?? "");
                 case "choose": return arg1 == null || rest == null ? "usage: choose NAME VALUE" : Choose(arg1, rest);
                 case "key": return arg1 == null ? "usage: key KEY" : Key(arg1);

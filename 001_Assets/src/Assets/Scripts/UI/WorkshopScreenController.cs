@@ -218,8 +218,9 @@ namespace Assets.Scripts.UI
                 slotsScroll.Add(BuildBusySlot(unit));
 
             // Empty bays last; the first one carries the place-a-unit control.
-            for (int i = 0; i < free; i++)
-                slotsScroll.Add(BuildEmptySlot(used + i + 1, canOpenPicker: i == 0));
+            for (int bay = 1, i = 0; i < free; bay++)
+                if (!repairing.Exists(u => u.repair_bay == bay))
+                    slotsScroll.Add(BuildEmptySlot(bay, canOpenPicker: i++ == 0));
         }
 
         private List<InventoryUnit> UnitsInRepair()
