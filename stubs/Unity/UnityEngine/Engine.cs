@@ -57,7 +57,7 @@ namespace UnityEngine
         // One frame of the player loop, advancing the game time by deltaTime seconds.
         public static void Frame(float deltaTime)
         {
-            if (MainThreadId != Environment.CurrentManagedThreadId) InstallMainThread();
+            if (MainThreadId != Environment.CurrentManagedThreadId || SynchronizationContext.Current != s_Context) InstallMainThread();
             Time.Advance(deltaTime);
             s_Context.Drain();
             foreach (Action a in s_Later.ToArray())
