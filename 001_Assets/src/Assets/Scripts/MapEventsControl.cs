@@ -25,6 +25,32 @@ public class MapEventsControl : NetworkBehaviour
         DontDestroyOnLoad(gameObject);
     }
 
+    public override void OnNetworkSpawn()
+    {
+        if (IsServer)
+            UnitData.OnUnitCollapse.AddListener(OnUnitCollapse);
+    }
+
+    public override void OnNetworkDespawn()
+    {
+        UnitData.OnUnitCollapse.RemoveListener(OnUnitCollapse);
+    }
+
+    // Сервер: разрушен последний important-юнит команды (точки захвата не в счёт) —
+    // команда выбыла, итог подводит ServerGameManager.
+    private void OnUnitCollapse(UnitData unit, PlayerInfo killer)
+    {
+        int teamId = unit.getPlayerTeam();
+        if (teamId <= 0 || !IsImportant(unit))
+            return;
+        foreach (UnitData other in ServerGameManager.Instance.AllUnitsInGame)
+            if (other != null && other.getPlayerTeam() == teamId && IsImportant(other) && !other.isDead())
+                return;
+        ServerGameManager.Instance.RegisterTeamElimination(teamId, killer != null ? killer.TeamId : 0);
+    }
+
+    private static bool IsImportant(UnitData unit) => unit.isImportantToWin && !(unit is IsCapturable);
+
     // Сервер, конец загрузки карты: юниты карты (нейтральные или команды playerID).
     public void ProceedManuallyNetworkSpawnUnits()
     {
