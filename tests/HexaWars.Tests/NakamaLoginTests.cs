@@ -163,7 +163,7 @@ namespace HexaWars.Tests
         private void SaveSignIn(string id)
         {
             var client = new Client("http", server.Host, server.Port, "defaultkey", HttpRequestAdapter.WithGzip(), autoRefreshSession: false);
-            ISession session = client.AuthenticateCustomAsync(id, null, true).Result;
+            ISession session = System.Threading.Tasks.Task.Run(() => client.AuthenticateCustomAsync(id, null, true)).Result;
             PlayerPrefs.FilePath = Path.Combine(profile, "PlayerPrefs.json");
             PlayerPrefs.SetString("hexawars.login", $"{{\"auth_token\":\"{session.AuthToken}\",\"refresh_token\":\"{session.RefreshToken}\"}}");
         }
