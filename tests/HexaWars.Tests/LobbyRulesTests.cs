@@ -76,5 +76,17 @@ namespace HexaWars.Tests
             Assert.Equal(new[] { "Random", "North", "South", "Spawn 3" }, options.BuildChoices());
             Assert.Equal(3, options.SpawnPointToTeamId(3));
         }
+
+        [Theory]
+        [InlineData("casual", "casual", true)]
+        [InlineData(" Casual ", "casual", true)]
+        [InlineData("standard", "standard", false)]
+        [InlineData("ranked", "standard", false)]
+        [InlineData(null, "standard", false)]
+        public void MatchMode_IsStandardOrCasual_AnythingElseCountsAsStandard(string mode, string normalized, bool casual)
+        {
+            Assert.Equal(normalized, LobbyMatchMode.Normalize(mode));
+            Assert.Equal(casual, LobbyMatchMode.IsCasual(mode));
+        }
     }
 }

@@ -211,6 +211,7 @@ public class LobbyMenuController : MonoBehaviour
 
         visibilityGroup.RegisterValueChangedCallback(_ => OnLobbySettingsChanged());
         fogOfWarToggle.RegisterValueChangedCallback(_ => OnLobbySettingsChanged());
+        turnTimeoutField.RegisterValueChangedCallback(_ => OnLobbySettingsChanged());
         if (matchModeGroup != null)
         {
             matchModeGroup.RegisterValueChangedCallback(evt =>
