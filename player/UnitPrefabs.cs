@@ -8,6 +8,7 @@ using Assets.Scripts.UnitCommands;
 using Assets.Scripts.UnitCommands.GroupCommands;
 using Assets.Scripts.Units;
 using Unity.Netcode;
+using Unity.Netcode.Components;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -260,6 +261,7 @@ namespace HexaWars.Player
         {
             GameObject go = NetworkPrefab(name);
             Collider(go, new Vector3(0f, 5f, 0f), new Vector3(8f, 10f, 8f));
+            go.AddComponent<NetworkTransform>();   // клиенты видят, как юнит едет и поворачивается
             T unit = go.AddComponent<T>();
             unit.unitName = name;
             unit.shortName = name.Substring(0, 3).ToUpperInvariant();

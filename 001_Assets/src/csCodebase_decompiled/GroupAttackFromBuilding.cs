@@ -84,6 +84,8 @@ internal class GroupAttackFromBuilding : AttackSimple
 		return null;
 	}
 
+	public override int CalculateCost(List<HexCellRuntime> way, HexCellRuntime targetCell = null) => DistanceSum(way);
+
 	public override IEnumerator Execute(List<HexCellRuntime> way, OptionClass options = null)
 	{
 		GarrisonBuilding unitGroup = ww as GarrisonBuilding;

@@ -106,6 +106,7 @@ namespace Assets.Scripts.UnitCommands
             }
             return ci;
         }
+        public override int CalculateCost(List<HexCellRuntime> way, HexCellRuntime targetCell = null) => moveCommand.CalculateCost(way) + CostPerCell;
         public override void VisualisationHide()
         {
             moveCommand.VisualisationHide();

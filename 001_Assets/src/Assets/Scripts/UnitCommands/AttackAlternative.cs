@@ -48,6 +48,9 @@ namespace Assets.Scripts.UnitCommands
                 };
             return null;
         }
+
+        public override int CalculateCost(List<HexCellRuntime> way, HexCellRuntime targetCell = null) => (way != null ? way.Count : 0) * CostPerCell;
+
         public override int ChargesPerTurn(bool passive)
         {
             return 0;

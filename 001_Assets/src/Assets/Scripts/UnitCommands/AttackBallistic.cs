@@ -216,6 +216,10 @@ namespace Assets.Scripts.UnitCommands
             return null;
         }
 
+        // Prepare берёт стоимость по первой клетке: дальше минимальной дистанции
+        public override int CalculateCost(List<HexCellRuntime> way, HexCellRuntime targetCell = null) => way == null || way.Count == 0 ? 0
+            : (MapDefiners.HexMetrics.HexDistance(ww.location.getCubeCoordinates(), way[0].getCubeCoordinates()) - minDistance) * CostPerCell;
+
         public override void VisualisationHide()
         {
             CommandItem recentCommandItem = VisualisedCommand;

@@ -24,5 +24,6 @@ namespace Assets.Scripts.UnitCommands
             }
             else return null;
         }
+        public override int CalculateCost(List<HexCellRuntime> way, HexCellRuntime targetCell = null) => base.CalculateCost(way, targetCell) + FoldCost;
     }
 }

@@ -50,6 +50,7 @@ namespace Assets.Scripts.UnitCommands
             }
 
             HexCellRuntime targetCell = way.Last();
+            if (!HexGridManagerRuntime.Instance.GetNeighbors(ww.location).Contains(targetCell)) yield break; // не доехал до цели: чинить нечем, как в BuildUnit
             Vector3 directionToTarget = (targetCell.transform.position - transform.position).normalized;
             if (directionToTarget != Vector3.zero)
             {
@@ -111,6 +112,8 @@ namespace Assets.Scripts.UnitCommands
 
             return commandItem;
         }
+
+        public override int CalculateCost(List<HexCellRuntime> way, HexCellRuntime targetCell = null) => moveCommand.CalculateCost(way) + CostPerCell;
 
         public override void VisualisationHide()
         {

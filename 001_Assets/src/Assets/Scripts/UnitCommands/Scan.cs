@@ -34,6 +34,12 @@ namespace Assets.Scripts.UnitCommands
             }
         }
 
+        public override void OnNetworkDespawn()
+        {
+            if (IsServer)
+                ServerGameManager.Instance.OnTurnStart.RemoveListener(OnMoveStartHandler); // погибший сканер клетки уже убрал
+        }
+
         public void OnMoveStartHandler()
         {
             if (addedToVisibility != null && addedToVisibility.Count > 0)
@@ -53,7 +59,7 @@ namespace Assets.Scripts.UnitCommands
             if (way == null || way.Count == 0) yield break;
             HexCellRuntime targetCell = way.Last();
 
-            addedToVisibility = GameMapController.GetCellsInCubeRange(targetCell, ScanRadius);
+            addedToVisibility = GameMapController.GetCellsInCubeRange(targetCell, ScanRadius).Except(ww.visibleCells).ToList(); // свой обзор скан не трогает
 
             // Match record: one snapshot per Scan session with the scanner, the target
             // and the cells that become visible.
@@ -169,7 +175,7 @@ namespace Assets.Scripts.UnitCommands
             {
                 int hexDist = HexMetrics.HexDistance(ww.location.getCubeCoordinates(), cell.getCubeCoordinates());
                 if (hexDist >= ww.visibilityRadius && cell.isOK() &&
-                    hexDist * CostPerCell + commandScore <= ServerSettings.Instance.maxCostPerMove.Value)
+                    hexDist * CostPerCell + FixCost + commandScore <= ServerSettings.Instance.maxCostPerMove.Value)
                     result.Add(cell);
             }
 
@@ -184,7 +190,7 @@ namespace Assets.Scripts.UnitCommands
                 return null;
             CommandItem command = new CommandItem();
             command.CommandType = this;
-            command.Cost = hexDist * CostPerCell;
+            command.Cost = hexDist * CostPerCell + FixCost;
             command.way = new List<HexCellRuntime> { targetCell };
             command.TargetCell = targetCell;
 
@@ -258,6 +264,7 @@ namespace Assets.Scripts.UnitCommands
         {
             if (addedToVisibility != null)
                 ScanStopAction();
+            addedToVisibility = null; // иначе начало хода уберёт клетки ещё раз
             if (vfx == null) return;
             NetworkObject networkObject = vfx.GetComponent<NetworkObject>();
             if (networkObject != null) networkObject.Despawn();

@@ -105,7 +105,7 @@ namespace Assets.Scripts.UnitCommands
         /// <summary>
         /// Рассчитывает стоимость команды на основе списка путей
         /// </summary>
-        protected int CalculateCost(List<HexCellRuntime> way)
+        public override int CalculateCost(List<HexCellRuntime> way, HexCellRuntime targetCell = null)
         {
             if (way == null || way.Count == 0)
                 return 0;

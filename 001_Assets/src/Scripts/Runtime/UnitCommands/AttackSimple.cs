@@ -86,6 +86,17 @@ namespace Assets.Scripts.UnitCommands
             return null;
         }
 
+        // стоимость, как её считает Prepare: по расстоянию до цели
+        public override int CalculateCost(List<HexCellRuntime> way, HexCellRuntime targetCell = null)
+        {
+            if (way == null || way.Count == 0) return FixCost;
+            return HexMetrics.HexDistance(ww.location.getCubeCoordinates(), way.Last().getCubeCoordinates()) * CostPerCell + FixCost;
+        }
+
+        // сумма расстояний от юнита до клеток: так считают Prepare выстрелов по нескольким клеткам
+        protected int DistanceSum(List<HexCellRuntime> way) =>
+            way == null ? 0 : way.Sum(c => HexMetrics.HexDistance(ww.location.getCubeCoordinates(), c.getCubeCoordinates()));
+
         /// <summary>
         /// Точка турели юнита: позиция tower (оружия), а без неё — позиция юнита + 1.5 вверх.
         /// Используется для выбора цели и спавна снаряда

@@ -75,6 +75,8 @@ namespace Assets.Scripts.UnitCommands
             return command;
         }
 
+        public override int CalculateCost(List<HexCellRuntime> way, HexCellRuntime targetCell = null) => DistanceSum(way);
+
         public override IEnumerator Execute(List<HexCellRuntime> way, OptionClass options = null)
         {
             bool passive = options != null && options.passiveMode;

@@ -122,7 +122,7 @@ namespace Assets.Scripts.UnitCommands
 
         public override CommandItem Prepare(HexCellRuntime targetCell, OptionClass options = null)
         {
-            return new CommandItem { CommandType = this, HaveTarget = false };
+            return new CommandItem { CommandType = this, HaveTarget = false, Cost = FixCost };
         }
 
         public override void Visualise()
