@@ -566,9 +566,11 @@ namespace UnityEngine
         }
 
         // ---- reset (tests) ----
-        // Destroys every object of every scene, DontDestroyOnLoad included, and forgets pending work.
+        // Destroys every object of every scene, DontDestroyOnLoad included, and forgets pending work, the awaits
+        // of the objects gone included (a new main-thread context: what was posted to the old one never runs).
         public static void Reset()
         {
+            s_Context = null;
             foreach (GameObject root in AllRoots().ToList()) DestroyNow(root);
             s_Roots.Clear();
             s_PendingDestroy.Clear();
