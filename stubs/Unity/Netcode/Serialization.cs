@@ -61,19 +61,6 @@ namespace Unity.Netcode
 
     internal static class NetCodec
     {
-        public static byte[] ToBytes(Type type, object value)
-        {
-            using var ms = new MemoryStream();
-            using (var w = new BinaryWriter(ms)) Write(w, type, value);
-            return ms.ToArray();
-        }
-
-        public static object FromBytes(Type type, byte[] bytes)
-        {
-            using var r = new BinaryReader(new MemoryStream(bytes));
-            return Read(r, type);
-        }
-
         public static void Write(BinaryWriter w, Type type, object value)
         {
             if (type == typeof(string)) { w.Write(value != null); if (value != null) w.Write((string)value); return; }

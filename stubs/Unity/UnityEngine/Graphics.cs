@@ -31,7 +31,6 @@ namespace UnityEngine
         public bool HasProperty(string name) => m_Properties.ContainsKey(name);
         public void SetColor(string name, Color value) => m_Properties[name] = value;
         public void SetInt(string name, int value) => m_Properties[name] = value;
-        public void SetFloat(string name, float value) => m_Properties[name] = value;
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
     }
@@ -94,7 +93,6 @@ namespace UnityEngine
             set => Array.Resize(ref m_Positions, value);
         }
         public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
-        public Vector3 GetPosition(int index) => m_Positions[index];
         public void SetPositions(Vector3[] positions)
         {
             for (int i = 0; i < positions.Length && i < m_Positions.Length; i++) m_Positions[i] = positions[i];
@@ -102,8 +100,6 @@ namespace UnityEngine
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
         public AnimationCurve widthCurve { get; set; }
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
         public int numCornerVertices { get; set; }

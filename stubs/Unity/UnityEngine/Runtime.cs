@@ -139,7 +139,6 @@ namespace UnityEngine
         private Action<AsyncOperation> m_Completed;
         public bool isDone => m_Done;
         public float progress { get; protected set; }
-        public bool allowSceneActivation { get; set; } = true;
 
         public event Action<AsyncOperation> completed
         {
@@ -171,7 +170,6 @@ namespace UnityEngine
     public static class Random
     {
         private static System.Random s_Random = new System.Random();
-        public static void InitState(int seed) => s_Random = new System.Random(seed);
         public static int Range(int minInclusive, int maxExclusive) =>
             maxExclusive <= minInclusive ? minInclusive : s_Random.Next(minInclusive, maxExclusive);
         public static float Range(float minInclusive, float maxInclusive) =>
@@ -206,10 +204,7 @@ namespace UnityEngine
 
     public class TextAreaAttribute : PropertyAttribute
     {
-        public readonly int minLines;
-        public readonly int maxLines;
-        public TextAreaAttribute() { minLines = 3; maxLines = 3; }
-        public TextAreaAttribute(int minLines, int maxLines) { this.minLines = minLines; this.maxLines = maxLines; }
+        public TextAreaAttribute(int minLines, int maxLines) { }
     }
 
     [AttributeUsage(AttributeTargets.Class, Inherited = false)]

@@ -16,7 +16,6 @@ namespace UnityEngine.SceneManagement
         public string name => SceneManager.Data(this)?.Name;
         public bool isLoaded => SceneManager.Data(this)?.Loaded ?? false;
         public bool IsValid() => SceneManager.Data(this) != null;
-        public int rootCount => GetRootGameObjects().Length;
         public GameObject[] GetRootGameObjects() =>
             Engine.s_Roots.TryGetValue(m_Handle, out var list) ? list.Where(g => g).ToArray() : new GameObject[0];
         public bool Equals(Scene other) => m_Handle == other.m_Handle;
@@ -58,8 +57,6 @@ namespace UnityEngine.SceneManagement
             foreach (SceneData d in s_Scenes.ToArray()) yield return new Scene(d.Handle);
             yield return DontDestroyOnLoadScene;
         }
-
-        public static int sceneCount => s_Scenes.Count;
 
         public static Scene GetActiveScene()
         {

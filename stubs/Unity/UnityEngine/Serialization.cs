@@ -235,8 +235,6 @@ namespace UnityEngine
         public static void SetString(string key, string value) { Values[key] = value ?? ""; Save(); }
         public static string GetString(string key, string defaultValue = "") => Values.TryGetValue(key, out string v) ? v : defaultValue;
         public static void SetInt(string key, int value) => SetString(key, value.ToString(CultureInfo.InvariantCulture));
-        public static int GetInt(string key, int defaultValue = 0) =>
-            Values.TryGetValue(key, out string v) && int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i) ? i : defaultValue;
         public static bool HasKey(string key) => Values.ContainsKey(key);
         public static void DeleteKey(string key) { Values.Remove(key); Save(); }
 

@@ -129,11 +129,7 @@ namespace UnityEngine.UIElements
         public VisualElement currentTarget { get; internal set; }
         public virtual bool bubbles => true;
         public bool isPropagationStopped { get; private set; }
-        public bool isImmediatePropagationStopped { get; private set; }
-        public bool isDefaultPrevented { get; private set; }
         public void StopPropagation() => isPropagationStopped = true;
-        public void StopImmediatePropagation() { isPropagationStopped = true; isImmediatePropagationStopped = true; }
-        public void PreventDefault() => isDefaultPrevented = true;
         public void Dispose() { }
     }
 
@@ -157,8 +153,6 @@ namespace UnityEngine.UIElements
     public class GeometryChangedEvent : EventBase<GeometryChangedEvent>
     {
         public override bool bubbles => false;
-        public Rect oldRect { get; set; }
-        public Rect newRect { get; set; }
     }
 
     public class ChangeEvent<T> : EventBase<ChangeEvent<T>>
@@ -307,10 +301,5 @@ namespace UnityEngine.UIElements
         public Texture image { get; set; }
     }
 
-    public class TemplateContainer : VisualElement
-    {
-        public TemplateContainer() { }
-        public TemplateContainer(string templateId) { this.templateId = templateId; }
-        public string templateId { get; }
-    }
+    public class TemplateContainer : VisualElement { }
 }

@@ -29,7 +29,7 @@ namespace UnityEngine.UIElements
 
         public TemplateContainer Instantiate()
         {
-            var container = new TemplateContainer(name);
+            var container = new TemplateContainer();
             CloneTree(container);
             return container;
         }

@@ -21,14 +21,12 @@ namespace UnityEngine.UIElements
 
         public string name { get; set; }
         public string tooltip { get; set; }
-        public object userData { get; set; }
         public PickingMode pickingMode { get; set; }
         public bool focusable { get; set; }
         public IStyle style { get; } = new InlineStyle();
         public VisualElement parent { get; private set; }
         public virtual VisualElement contentContainer => this;
         public Rect layout { get; internal set; }
-        public Rect worldBound => layout;
         // There is no layout engine: the content rect is the layout that was set.
         public Rect contentRect => new Rect(0f, 0f, layout.width, layout.height);
         public int childCount => contentContainer.m_Children.Count;
@@ -85,12 +83,6 @@ namespace UnityEngine.UIElements
             contentContainer.m_Children.Clear();
         }
         public int IndexOf(VisualElement element) => contentContainer.m_Children.IndexOf(element);
-        public void BringToFront()
-        {
-            if (parent == null) return;
-            parent.m_Children.Remove(this);
-            parent.m_Children.Add(this);
-        }
 
         public void AddToClassList(string className)
         {
@@ -103,7 +95,6 @@ namespace UnityEngine.UIElements
             if (enable) AddToClassList(className); else RemoveFromClassList(className);
         }
         public IEnumerable<string> GetClasses() => m_Classes.ToArray();
-        public void ClearClassList() => m_Classes.Clear();
 
         public void MarkDirtyRepaint()
         {
@@ -116,7 +107,6 @@ namespace UnityEngine.UIElements
         public Painter2D LastPainter { get; private set; }
 
         public void Focus() { if (panel is BasePanel p) p.focused = this; }
-        public void Blur() { if (panel is BasePanel p && p.focused == this) p.focused = null; }
 
         // ---- events ----
         public void RegisterCallback<TEventType>(EventCallback<TEventType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown)
@@ -151,10 +141,7 @@ namespace UnityEngine.UIElements
             evt.currentTarget = this;
             foreach (var c in m_Callbacks.ToArray())
                 if (c.phase == phase && c.type == evt.GetType())
-                {
                     c.callback.DynamicInvoke(evt);
-                    if (evt.isImmediatePropagationStopped) break;
-                }
         }
 
         protected virtual void ExecuteDefaultAction(EventBase evt) { }
@@ -342,7 +329,6 @@ namespace UnityEngine.UIElements
     {
         private readonly float m_Degrees;
         public Angle(float value) { m_Degrees = value; }
-        public static Angle Degrees(float value) => new Angle(value);
         public static Angle Turns(float value) => new Angle(value * 360f);
         public float ToDegrees() => m_Degrees;
         public static implicit operator Angle(float value) => new Angle(value);
@@ -362,7 +348,6 @@ namespace UnityEngine.UIElements
         public void LineTo(Vector2 pos) => Commands.Add($"LineTo {pos}");
         public void Arc(Vector2 center, float radius, Angle startAngle, Angle endAngle, ArcDirection direction = ArcDirection.Clockwise) =>
             Commands.Add($"Arc {center} {radius} {startAngle.ToDegrees()} {endAngle.ToDegrees()}");
-        public void ClosePath() => Commands.Add("ClosePath");
         public void Stroke() => Commands.Add("Stroke");
         public void Fill() => Commands.Add("Fill");
     }
