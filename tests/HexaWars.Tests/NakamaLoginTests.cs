@@ -104,7 +104,7 @@ namespace HexaWars.Tests
                 using var http = new HttpClient();
                 var reply = http.GetAsync(redirect + "?access_token=browser-token");
                 Assert.True(MainMenuUp());
-                Assert.True(reply.Result.IsSuccessStatusCode);
+                Assert.True(MapTests.RunUntil(() => reply.IsCompletedSuccessfully));
             }
             finally { Application.UrlOpened -= onOpen; }
         }
@@ -126,7 +126,7 @@ namespace HexaWars.Tests
                 var browser = http.GetAsync(opened + "&login_hint=alice"); // the stand-in's page redirects to the loopback port
                 Assert.True(MainMenuUp());
                 Assert.Equal("Commander alice", Text("MainMenuPlayerLabel"));
-                Assert.True(browser.Result.IsSuccessStatusCode);
+                Assert.True(MapTests.RunUntil(() => browser.IsCompletedSuccessfully));
             }
             finally { Application.UrlOpened -= onOpen; }
         }

@@ -29,9 +29,9 @@ namespace Assets.Scripts.NakamaDir
         [Serializable]
         private class TokenResponse
         {
-            public string id_token;
-            public string access_token;
-            public string error;
+            public string id_token = "";
+            public string access_token = "";
+            public string error = "";
         }
 
         /// <summary>Отмена через ct — OperationCanceledException.</summary>
@@ -71,7 +71,7 @@ namespace Assets.Scripts.NakamaDir
             }), ct);
             TokenResponse tokens = JsonUtility.FromJson<TokenResponse>(await reply.Content.ReadAsStringAsync());
             if (!reply.IsSuccessStatusCode || tokens == null || string.IsNullOrEmpty(tokens.id_token))
-                throw new Exception("Google token exchange failed: " + (tokens?.error ?? reply.StatusCode.ToString()));
+                throw new Exception("Google token exchange failed: " + (string.IsNullOrEmpty(tokens?.error) ? reply.StatusCode.ToString() : tokens.error));
             return new GoogleSignIn { IdToken = tokens.id_token, AccessToken = tokens.access_token };
         }
 
