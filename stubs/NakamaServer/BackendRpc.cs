@@ -117,11 +117,16 @@ namespace HexaWars.NakamaServer
         private static void FinishRepair(Unit unit)
         {
             unit.Durability = unit.MaxDurability;
+            LeaveBay(unit);
+            unit.Repairs++;
+        }
+
+        private static void LeaveBay(Unit unit)
+        {
             unit.InRepair = false;
             unit.RepairBay = 0;
             unit.RepairBattlesLeft = 0;
             unit.RepairStartedAt = 0;
-            unit.Repairs++;
         }
 
         private InventoryUnit Wire(Unit unit) => new InventoryUnit
@@ -202,10 +207,7 @@ namespace HexaWars.NakamaServer
             Unit unit = FindUnit(me, p);
             if (!unit.InRepair)
                 throw RpcException.Refused(unit.Name + " is not in the workshop.");
-            unit.InRepair = false;
-            unit.RepairBay = 0;
-            unit.RepairBattlesLeft = 0;
-            unit.RepairStartedAt = 0;
+            LeaveBay(unit);
             return new RepairJobResponse { unit = Wire(unit), repair_slots_used = BaysUsed(me) };
         }
 
