@@ -142,7 +142,7 @@ namespace HexaWars.Tests
             console.Execute("click btnConnectToNakama");
             Assert.True(MainMenuUp());
             Assert.Equal("Commander Dev", Text("MainMenuPlayerLabel"));
-            Assert.False(UnityEngine.SceneManagement.SceneManager.GetSceneByName(Scenes.Intro).IsValid());
+            Assert.True(MapTests.RunUntil(() => !UnityEngine.SceneManagement.SceneManager.GetSceneByName(Scenes.Intro).IsValid()));   // unloaded after the menu's scene
         }
 
         [Theory]

@@ -48,13 +48,13 @@ namespace HexaWars.Tests
             });
 
             m_Observer = new Observer(port);
-            Assert.True(Engine.RunUntil(() => NetworkManager.Singleton.ConnectedClientsIds.Contains(1UL), 300));
+            Assert.True(MapTests.RunUntil(() => NetworkManager.Singleton.ConnectedClientsIds.Contains(1UL)));   // the accept runs on another thread
             Hello(1, "p1");
             Hello(2, "p2");
             P1 = Server.playersList[1];
             P2 = Server.playersList[2];
 
-            Assert.True(Engine.RunUntil(() => Log.Contains("ServerGameStageComplete called: stage MapLoadingStage"), 1200), "the map did not load\n" + Log);
+            Assert.True(MapTests.RunUntil(() => Log.Contains("ServerGameStageComplete called: stage MapLoadingStage")), "the map did not load\n" + Log);
             ServerStageManager.PlayerGameStageCompleted(P1);   // the clients have loaded the map too
             ServerStageManager.PlayerGameStageCompleted(P2);
             Assert.Equal("BuyUnitsOnMapStage", ServerStageManager.GetCurrentStage());
