@@ -167,7 +167,6 @@ namespace HexaWars.Player
             build.totalQnt.Value = 2;
             AttackAlternative flamer = Command<AttackAlternative>(unit, 4, "Flamethrower", "Select up to three adjacent cells", 0, 5, 2);
             Weapon(flamer, projectile, firePoint, 15f, 0f, 3, 0);
-            Command<Guard>(unit, 5, "Guard", "Fire at the first enemy that moves in range", 5, 0, 0);
             return unit;
         }
 

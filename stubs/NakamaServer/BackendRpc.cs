@@ -25,7 +25,7 @@ namespace HexaWars.NakamaServer
                 SettleRepairs(me);
                 object answer = id switch
                 {
-                    "get_player_stats" => new PlayerStatsDto(),
+                    "get_player_stats" => PlayerStats(me),
                     "unit:get_inventory" => Inventory(me),
                     "unit:rename" => Rename(me, p),
                     "unit:repair_start" => RepairStart(me, p),
@@ -143,6 +143,7 @@ namespace HexaWars.NakamaServer
             repair_bay = unit.RepairBay,
             repair_battles_left = unit.InRepair ? unit.RepairBattlesLeft : 0,
             rush_cost = RushCost(unit),
+            battles = unit.Battles,
             repairs = unit.Repairs,
         };
 
@@ -749,14 +750,38 @@ namespace HexaWars.NakamaServer
                 if (account == null)
                     continue;
                 account.MatchIds.Add(match.Id);
-                // Стандартный бой засчитывается каждому идущему ремонту игрока.
+                // Стандартный бой засчитывается каждому идущему ремонту игрока и каждому юниту его отряда.
                 if (match.MatchMode == Standard)
                 {
+                    foreach (Unit unit in account.Units.Where(u => player.units.Any(x => x.global_unit_id == u.Id)))
+                        unit.Battles++;
                     foreach (Unit unit in account.Units.Where(u => u.InRepair))
                         unit.RepairBattlesLeft--;
                     SettleRepairs(account);
                 }
             }
+        }
+
+        /// <summary>The record of the player's matches, all and the last 7 days, from the results the backend holds.</summary>
+        private PlayerStatsDto PlayerStats(Account me)
+        {
+            var stats = new PlayerStatsDto();
+            foreach (MatchRecord match in me.MatchIds.Select(m => matches[m]))
+            {
+                int result = match.Players.First(x => x.player_id == me.Id).is_winner;
+                foreach (PlayerStatsBucket bucket in NowUnix - match.StartedAt < 7 * 24 * 3600 ? new[] { stats.all, stats.week } : new[] { stats.all })
+                {
+                    bucket.played++;
+                    if (match.WinnerTeamId == 0)
+                        bucket.draws++;
+                    else if (result == 1)
+                        bucket.wins++;
+                    else if (result == 0)
+                        bucket.losses++;
+                    bucket.win_rate = (float)bucket.wins / bucket.played;
+                }
+            }
+            return stats;
         }
 
         private static MatchListEntry MatchEntry(MatchRecord match) => new MatchListEntry
@@ -779,7 +804,7 @@ namespace HexaWars.NakamaServer
             {
                 status = "started",
                 end_reason = "",
-                winner_team_id = -1,
+                winner_team_id = match.WinnerTeamId,
                 map_id = match.MapId,
                 map_name = match.MapName,
                 started_at = match.StartedAt,

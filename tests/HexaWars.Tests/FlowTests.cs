@@ -19,19 +19,38 @@ namespace HexaWars.Tests
             return player;
         }
 
+        // Sends `cell X Y` and `ui` until the player's screen shows the text (a unit drives for some seconds).
+        private static bool SeesInCell(JoinTests.PlayerProcess player, string cell, string text)
+        {
+            for (int i = 0; i < 15; i++)
+            {
+                player.Send("cell " + cell);
+                player.Send("ui");
+                if (player.WaitFor(text, 2)) return true;
+            }
+            return false;
+        }
+
         [Fact]
-        public void DeveloperMenu_ServerAndTwoClients_LoadTheMap_DeployAndReachTheFirstTurn()
+        public void DeveloperMenu_ServerAndTwoClients_LoadTheMap_DeployAndPlayTheFirstTurn_AThirdIsRefused()
         {
             using var server = new JoinTests.PlayerProcess("--scene", Scenes.Intro);
             server.Send("click btnServerStart");
             Assert.True(server.WaitFor("Netcode server started on port 7777"), server.Log);
             using var alice = Player("Alice");
+            Assert.True(server.WaitFor("Player 'Alice' hello"), server.Log);   // the first slot: the south zone
             using var bob = Player("Bob");
 
-            foreach (JoinTests.PlayerProcess p in new[] { alice, bob })
+            foreach ((JoinTests.PlayerProcess p, string scoutCell) in new[] { (alice, "4 1"), (bob, "6 6") })
             {
                 Assert.True(p.WaitFor("MapLoadingStage → BuyUnitsOnMapStage", 60), p.Log);
+                p.Send("click SCO");
+                p.Send("cell " + scoutCell);
                 p.Send("click btnPlaceAllRandom");
+                if (p != alice) continue;
+                p.Send("ui");   // Bob has not deployed yet: Alice waits for him
+                Assert.True(p.WaitFor("btnPlaceAllRandom (hidden)"), p.Log);
+                Assert.Contains("All units deployed", p.Log);
             }
             Assert.True(server.WaitFor("GameStageChanged From: BuyUnitsOnMapStage to GameStartedStage", 60), server.Log);
             foreach (JoinTests.PlayerProcess p in new[] { alice, bob })
@@ -41,6 +60,20 @@ namespace HexaWars.Tests
                 Assert.True(p.WaitFor("PLANNING TURN"), p.Log);
                 Assert.True(p.WaitFor("Label \"SCO\""), p.Log);   // the player's own scouts on the panel
             }
+
+            // a third player is refused and disconnected, and gets nothing of the match to build
+            using (var carol = Player("Carol"))
+            {
+                Assert.True(carol.WaitFor("связь с игровым сервером потеряна"), carol.Log);
+                Assert.DoesNotContain("Exception", carol.Log);
+            }
+
+            // each player orders its scout a Move and ends the turn; the other player sees the scout in its new cell
+            foreach (string line in new[] { "cell 4 1", "click ActionButton_1", "cell 5 2", "click btnMoveFinish" }) alice.Send(line);
+            foreach (string line in new[] { "cell 6 6", "click ActionButton_1", "cell 6 4", "click btnMoveFinish" }) bob.Send(line);
+            Assert.True(server.WaitFor("All players have made their move"), server.Log);
+            Assert.True(SeesInCell(alice, "6 4", "txtSelectedUnitOwner \"Owner: Bob\""), alice.Log);
+            Assert.True(SeesInCell(bob, "5 2", "txtSelectedUnitOwner \"Owner: Alice\""), bob.Log);
         }
 
         [Fact]

@@ -64,8 +64,12 @@ namespace HexaWars.Tests
             Assert.True(MainMenuUp());
             Assert.Equal(user, MyNakamaManager.Instance.Session.UserId);
 
-            console.Execute("click SignOutButton");
-            Assert.True(MapTests.RunUntil(() => Shown("LoginPanel")));
+            var down = System.Threading.Tasks.Task.Run(server.Stop);   // the backend goes down while the client runs
+            Assert.True(MapTests.RunUntil(() => down.IsCompleted));    // (its socket is closed on the client's frames)
+            console = Start();
+            Assert.True(MapTests.RunUntil(() => Text("LoginStatusLabel").StartsWith("Your saved sign-in has expired")));
+            console.Execute("click ForgetSessionButton");
+            Assert.Equal("Saved sign-in removed.", Text("LoginStatusLabel"));
             Assert.False(MyNakamaManager.Instance.HasSavedSession);
             Assert.False(Shown("ForgetSessionButton"));
         }

@@ -68,10 +68,10 @@ namespace Assets.Scripts.Units
         private void OnScoreBlockedChanged(bool oldValue, bool newValue) => OnCaptureStatusChanged.Invoke(this);
         private void OnOwnerChanged(PlayerInfo oldOwner, PlayerInfo newOwner) => OnCaptureStatusChanged.Invoke(this);
 
-        // точка — объект карты: её видят все
+        // точка — объект карты: её видят все игроки матча
         public override bool CheckVisibility(ulong clientId)
         {
-            return IsSpawned;
+            return IsSpawned && ServerGameManager.Instance.getPlayerInfoByClientID(clientId) != null;
         }
 
         public int GetScorePerTurn()

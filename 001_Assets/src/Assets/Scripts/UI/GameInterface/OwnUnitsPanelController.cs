@@ -138,6 +138,7 @@ namespace Assets.Scripts.UI.GameInterface
                 return;
 
             _pickedUnitId = 0;
+            _randomPlacementAllowed = false; // пересборка ниже не покажет кнопку снова
             SetDisplayed(_placeAllButton, false);
             ClientSquadSelection.Changed -= RebuildPlacementTiles;
             RebuildPlacementTiles();

@@ -196,7 +196,7 @@ namespace Assets.Scripts.UI
             else if (!room.Connected)
                 status = "Connecting to chat...";
             else
-                status = room.PresenceCount + " online";
+                status = room.Hidden ? "" : room.PresenceCount + " online";   // скрытый вход: присутствия — только свои
             MenuScreenKit.SetStatus(statusLabel, status, room != null && !string.IsNullOrEmpty(room.LastError));
         }
 
