@@ -1,5 +1,5 @@
 // Stand-in for the Nakama server's HTTP API on 127.0.0.1 (the calls NakamaClient 3.23.0 makes for this game:
-// authenticate custom/device/google, session refresh and logout, account, RPC, channel history, the /ws socket)
+// authenticate custom/google, session refresh and logout, account, RPC, channel history, the /ws socket)
 // and for the itch.io and Google sign-in pages that the game's settings point here (any token is accepted).
 using System;
 using System.Collections.Generic;
@@ -111,7 +111,6 @@ namespace HexaWars.NakamaServer
         {
             web.UseWebSockets(new WebSocketOptions { KeepAliveInterval = TimeSpan.FromSeconds(15) });
             web.MapPost("/v2/account/authenticate/custom", ctx => Api(ctx, AuthenticateCustom));
-            web.MapPost("/v2/account/authenticate/device", ctx => Api(ctx, AuthenticateDevice));
             web.MapPost("/v2/account/authenticate/google", ctx => Api(ctx, AuthenticateGoogle));
             web.MapPost("/v2/account/session/refresh", ctx => Api(ctx, (c, body) =>
             {
@@ -127,7 +126,6 @@ namespace HexaWars.NakamaServer
             }));
             web.MapGet("/v2/account", ctx => Api(ctx, (c, body) => Backend.AccountJson(Backend.GetAccount(UserOf(c)))));
             web.MapPost("/v2/rpc/{id}", ctx => Api(ctx, (c, body) => Rpc(c, body)));
-            web.MapGet("/v2/rpc/{id}", ctx => Api(ctx, (c, body) => Rpc(c, c.Request.Query["payload"].ToString())));
             web.MapGet("/v2/channel/{channelId}", ctx => Api(ctx, (c, body) =>
             {
                 UserOf(c);
@@ -242,20 +240,6 @@ namespace HexaWars.NakamaServer
                 username = id.Substring(4);
             Account account = Backend.FindOrCreateAccount("custom:" + id, username, Create(context), out bool created);
             account.CustomId ??= id;
-            return Backend.IssueSession(account, Vars(p), created);
-        }
-
-        private string AuthenticateDevice(HttpContext context, string body)
-        {
-            RequireServerKey(context);
-            JsonObject p = Body(body);
-            string id = BackendState.Str(p, "id");
-            if (id.Length == 0 || id.Length > 128)
-                throw RpcException.BadInput("Device ID is required and must be at most 128 bytes.");
-            string username = context.Request.Query["username"];
-            Account account = Backend.FindOrCreateAccount("device:" + id, string.IsNullOrWhiteSpace(username) ? "device_" + BackendState.Hex(id, 6) : username,
-                Create(context), out bool created);
-            account.DeviceId ??= id;
             return Backend.IssueSession(account, Vars(p), created);
         }
 

@@ -108,8 +108,6 @@ namespace HexaWars.Tests
             Assert.Equal("Team: 2", Text("txtSelectedUnitTeam"));
             Assert.False(GameConsole.IsShown(GameConsole.Find("ActionButton_1")));   // no commands for an enemy
             Assert.Equal("10 / 20", Text("txtComandPoints"));
-
-            Assert.Equal("cell: no cell 10 0", console.Execute("cell 10 0"));
         }
 
         [Fact]

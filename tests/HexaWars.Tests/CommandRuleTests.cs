@@ -57,14 +57,14 @@ namespace HexaWars.Tests
             Assert.Equal("cooldown", Verdict(match, match.P1, again));
         }
 
-        // Every command with a plan as the client makes it: the unit's cell and the cells clicked.
+        // Every command that prices its plan in its own way (a subclass that only inherits Prepare and
+        // CalculateCost is priced by its base's row), with a plan as the client makes it: the unit's cell and the cells clicked.
         public static TheoryData<Type, (int, int), (int, int)[]> Plans => new()
         {
             { typeof(Move), (1, 1), new[] { (1, 3) } },
             { typeof(MoveAndAttack), (3, 1), new[] { (3, 2) } },
             { typeof(Assault), (1, 1), new[] { (1, 3) } },
             { typeof(AttackSimple), (1, 1), new[] { (3, 4) } },
-            { typeof(AttackTwinGuns), (3, 1), new[] { (4, 5) } },
             { typeof(AttackAlternative), (4, 0), new[] { (5, 1), (5, 0) } },
             { typeof(AttackBallistic), (2, 0), new[] { (5, 4), (6, 4) } },
             { typeof(AttackDiagonal), (3, 1), new[] { (4, 5) } },
@@ -79,10 +79,7 @@ namespace HexaWars.Tests
             { typeof(Unfold), (2, 0), new (int, int)[0] },
             { typeof(FoldAndMove), (2, 0), new[] { (3, 0) } },
             { typeof(LeaveContainer), (2, 2), new[] { (2, 3) } },
-            { typeof(GroupAttack), (1, 0), new[] { (1, 3) } },
             { typeof(GroupAttackFromBuilding), (2, 2), new[] { (2, 5), (3, 5) } },
-            { typeof(GroupMove), (1, 0), new[] { (0, 2) } },
-            { typeof(GroupMoveAndAttack), (1, 0), new[] { (0, 2) } },
         };
 
         // The points the client shows for a plan are the points the server counts against the limit.

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace HexaWars.Tests
 {
-    // JOBS 11: the hangar (HangarScreenController) on a new account's garage: 10 units in 12 slots, Tank 08 worn out,
+    // The hangar (HangarScreenController) on a new account's garage: 10 units in 12 slots, Tank 08 worn out,
     // Artillery 03 and Infantry Squad 06 worn.
     public class GarageHangarTests : GarageTestBase
     {

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace HexaWars.Tests
 {
-    // JOBS 13: the shop (ShopScreenController) on the stand-in's catalog.
+    // The shop (ShopScreenController) on the stand-in's catalog.
     public class GarageShopTests : GarageTestBase
     {
         [Fact]

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace HexaWars.Tests
 {
-    // JOBS 12: the workshop (WorkshopScreenController) with the new account's 2 bays and 3 worn units.
+    // The workshop (WorkshopScreenController) with the new account's 2 bays and 3 worn units.
     public class GarageWorkshopTests : GarageTestBase
     {
         private void Place(string choice, string status, string bays)

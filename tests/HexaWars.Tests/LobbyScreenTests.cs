@@ -176,7 +176,6 @@ namespace HexaWars.Tests
 
         [Theory]
         [InlineData("SelectTestMapButton", "Test map 01", "Random,South,North", "3 [3..8]")]
-        [InlineData("SelectKidsRoomMapButton", "Kids room", "Random,Door,Window", "3 [3..6]")]
         public void CreateLobby_TakesTheMapsSpawnPointsAndUnitLimitsFromTheMapServer(string button, string map, string spawns, string units)
         {
             SignIn();

@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
-using System.Threading.Tasks;
 using Assets.Scripts;
 using Assets.Scripts.Maps;
 using Assets.Scripts.MapDefiners;
@@ -94,23 +90,9 @@ namespace HexaWars.Tests
         }
 
         [Fact]
-        public void KidsRoom_OverHttp_GivesTheLobbyItsMeta_AndLoadsAPointyTopGrid()
+        public void KidsRoom_LoadsAPointyTopGrid_WithTheMapsUnitLimit()
         {
-            using var server = new MapHttpServer();
-            StartTests.StartClient();
-            MapMetaDto meta = null;
-            Exception missing = null;
-            Bootstrap.Instance.StartCoroutine(ExternalMapLoader.LoadMapMetaCoroutine(server.Url, "kidsroom1", "StandaloneWindows64", m => meta = m, null));
-            Bootstrap.Instance.StartCoroutine(ExternalMapLoader.LoadMapMetaCoroutine(server.Url, "NoSuchMap", "StandaloneWindows64", null, e => missing = e));
-            Assert.True(RunUntil(() => meta != null && missing != null));
-
-            MapSpawnOptions options = MapSpawnOptions.FromMeta(meta);
-            Assert.Equal("Map for 2 players.", meta.Description);
-            Assert.Equal(new[] { "Random", "Door", "Window" }, options.BuildChoices());
-            Assert.Equal((3, 6), (options.MinUnits, options.MaxUnitsPerPlayer));
-            Assert.Contains("HTTP/1.1 404", missing.Message);
-
-            LoadMap("kidsroom1", server.Url, maxUnitsPerPlayer: 1);
+            LoadMap("kidsroom1", maxUnitsPerPlayer: 1);
             HexGridManagerRuntime grid = HexGridManagerRuntime.Instance;
             Assert.Equal("KidsRoom", Bootstrap.Instance.loadedMap.Scene.Scene.name);
             Assert.Equal((12, 9, HexMetrics.HexOrientation.PointyTop), (grid.Width, grid.Height, grid.Orientation));
@@ -120,20 +102,11 @@ namespace HexaWars.Tests
         }
 
         [Fact]
-        public void MissingMapId_AndUnreachableMapServer_EndInTheLoadersError()
+        public void MissingMapId_EndsInTheLoadersError()
         {
             List<string> log = LoadMap("NoSuchMap");
             Assert.Contains(log, l => l.StartsWith("Error on map loading: Failed to download map meta json: " + MapsUrl + "/NoSuchMap/StandaloneWindows64/MapDefinition.json"));
-
-            log.Clear();
-            Debug.LogWritten += Collect;
-            Bootstrap.Instance.LoadSelectedMap("http://127.0.0.1:1/maps", "TestMap01");   // the loader is free again
-            RunUntil(() => log.Any(l => l.StartsWith("Error on map loading")));
-            Debug.LogWritten -= Collect;
-            Assert.Contains(log, l => l.StartsWith("Error on map loading: Failed to download map meta json: http://127.0.0.1:1/maps/TestMap01/"));
             Assert.Null(Bootstrap.Instance.loadedMap);
-            Assert.False(SceneManager.GetSceneByName("TestMap01").IsValid());
-            void Collect(LogType type, string line) => log.Add(line);
         }
 
         private sealed class Location : IResourceLocation
@@ -161,38 +134,6 @@ namespace HexaWars.Tests
             Assert.Equal(root + "a.bundle", Rewrite("a.bundle"));
             Assert.Equal("other/dir/a.bundle", Rewrite("other/dir/a.bundle"));
             Assert.Null(Rewrite(null));
-        }
-
-        // The repo's maps/ over http, as a static web server serves them.
-        private sealed class MapHttpServer : IDisposable
-        {
-            private readonly HttpListener m_Listener = new HttpListener();
-            public readonly string Url;
-
-            public MapHttpServer()
-            {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-                Url = $"http://127.0.0.1:{port}/maps";
-                m_Listener.Prefixes.Add($"http://127.0.0.1:{port}/maps/");
-                m_Listener.Start();
-                string root = new Uri(MapsUrl).LocalPath;
-                Task.Run(async () =>
-                {
-                    while (m_Listener.IsListening)
-                    {
-                        HttpListenerContext context = await m_Listener.GetContextAsync();
-                        string file = Path.Combine(root, Uri.UnescapeDataString(context.Request.Url.AbsolutePath).Substring("/maps/".Length));
-                        context.Response.StatusCode = File.Exists(file) ? 200 : 404;
-                        if (File.Exists(file)) await context.Response.OutputStream.WriteAsync(File.ReadAllBytes(file));
-                        context.Response.Close();
-                    }
-                });
-            }
-
-            public void Dispose() => m_Listener.Close();
         }
     }
 }

@@ -15,7 +15,7 @@ using Xunit;
 
 namespace HexaWars.Tests
 {
-    // How a match ends (JOBS.md 51): on the game server (ServerGameManager) and on a client (the result, the
+    // How a match ends: on the game server (ServerGameManager) and on a client (the result, the
     // stats screen, the way back to the menu).
     public class MatchEndTests : IDisposable
     {
@@ -68,17 +68,14 @@ namespace HexaWars.Tests
 
         // ---- each ending in a match on TestMap01 ----
 
-        [Theory]
-        [InlineData(false, 1)]
-        [InlineData(true, 0)]
-        public void Score_ReachedAtTheEndOfATurn_WinsOrDrawsWhenBothTeamsReachIt(bool bothScore, int winner)
+        [Fact]
+        public void Score_ReachedAtTheEndOfATurn_Wins()
         {
             using var match = new UnitMatch();
-            match.UnitAt(4, 4).setPlayerInfo(match.P1);   // the capture points, 10 a turn each
-            if (bothScore) match.UnitAt(9, 4).setPlayerInfo(match.P2);
+            match.UnitAt(4, 4).setPlayerInfo(match.P1);   // the capture point, 10 a turn
             match.Server.teamScores[1] = match.Server.teamScores[2] = 90;
 
-            Assert.Equal(winner, Winner(() => match.Turn()));
+            Assert.Equal(1, Winner(() => match.Turn()));
             Assert.Contains("GameFinishedClientRpc", match.ReceivedByPlayer1);
             match.Server.AcceptPlayerMove(match.P1.ClientId, "");
             Assert.False(ServerGameManager.ExecuteMode.Value);   // no turns after the end

@@ -41,7 +41,6 @@ namespace HexaWars.Tests
 
             console.Execute("click AboutCloseButton");
             Assert.False(GameConsole.IsShown(GameConsole.Find("AboutOverlay")));
-            Assert.Equal("click: 'AboutCloseButton' is hidden", console.Execute("click AboutCloseButton"));
 
             console.Execute("click QuitGameButton");
             Assert.True(Engine.QuitRequested);

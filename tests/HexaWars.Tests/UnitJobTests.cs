@@ -9,7 +9,7 @@ using Xunit;
 
 namespace HexaWars.Tests
 {
-    // The jobs of the units (JOBS.md 49) on TestMap01, on an in-process game server, through its turns.
+    // The jobs of the units on TestMap01, on an in-process game server, through its turns.
     public class UnitJobTests
     {
         [Fact]

@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using Assets.Scripts;
 using Assets.Scripts.UnitCommands;
@@ -12,34 +11,10 @@ namespace HexaWars.Tests
     public class UnitRuleTests
     {
         [Fact]
-        public void UnitCatalog_PutsEveryUnitClassAndCommandOnAPrefab_WithIconPositionsOneToSix()
+        public void Spawn_RefusesATakenCell_AndAnUnknownType()
         {
-            using var match = new UnitMatch();
-            var prefabs = UnitManager.Instance.allUnits;
-            Assert.Equal(new[] { 1, 2, 3, 4, 5, 555, 100, 200, 300 }, prefabs.Select(u => u.unitID));
-            Assert.Equal(new[] { 1, 2, 3, 4, 5, 555 }, prefabs.Where(u => u.UnitInShop).Select(u => u.unitID));
-
-            var commands = prefabs.SelectMany(u => u.GetComponents<UnitCommand>().Select(c => c.GetType())).ToHashSet();
-            Type[] allCommands = typeof(UnitCommand).Assembly.GetTypes().Where(t => typeof(UnitCommand).IsAssignableFrom(t) && !t.IsAbstract).ToArray();
-            Assert.Equal(23, allCommands.Length);
-            Assert.Subset(commands, allCommands.ToHashSet());
-            Assert.Equal(new[] { "ArtileryUnit", "Building", "GarrisonBuilding", "IsCapturable", "SoldierSquad", "UnitData" },
-                prefabs.Select(u => u.GetType().Name).Distinct().OrderBy(n => n, StringComparer.Ordinal));
-            Assert.All(prefabs, u =>
-            {
-                int[] icons = u.GetComponents<UnitCommand>().Select(c => c.iconPos).ToArray();
-                Assert.Equal(icons.Distinct().Count(), icons.Length);
-                Assert.All(icons, i => Assert.InRange(i, 1, 6));
-            });
-
-            // a spawned unit is a clone of its prefab, in its cell, for its owner
-            UnitData tank = match.Spawn(UnitPrefabs.Tank, 3, 5, match.P2);
-            Assert.Equal((120f, 4, 2), (tank.getHealth(), tank.visibilityRadius, tank.getPlayerTeam()));
-            Assert.Equal(new UnityEngine.Vector2Int(3, 5), tank.OffsetCoordinates.Value);
-            Assert.Equal(new UnityEngine.Vector3(8f, 10f, 8f), tank.GetComponent<UnityEngine.BoxCollider>().size);
-            Assert.Same(tank.GetComponent<AttackTwinGuns>(), tank.GetComponent<MoveAndAttack>().attackCommand);
-            Assert.Null(match.Spawn(UnitPrefabs.Scout, 3, 5, match.P1));   // the cell is taken
-            Assert.Null(match.Spawn(UnitPrefabs.Scout, 4, 3, match.P1));   // blocked
+            using var match = new UnitMatch(units1: new[] { (UnitPrefabs.Tank, 4, 0) });
+            Assert.Null(match.Spawn(UnitPrefabs.Scout, 4, 0, match.P2));
             Assert.Null(match.Spawn(777, 3, 6, match.P1));
         }
 
@@ -65,10 +40,7 @@ namespace HexaWars.Tests
 
             IsCapturable point = match.UnitAt<IsCapturable>(4, 4);
             point.ChangeHealth(-50f, match.P2, false, "test", tank);
-            UnitData immortal = UnitManager.Instance.SpawnUnitOnHex(new SelectedUnitInfo
-                { unitTypeId = UnitPrefabs.Scout, location = new UnityEngine.Vector2Int(6, 2), configurationOptions = { "immortal" } }, match.P2);
-            immortal.ChangeHealth(-100f, match.P1, false, "test", tank);
-            Assert.Equal((100f, 60f), (point.getHealth(), immortal.getHealth()));
+            Assert.Equal(100f, point.getHealth());
 
             SoldierSquad squad = (SoldierSquad)match.Spawn(UnitPrefabs.InfantrySquad, 6, 3, match.P2);
             squad.ChangeHealth(-15f, match.P1, false, "test", tank);

@@ -23,12 +23,10 @@ namespace Unity.Netcode
     {
         internal NetworkBehaviour m_Behaviour;
 
-        protected NetworkVariableBase(NetworkVariableReadPermission readPerm, NetworkVariableWritePermission writePerm)
+        protected NetworkVariableBase(NetworkVariableWritePermission writePerm)
         {
-            ReadPerm = readPerm;
             WritePerm = writePerm;
         }
-        public NetworkVariableReadPermission ReadPerm { get; }
         public NetworkVariableWritePermission WritePerm { get; }
 
         internal abstract void WriteValue(BinaryWriter writer);
@@ -50,7 +48,7 @@ namespace Unity.Netcode
         public NetworkVariable(T value = default,
             NetworkVariableReadPermission readPerm = NetworkVariableReadPermission.Everyone,
             NetworkVariableWritePermission writePerm = NetworkVariableWritePermission.Server)
-            : base(readPerm, writePerm)
+            : base(writePerm)
         {
             m_InternalValue = value;
         }

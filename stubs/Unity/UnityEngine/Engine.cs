@@ -33,7 +33,6 @@ namespace UnityEngine
 
         // Systems of other stand-in parts run each frame (UI schedule, network messages, ticks).
         public static event Action BeforeUpdate;
-        public static event Action AfterUpdate;
 
         public static bool QuitRequested { get; internal set; }
         public static int ExitCode { get; internal set; }
@@ -70,7 +69,6 @@ namespace UnityEngine
             foreach (Behaviour b in s_Behaviours.ToArray())
                 if (b is MonoBehaviour && IsAlive(b) && b.isActiveAndEnabled) Call(b, "Update");
             RunCoroutines(false);
-            AfterUpdate?.Invoke();
             UIElements.ScheduledItem.RunDue();
             foreach (Behaviour b in s_Behaviours.ToArray())
                 if (b is MonoBehaviour && IsAlive(b) && b.isActiveAndEnabled) Call(b, "LateUpdate");

@@ -11,7 +11,6 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
-        public static float unscaledDeltaTime { get; private set; }
         public static int frameCount { get; private set; }
         public static float realtimeSinceStartup => Engine.RealTime;
         public static double timeAsDouble => time;
@@ -20,7 +19,6 @@ namespace UnityEngine
         {
             frameCount++;
             deltaTime = dt;
-            unscaledDeltaTime = dt;
             time += dt;
             unscaledTime += dt;
         }

@@ -8,7 +8,6 @@ public class ExpectedPlayerSlot
     public int TeamId;
     public int ColorId;
     public int SpawnIndex;
-    public bool IsBot;
 
     public bool IsTaken;
     public bool IsConnected;
@@ -23,7 +22,6 @@ public class ExpectedPlayerSlot
         ColorId = colorIndex;
         TeamId = unitKind;
         SpawnIndex = spawnSlotIndex;
-        IsBot = isBot;
     }
 }
 

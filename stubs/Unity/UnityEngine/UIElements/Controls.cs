@@ -143,8 +143,6 @@ namespace UnityEngine.UIElements
     public class KeyDownEvent : EventBase<KeyDownEvent>
     {
         public KeyCode keyCode { get; set; }
-        public char character { get; set; }
-        public static KeyDownEvent GetPooled(char c, KeyCode keyCode) => new KeyDownEvent { character = c, keyCode = keyCode };
     }
 
     public class MouseEnterEvent : EventBase<MouseEnterEvent> { public override bool bubbles => false; }
@@ -281,8 +279,7 @@ namespace UnityEngine.UIElements
         private readonly VisualElement m_Content = new VisualElement { name = "unity-content-container" };
         public ScrollView() { hierarchy.Add(m_Content); }
         public override VisualElement contentContainer => m_Content;
-        public VisualElement ScrolledTo { get; private set; }
-        public void ScrollTo(VisualElement child) => ScrolledTo = child;
+        public void ScrollTo(VisualElement child) { }   // no layout: nothing to scroll
 
         // The element's own children (the content container), not its content.
         internal Hierarchy hierarchy => new Hierarchy(this);

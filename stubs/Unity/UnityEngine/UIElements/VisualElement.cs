@@ -32,7 +32,6 @@ namespace UnityEngine.UIElements
         public int childCount => contentContainer.m_Children.Count;
         public VisualElement this[int index] => contentContainer.m_Children[index];
         public IEnumerable<VisualElement> Children() => contentContainer.m_Children.ToArray();
-        internal IReadOnlyList<VisualElement> HierarchyChildren => m_Children;
         public IVisualElementScheduler schedule => m_Scheduler ??= new Scheduler(this);
         public Action<MeshGenerationContext> generateVisualContent { get; set; }
 
@@ -101,10 +100,7 @@ namespace UnityEngine.UIElements
             if (generateVisualContent == null) return;
             var ctx = new MeshGenerationContext(this);
             generateVisualContent(ctx);
-            LastPainter = ctx.painter2D;
         }
-        // What the last repaint drew (there is no renderer: the painter records its path).
-        public Painter2D LastPainter { get; private set; }
 
         public void Focus() { if (panel is BasePanel p) p.focused = this; }
 
@@ -327,14 +323,10 @@ namespace UnityEngine.UIElements
 
     public struct Angle
     {
-        private readonly float m_Degrees;
-        public Angle(float value) { m_Degrees = value; }
-        public static Angle Turns(float value) => new Angle(value * 360f);
-        public float ToDegrees() => m_Degrees;
-        public static implicit operator Angle(float value) => new Angle(value);
+        public static Angle Turns(float value) => default;
     }
 
-    // Records the path it is given (there is no renderer): Commands lists the calls in order.
+    // Takes the path it is given and draws nothing (there is no renderer).
     public class Painter2D
     {
         public Color strokeColor { get; set; } = Color.black;
@@ -342,14 +334,12 @@ namespace UnityEngine.UIElements
         public float lineWidth { get; set; } = 1f;
         public LineJoin lineJoin { get; set; }
         public LineCap lineCap { get; set; }
-        public List<string> Commands { get; } = new List<string>();
-        public void BeginPath() => Commands.Add("BeginPath");
-        public void MoveTo(Vector2 pos) => Commands.Add($"MoveTo {pos}");
-        public void LineTo(Vector2 pos) => Commands.Add($"LineTo {pos}");
-        public void Arc(Vector2 center, float radius, Angle startAngle, Angle endAngle, ArcDirection direction = ArcDirection.Clockwise) =>
-            Commands.Add($"Arc {center} {radius} {startAngle.ToDegrees()} {endAngle.ToDegrees()}");
-        public void Stroke() => Commands.Add("Stroke");
-        public void Fill() => Commands.Add("Fill");
+        public void BeginPath() { }
+        public void MoveTo(Vector2 pos) { }
+        public void LineTo(Vector2 pos) { }
+        public void Arc(Vector2 center, float radius, Angle startAngle, Angle endAngle, ArcDirection direction = ArcDirection.Clockwise) { }
+        public void Stroke() { }
+        public void Fill() { }
     }
 
     public class MeshGenerationContext

@@ -1,18 +1,9 @@
 namespace Assets.Scripts.Units
 {
     // Юнит, который разворачивается и сворачивается (команда Unfold)
-    public class UnfoldUnit : UnitData
+    public abstract class UnfoldUnit : UnitData
     {
-        // свернуться: по умолчанию — анимация "fold"
-        public virtual void FoldAction()
-        {
-            RunAnimation("fold");
-        }
-
-        // развернуться: по умолчанию — анимация "unfold"
-        public virtual void UnFoldAction()
-        {
-            RunAnimation("unfold");
-        }
+        public abstract void FoldAction();     // свернуться
+        public abstract void UnFoldAction();   // развернуться
     }
 }

@@ -6,7 +6,6 @@ namespace Assets.Scripts.Units
     public class UnitBattleStats
     {
         // чей это юнит
-        public ulong networkObjectId;
         public string globalUnitId;
         public string name;
         public string typeName;
@@ -30,8 +29,6 @@ namespace Assets.Scripts.Units
         {
             if (unit == null)
                 return;
-            if (unit.IsSpawned)
-                networkObjectId = unit.NetworkObjectId;
             globalUnitId = unit.GlobalUnitId;
             name = unit.DisplayName;
             typeName = unit.unitName;

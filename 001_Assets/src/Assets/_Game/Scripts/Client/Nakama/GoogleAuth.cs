@@ -13,7 +13,6 @@ namespace Assets.Scripts.NakamaDir
     public struct GoogleSignIn
     {
         public string IdToken;
-        public string AccessToken;
     }
 
     /// <summary>
@@ -30,7 +29,6 @@ namespace Assets.Scripts.NakamaDir
         private class TokenResponse
         {
             public string id_token = "";
-            public string access_token = "";
             public string error = "";
         }
 
@@ -72,7 +70,7 @@ namespace Assets.Scripts.NakamaDir
             TokenResponse tokens = JsonUtility.FromJson<TokenResponse>(await reply.Content.ReadAsStringAsync());
             if (!reply.IsSuccessStatusCode || tokens == null || string.IsNullOrEmpty(tokens.id_token))
                 throw new Exception("Google token exchange failed: " + (string.IsNullOrEmpty(tokens?.error) ? reply.StatusCode.ToString() : tokens.error));
-            return new GoogleSignIn { IdToken = tokens.id_token, AccessToken = tokens.access_token };
+            return new GoogleSignIn { IdToken = tokens.id_token };
         }
 
         private static string Base64Url(byte[] bytes) =>
