@@ -616,7 +616,6 @@ namespace Unity.Netcode
     {
         public delegate bool VisibilityDelegate(ulong clientId);
         public VisibilityDelegate CheckObjectVisibility;
-        public bool AlwaysVisible;
 
         internal readonly HashSet<ulong> m_Observers = new HashSet<ulong>();
 

@@ -10,11 +10,7 @@ using UnityEngine;
 
 namespace Unity.Netcode
 {
-    public interface IReaderWriter
-    {
-        bool IsReader { get; }
-        bool IsWriter { get; }
-    }
+    public interface IReaderWriter { }
 
     public interface INetworkSerializable
     {
@@ -25,24 +21,17 @@ namespace Unity.Netcode
     public struct BufferWriter : IReaderWriter
     {
         internal BinaryWriter Writer;
-        public bool IsReader => false;
-        public bool IsWriter => true;
     }
 
     public struct BufferReader : IReaderWriter
     {
         internal BinaryReader Reader;
-        public bool IsReader => true;
-        public bool IsWriter => false;
     }
 
     public struct BufferSerializer<TReaderWriter> where TReaderWriter : IReaderWriter
     {
         private readonly TReaderWriter m_Impl;
         internal BufferSerializer(TReaderWriter impl) { m_Impl = impl; }
-
-        public bool IsReader => m_Impl.IsReader;
-        public bool IsWriter => m_Impl.IsWriter;
 
         private void Value<T>(ref T value)
         {

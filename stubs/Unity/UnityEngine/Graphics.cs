@@ -22,17 +22,15 @@ namespace UnityEngine
     public class Material : Object
     {
         private readonly Dictionary<string, object> m_Properties = new Dictionary<string, object>();
-        private readonly HashSet<string> m_Keywords = new HashSet<string>();
         public Material(Shader shader) { this.shader = shader; name = shader?.name; }
-        public Material(Material source) { shader = source.shader; color = source.color; renderQueue = source.renderQueue; }
         public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
         public int renderQueue { get; set; } = -1;
         public bool HasProperty(string name) => m_Properties.ContainsKey(name);
         public void SetColor(string name, Color value) => m_Properties[name] = value;
         public void SetInt(string name, int value) => m_Properties[name] = value;
-        public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
+        public void EnableKeyword(string keyword) { }    // no shaders to switch
+        public void DisableKeyword(string keyword) { }
     }
 
     public class Mesh : Object

@@ -13,7 +13,6 @@ namespace UnityEngine
         public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
         public Vector3 center { get; set; }
         public Vector3 extents { get; set; }
-        public Vector3 size => extents * 2f;
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
 
@@ -135,7 +134,6 @@ namespace UnityEngine
     {
         public Collider collider { get; internal set; }
         public Transform transform => collider != null ? collider.transform : null;
-        public Vector3 point { get; internal set; }
         public float distance { get; internal set; }
     }
 
@@ -161,12 +159,7 @@ namespace UnityEngine
     public static class Physics
     {
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
-        private static readonly HashSet<(Collider, Collider)> s_Ignored = new HashSet<(Collider, Collider)>();
-
-        public static void IgnoreCollision(Collider a, Collider b)
-        {
-            if (a != null && b != null) s_Ignored.Add((a, b));
-        }
+        public static void IgnoreCollision(Collider a, Collider b) { }   // no collisions here, only rays
 
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction query)
         {
@@ -176,7 +169,7 @@ namespace UnityEngine
                 if (!c.enabled || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
                 if (c.isTrigger && query == QueryTriggerInteraction.Ignore) continue;
                 if (c.Raycast(ray, out float distance) && distance <= maxDistance)
-                    hits.Add(new RaycastHit { collider = c, distance = distance, point = ray.GetPoint(distance) });
+                    hits.Add(new RaycastHit { collider = c, distance = distance });
             }
             return hits.ToArray();
         }

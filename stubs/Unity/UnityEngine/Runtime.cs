@@ -40,13 +40,9 @@ namespace UnityEngine
         }
 
         public static void Log(object message) => Write(LogType.Log, message);
-        public static void Log(object message, Object context) => Write(LogType.Log, message);
         public static void LogWarning(object message) => Write(LogType.Warning, message);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
         public static void LogError(object message) => Write(LogType.Error, message);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message);
         public static void LogException(Exception exception) => Write(LogType.Exception, exception);
-        public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception);
     }
 
     public static class Application
@@ -136,7 +132,6 @@ namespace UnityEngine
         private bool m_Done;
         private Action<AsyncOperation> m_Completed;
         public bool isDone => m_Done;
-        public float progress { get; protected set; }
 
         public event Action<AsyncOperation> completed
         {
@@ -148,7 +143,6 @@ namespace UnityEngine
         internal void Complete()
         {
             if (m_Done) return;
-            progress = 1f;
             m_Done = true;
             m_Completed?.Invoke(this);
         }
@@ -172,7 +166,6 @@ namespace UnityEngine
             maxExclusive <= minInclusive ? minInclusive : s_Random.Next(minInclusive, maxExclusive);
         public static float Range(float minInclusive, float maxInclusive) =>
             minInclusive + (float)s_Random.NextDouble() * (maxInclusive - minInclusive);
-        public static float value => (float)s_Random.NextDouble();
     }
 
     [AttributeUsage(AttributeTargets.Field)]
@@ -183,22 +176,15 @@ namespace UnityEngine
 
     public sealed class TooltipAttribute : PropertyAttribute
     {
-        public readonly string tooltip;
-        public TooltipAttribute(string tooltip) { this.tooltip = tooltip; }
+        public TooltipAttribute(string tooltip) { }
     }
 
     public class HeaderAttribute : PropertyAttribute
     {
-        public readonly string header;
-        public HeaderAttribute(string header) { this.header = header; }
+        public HeaderAttribute(string header) { }
     }
 
-    public class SpaceAttribute : PropertyAttribute
-    {
-        public readonly float height;
-        public SpaceAttribute() { height = 8f; }
-        public SpaceAttribute(float height) { this.height = height; }
-    }
+    public class SpaceAttribute : PropertyAttribute { }
 
     public class TextAreaAttribute : PropertyAttribute
     {
@@ -210,6 +196,5 @@ namespace UnityEngine
     {
         public string menuName { get; set; }
         public string fileName { get; set; }
-        public int order { get; set; }
     }
 }

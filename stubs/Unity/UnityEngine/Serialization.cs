@@ -216,7 +216,6 @@ namespace UnityEngine
         // The player points this at its profile folder; with no file the values live in memory.
         public static string FilePath
         {
-            get => s_FilePath;
             set { s_FilePath = value; s_Values = null; }
         }
 

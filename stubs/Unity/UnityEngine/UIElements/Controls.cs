@@ -43,13 +43,12 @@ namespace UnityEngine.UIElements
         public override int GetHashCode() => value.GetHashCode() ^ (int)keyword;
     }
 
+    // No layout engine and no renderer: sizes, colours and translations are taken and not kept.
     public struct StyleLength
     {
-        public StyleLength(float v) : this(new Length(v)) { }
-        public StyleLength(Length v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleLength(StyleKeyword keyword) { value = default; this.keyword = keyword; }
-        public Length value { get; set; }
-        public StyleKeyword keyword { get; set; }
+        public StyleLength(float v) { }
+        public StyleLength(Length v) { }
+        public StyleLength(StyleKeyword keyword) { }
         public static implicit operator StyleLength(float v) => new StyleLength(v);
         public static implicit operator StyleLength(Length v) => new StyleLength(v);
         public static implicit operator StyleLength(StyleKeyword keyword) => new StyleLength(keyword);
@@ -57,32 +56,24 @@ namespace UnityEngine.UIElements
 
     public struct StyleFloat
     {
-        public StyleFloat(float v) { value = v; keyword = StyleKeyword.Undefined; }
-        public float value { get; set; }
-        public StyleKeyword keyword { get; set; }
+        public StyleFloat(float v) { }
         public static implicit operator StyleFloat(float v) => new StyleFloat(v);
     }
 
     public struct StyleColor
     {
-        public StyleColor(Color v) { value = v; keyword = StyleKeyword.Undefined; }
-        public Color value { get; set; }
-        public StyleKeyword keyword { get; set; }
+        public StyleColor(Color v) { }
         public static implicit operator StyleColor(Color v) => new StyleColor(v);
     }
 
     public struct Translate
     {
-        public Translate(Length x, Length y) { this.x = x; this.y = y; }
-        public Length x { get; set; }
-        public Length y { get; set; }
+        public Translate(Length x, Length y) { }
     }
 
     public struct StyleTranslate
     {
-        public StyleTranslate(Translate v) { value = v; keyword = StyleKeyword.Undefined; }
-        public Translate value { get; set; }
-        public StyleKeyword keyword { get; set; }
+        public StyleTranslate(Translate v) { }
     }
 
     public interface IStyle
@@ -126,7 +117,6 @@ namespace UnityEngine.UIElements
     public abstract class EventBase : IDisposable
     {
         public VisualElement target { get; internal set; }
-        public VisualElement currentTarget { get; internal set; }
         public virtual bool bubbles => true;
         public bool isPropagationStopped { get; private set; }
         public void StopPropagation() => isPropagationStopped = true;
@@ -205,7 +195,6 @@ namespace UnityEngine.UIElements
     public abstract class BaseField<TValueType> : VisualElement, INotifyValueChanged<TValueType>
     {
         private TValueType m_Value;
-        public string label { get; set; }
 
         public virtual TValueType value
         {
@@ -295,7 +284,6 @@ namespace UnityEngine.UIElements
     public class Image : VisualElement
     {
         public Sprite sprite { get; set; }
-        public Texture image { get; set; }
     }
 
     public class TemplateContainer : VisualElement { }

@@ -8,21 +8,18 @@ namespace UnityEngine.UIElements
 {
     public interface IPanel
     {
-        VisualElement visualTree { get; }
         VisualElement focusedElement { get; }
     }
 
     internal sealed class BasePanel : IPanel
     {
-        public BasePanel(RootElement root) { visualTree = root; }
-        public VisualElement visualTree { get; }
         public VisualElement focused;
         public VisualElement focusedElement => focused;
     }
 
     internal sealed class RootElement : VisualElement
     {
-        public RootElement() { Panel = new BasePanel(this); }
+        public RootElement() { Panel = new BasePanel(); }
         public BasePanel Panel { get; }
     }
 

@@ -34,7 +34,6 @@ namespace UnityEngine.UIElements
             return container;
         }
 
-        public TemplateContainer CloneTree() => Instantiate();
 
         public void CloneTree(VisualElement target)
         {
@@ -116,9 +115,6 @@ namespace UnityEngine.UIElements
                 case "focusable": e.focusable = value == "true"; break;
                 case "style": ApplyStyle(e, value); break;
                 case "text" when e is TextElement t: t.text = value; break;
-                case "label" when e is TextField || e is Toggle || e is DropdownField || e is SliderInt || e is IntegerField || e is RadioButtonGroup:
-                    e.GetType().GetProperty("label").SetValue(e, value);
-                    break;
                 case "value" when e is TextField tf: tf.SetValueWithoutNotify(value); break;
                 case "value" when e is Toggle tg: tg.SetValueWithoutNotify(value == "true"); break;
                 case "value" when e is SliderInt si: si.SetValueWithoutNotify(Int()); break;

@@ -98,7 +98,7 @@ namespace UnityEngine.UIElements
         public void MarkDirtyRepaint()
         {
             if (generateVisualContent == null) return;
-            var ctx = new MeshGenerationContext(this);
+            var ctx = new MeshGenerationContext();
             generateVisualContent(ctx);
         }
 
@@ -134,7 +134,6 @@ namespace UnityEngine.UIElements
 
         private void Invoke(EventBase evt, TrickleDown phase)
         {
-            evt.currentTarget = this;
             foreach (var c in m_Callbacks.ToArray())
                 if (c.phase == phase && c.type == evt.GetType())
                     c.callback.DynamicInvoke(evt);
@@ -161,12 +160,6 @@ namespace UnityEngine.UIElements
             foreach (VisualElement c in root.m_Children.ToArray())
                 foreach (VisualElement d in Descendants(c))
                     yield return d;
-        }
-
-        public bool visible
-        {
-            get => style.visibility.value != Visibility.Hidden;
-            set => style.visibility = value ? Visibility.Visible : Visibility.Hidden;
         }
     }
 
@@ -344,8 +337,6 @@ namespace UnityEngine.UIElements
 
     public class MeshGenerationContext
     {
-        internal MeshGenerationContext(VisualElement element) { visualElement = element; }
-        public VisualElement visualElement { get; }
         public Painter2D painter2D { get; } = new Painter2D();
     }
 }
