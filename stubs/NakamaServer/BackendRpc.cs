@@ -772,12 +772,12 @@ namespace HexaWars.NakamaServer
                 foreach (PlayerStatsBucket bucket in NowUnix - match.StartedAt < 7 * 24 * 3600 ? new[] { stats.all, stats.week } : new[] { stats.all })
                 {
                     bucket.played++;
-                    if (match.WinnerTeamId == 0)
-                        bucket.draws++;
-                    else if (result == 1)
+                    if (result == 1)
                         bucket.wins++;
-                    else if (result == 0)
+                    else if (result == 0 && match.Players.Any(x => x.is_winner == 1))
                         bucket.losses++;
+                    else if (result == 0)
+                        bucket.draws++;   // a result, and nobody won
                     bucket.win_rate = (float)bucket.wins / bucket.played;
                 }
             }
@@ -804,7 +804,7 @@ namespace HexaWars.NakamaServer
             {
                 status = "started",
                 end_reason = "",
-                winner_team_id = match.WinnerTeamId,
+                winner_team_id = -1,
                 map_id = match.MapId,
                 map_name = match.MapName,
                 started_at = match.StartedAt,
