@@ -15,7 +15,7 @@ using static HexaWars.Tests.CommandTests;
 namespace HexaWars.Tests
 {
     // The server's rules of a turn on TestMap01: ServerGameManager.ValidateCommand, the price it counts, the start and
-    // the end of the execution.
+    // the end of the execution; the targets that a command offers the client.
     public class CommandRuleTests
     {
         // ValidateCommand's verdict on a command of `sender`, with `spent` points of its plan already counted.
@@ -98,6 +98,30 @@ namespace HexaWars.Tests
             int limit = ServerSettings.Instance.maxCostPerMove.Value;
             Assert.Equal("accepted", Verdict(match, match.P1, plan.ToNetworkCommand(unit.NetworkObjectId), limit - plan.Cost));
             Assert.Equal("cost_limit", Verdict(match, match.P1, plan.ToNetworkCommand(unit.NetworkObjectId), limit - plan.Cost + 1));
+        }
+
+        // The cells Move offers are the ones its Prepare plans within the points left: from the unit, and with Shift
+        // from the end of the planned path (the rocks (3,3)-(5,3) make a way longer than its distance).
+        [Fact]
+        public void Move_OffersTheCellsItsPlanReaches_WithinThePointsLeft()
+        {
+            using var match = new UnitMatch();
+            UnitData scout = match.Spawn(UnitPrefabs.Scout, 5, 2, match.P1);
+            Move move = scout.GetComponent<Move>();
+            void OffersOnlyPlannable(int spent, int planned, OptionClass options)
+            {
+                List<HexCellRuntime> offered = move.GetPossibleCells(spent);
+                Assert.NotEmpty(offered);
+                foreach (HexCellRuntime cell in offered)
+                {
+                    CommandItem plan = move.Prepare(cell, options);
+                    Assert.True(plan != null && spent - planned + plan.Cost <= 70, $"{cell.OffsetCoordinates}: {plan?.Cost}");
+                }
+            }
+
+            OffersOnlyPlannable(50, 0, null);
+            scout.commandItem = move.Prepare(match.Cell(4, 2));
+            OffersOnlyPlannable(scout.commandItem.Cost, scout.commandItem.Cost, new OptionClass { keyShiftPressed = true });
         }
 
         [Fact]

@@ -69,6 +69,21 @@ namespace HexaWars.Tests
             Assert.Equal("", match.Problems);
         }
 
+        // Waiting for an ally that drives through its way costs the tank the last cell of its route, with no enemy about too.
+        [Fact]
+        public void MoveAndAttack_WaitingForAPassingAlly_GivesUpTheLastCell()
+        {
+            using var match = new UnitMatch(units1: new[] { (UnitPrefabs.Tank, 1, 1), (UnitPrefabs.Scout, 1, 0) });
+            UnitData tank = match.UnitAt(1, 1), scout = match.UnitAt(1, 0);
+
+            // the scout, started first, takes (2,1) on its way to (3,0) as the tank sets off for it
+            match.Turn((scout, Plan(scout, typeof(Move), (2, 1), (3, 0))), (tank, Plan(tank, typeof(MoveAndAttack), (4, 1))));
+
+            Assert.Equal((3, 0), At(scout));
+            Assert.Equal((3, 1), At(tank));
+            Assert.Equal("", match.Problems);
+        }
+
         [Fact]
         public void RocketStrike_LaunchesThisTurn_AndTheRocketsFallAtTheStartOfTheNext()
         {
@@ -181,12 +196,17 @@ namespace HexaWars.Tests
             Assert.Equal("", match.Problems);
         }
 
-        [Fact]
-        public void Deactivate_StopsTheUnitInTheCell_ForTheTurn()
+        // without a Move to drive with, the scout still strikes a cell within its radius
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void Deactivate_StopsTheUnitInTheCell_ForTheTurn(bool withMove)
         {
             using var match = new UnitMatch(units1: new[] { (UnitPrefabs.Scout, 4, 1) });
             UnitData scout = match.UnitAt(4, 1);
             UnitData tank = match.Spawn(UnitPrefabs.Tank, 6, 3, match.P2);
+            if (!withMove)
+                scout.GetComponent<Deactivate>().moveCommand = null;
 
             match.Turn((scout, Plan(scout, typeof(Deactivate), (6, 3))), (tank, Plan(tank, typeof(Move), (7, 4))));
 

@@ -4,9 +4,11 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
+using Assets.Scripts.NakamaDir;
 using Assets.Scripts.UI;
 using HexaWars.NakamaServer;
 using HexaWars.Player;
@@ -277,6 +279,25 @@ namespace HexaWars.Tests
             Assert.True(Until(() => Shown("MainMenuPanel") && Text("MainMenuCreditsLabel") != ""));
         }
 
+        // The server_ready push is the lobby the client enters the match with: its squad and team chat, whatever came before.
+        [Fact]
+        public void ServerReady_TheClientEntersWithTheSquadAndTeamChatOfThatPush()
+        {
+            SignIn();
+            string id = CreateLobby();
+            JsonNode lobby = me.Lobby(id);
+            lobby["status"] = "server_ready";
+            lobby["server"] = new JsonObject { ["host"] = server.Backend.GameServerHost, ["port"] = server.Backend.GameServerPort };
+            me.Me(lobby)["units"] = new JsonArray(new JsonObject { ["global_unit_id"] = "", ["unit_type"] = 2, ["name"] = "Tank" });
+            me.Me(lobby)["team_chat_target"] = "team-" + id;
+            object realtime = typeof(BackendState).GetField("Realtime", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(server.Backend);
+            realtime.GetType().GetMethod("Notify").Invoke(realtime, new object[] { new[] { me.Session.UserId }, "lobby_updated", lobby.ToJsonString() });
+
+            Assert.True(Until(() => Shown("MatchLoadingBackButton")));
+            Assert.Equal(new[] { 2 }, ClientSquadSelection.Chosen.Select(u => u.UnitType));
+            Assert.Equal("team-" + id, ClientManager.Instance.TeamChatTarget);
+        }
+
         [Fact]
         public void SquadPick_Standard_FromTheGarage_AWornUnitIsRefused()
         {
@@ -316,6 +337,16 @@ namespace HexaWars.Tests
             Assert.Equal("ready when you are", guest.NextMessage());
             guest.LeaveChat(room);
             Assert.True(Until(() => Text("ChatStatusLabel") == "1 online"));
+
+            // a team room asked for while another is still being joined (the backend holds both answers): the newer one is joined
+            NakamaChatManager chat = MyNakamaManager.Instance.Chat;
+            lock (typeof(BackendState).GetField("Sync", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(server.Backend))
+            {
+                _ = chat.JoinTeamRoomAsync("team-a");
+                _ = chat.JoinTeamRoomAsync("team-b");
+            }
+            ChatRoom team = chat.GetRoom(ChatRoomKind.Team);
+            Assert.True(Until(() => team.Connected && team.Target == "team-b"));
         }
 
         [Fact]

@@ -89,10 +89,17 @@ namespace HexaWars.Tests
                 map.MapDefinition.placements.Select(p => (p.unitID, p.locationCoords.x, p.locationCoords.y)));
         }
 
+        // The grid manager's instance is not set yet when the map scene has loaded: Bootstrap finds the scene's one.
         [Fact]
         public void KidsRoom_LoadsAPointyTopGrid_WithTheMapsUnitLimit()
         {
-            LoadMap("kidsroom1", maxUnitsPerPlayer: 1);
+            Action<Scene, LoadSceneMode> loaded = (scene, _) =>
+            {
+                if (scene.name == "KidsRoom") HexGridManagerRuntime.Instance = null;
+            };
+            SceneManager.sceneLoaded += loaded;
+            try { LoadMap("kidsroom1", maxUnitsPerPlayer: 1); }
+            finally { SceneManager.sceneLoaded -= loaded; }
             HexGridManagerRuntime grid = HexGridManagerRuntime.Instance;
             Assert.Equal("KidsRoom", Bootstrap.Instance.loadedMap.Scene.Scene.name);
             Assert.Equal((12, 9, HexMetrics.HexOrientation.PointyTop), (grid.Width, grid.Height, grid.Orientation));

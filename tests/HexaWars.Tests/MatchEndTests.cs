@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
+using Assets.Scripts;
 using Assets.Scripts.NakamaDir;
 using Assets.Scripts.UnitCommands;
 using Assets.Scripts.Units;
@@ -108,6 +109,34 @@ namespace HexaWars.Tests
             Assert.False(match.P2.Surrendered);
             Assert.Contains("PlayerSurrenderedClientRpc", match.ReceivedByPlayer1);
             Assert.Contains("GameFinishedClientRpc", match.ReceivedByPlayer1);
+        }
+
+        // Player b surrenders; its teammate plays on: each turn starts once the others have sent their moves, also
+        // after b's connection came back.
+        [Fact]
+        public void Surrender_ThePlayerIsLeftOutOfTheTurns_AlsoAfterAReconnect()
+        {
+            ServerGameManager server = JoinTests.StartServer(JoinTests.Slot("a", 1), JoinTests.Slot("b", 2), JoinTests.Slot("c", 2));
+            JoinTests.Hello(server, 1, "a");
+            JoinTests.Hello(server, 2, "b");
+            JoinTests.Hello(server, 3, "c");
+            ServerStageManager.setStage("GameStartedStage");
+            Assert.Null(Winner(() => server.SurrenderPlayer(server.playersList[2])));
+
+            void TurnOfAAndC()
+            {
+                server.AcceptPlayerMove(1, "");
+                server.AcceptPlayerMove(3, "");
+                Assert.True(ServerGameManager.ExecuteMode.Value);
+                server.StopExecuteMode();
+            }
+            TurnOfAAndC();
+            TurnOfAAndC();
+
+            server.expectedPlayers[1].IsConnected = false;   // b's connection drops and comes back
+            JoinTests.Hello(server, 4, "b");
+            Assert.True(server.playersList[4].Surrendered);
+            TurnOfAAndC();
         }
 
         [Fact]

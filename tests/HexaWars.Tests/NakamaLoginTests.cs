@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Threading.Tasks;
 using Assets.Scripts.NakamaDir;
 using HexaWars.NakamaServer;
 using HexaWars.Player;
@@ -102,11 +103,19 @@ namespace HexaWars.Tests
                 console.Execute("click ItchLoginButton");
                 Assert.True(MapTests.RunUntil(() => Text("LoginStatusLabel").StartsWith("Sign-in cancelled")));
 
+                // a token on the loopback port without the sign-in's state is not taken
                 opened = null;
                 console.Execute("click ItchLoginButton");
-                string redirect = Uri.UnescapeDataString(opened.Split("redirect_uri=")[1]);
-                using var http = new HttpClient();
+                string redirect = Uri.UnescapeDataString(opened.Split("redirect_uri=")[1].Split('&')[0]);
+                using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
                 var reply = http.GetAsync(redirect + "?access_token=browser-token");
+                Assert.True(MapTests.RunUntil(() => Text("LoginStatusLabel").Contains("answered a different sign-in request")));
+                Assert.False(Shown("MainMenuPanel"));
+
+                // the browser: the authorize page redirects with the token and the state after '#', the page hands them on
+                opened = null;
+                console.Execute("click ItchLoginButton");
+                reply = Task.Run(async () => await http.GetAsync((await http.GetAsync(opened)).Headers.Location.ToString().Replace('#', '?')));
                 Assert.True(MainMenuUp());
                 Assert.True(MapTests.RunUntil(() => reply.IsCompletedSuccessfully));
             }

@@ -50,8 +50,8 @@ namespace Assets.Scripts.NakamaDir
             Persistence = true,
             Hidden = false,
         };
-        private readonly Dictionary<ChatRoomKind, Task<bool>> joinInProgress
-            = new Dictionary<ChatRoomKind, Task<bool>>();
+        private readonly Dictionary<(ChatRoomKind, string), Task<bool>> joinInProgress
+            = new Dictionary<(ChatRoomKind, string), Task<bool>>();
 
         private ISocket socket;
         private SynchronizationContext mainThreadContext;
@@ -288,13 +288,13 @@ namespace Assets.Scripts.NakamaDir
 
         private Task<bool> JoinRoomAsync(ChatRoom room)
         {
-            if (joinInProgress.TryGetValue(room.Kind, out var current) && !current.IsCompleted)
+            if (joinInProgress.TryGetValue((room.Kind, room.Target), out var current) && !current.IsCompleted)
             {
-                return current; // два входа в одну комнату подряд схлопываются
+                return current; // два входа в одну комнату с тем же target подряд схлопываются
             }
 
             var task = JoinRoomInternalAsync(room);
-            joinInProgress[room.Kind] = task;
+            joinInProgress[(room.Kind, room.Target)] = task;
             return task;
         }
 

@@ -224,7 +224,10 @@ namespace Assets.Scripts.UnitCommands
         {
             if (moveCommand == null)
             {
-                return from == to ? new List<HexCellRuntime> { from } : null;
+                // Без Move машина стоит на месте: цель — только в радиусе действия
+                if (from == to) return new List<HexCellRuntime> { from };
+                return HexMetrics.HexDistance(from.getCubeCoordinates(), to.getCubeCoordinates()) <= MaxDistanceForStep
+                    ? new List<HexCellRuntime> { from, to } : null;
             }
             return GameMapController.getWay(from, to, moveCommand.CheckWayCells);
         }

@@ -390,6 +390,7 @@ public static class ExternalMapLoader
             var ex = sceneHandle.OperationException ??
                      new Exception($"No Location found for Key='{effectiveSceneAddress}'");
 
+            Addressables.Release(sceneHandle);
             FailAttempt(ex);
             yield break;
         }
@@ -465,6 +466,7 @@ public static class ExternalMapLoader
         }
         finally
         {
+            Addressables.Release(sceneHandle);   // неудавшаяся загрузка по точному адресу
             if (locationsHandle.IsValid())
             {
                 Addressables.Release(locationsHandle);
@@ -491,6 +493,7 @@ public static class ExternalMapLoader
         if (handle.Status != AsyncOperationStatus.Succeeded)
         {
             onError?.Invoke(handle.OperationException ?? new Exception($"Failed to load MapDefinition by address: {mapDefinitionAddress}"));
+            Addressables.Release(handle);
             yield break;
         }
 

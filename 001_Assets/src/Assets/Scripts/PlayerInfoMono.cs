@@ -102,7 +102,7 @@ public class PlayerInfo : INetworkSerializable, IEquatable<PlayerInfo>
 
     public override int GetHashCode()
     {
-        return HashCode.Combine(ClientId, Name);
+        return HashCode.Combine(PlayerGlobalId);   // как Equals: один игрок — один глобальный id
     }
 
     public bool Equals(PlayerInfo other)

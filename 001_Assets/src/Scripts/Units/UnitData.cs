@@ -499,7 +499,7 @@ using static Assets.Scripts.MapDefiners.HexMetrics;
                         if (getPlayerInfo().TeamId == 0)
                         {
 
-                            Debug.Log("unit " + unitName + " player: " + getPlayerInfo().Name + " " + location.ToString() + " spawned as Neutral (TeamId = 0)");
+                            Debug.Log("unit " + unitName + " player: " + getPlayerInfo().Name + " " + location + " spawned as Neutral (TeamId = 0)");   // клетки может ещё не быть
                         }
                     }
 
@@ -851,6 +851,8 @@ using static Assets.Scripts.MapDefiners.HexMetrics;
                     if (!task.finished)
                     {
                         task.finished = true;
+                        // остановленная корутина не доходит до finally в TaskWrapper — конец задачи пишем здесь
+                        Assets.Scripts.MatchRecord.MatchRecorder.RecordTaskEnd(task, "stopped");
                         activeTasks.Remove(task);
                         if (task.parent != null)
                             task.parent.children.Remove(task);
@@ -1008,10 +1010,11 @@ using static Assets.Scripts.MapDefiners.HexMetrics;
                 public override void OnNetworkDespawn()
                 {
                     base.OnNetworkDespawn();
+                    // подписки из OnNetworkSpawn снимаются и на выделенном сервере
+                    try { NetworkManager.NetworkTickSystem.Tick -= OnNetworkTick; } catch { }
+                    try { NetworkObject.CheckObjectVisibility -= CheckVisibility; } catch { }
                     if (IsClient)
                     {
-                        try { NetworkManager.NetworkTickSystem.Tick -= OnNetworkTick; } catch { }
-                        try { NetworkObject.CheckObjectVisibility -= CheckVisibility; } catch { }
                         try { CurrentHealth.OnValueChanged -= OnHealthUpdate; } catch { }
                         try { OffsetCoordinates.OnValueChanged -= OnOffsetCoordinatesChanged; } catch { }
                         try { playerInfo.OnValueChanged -= OnOwnerChangedUpdateRing; } catch { }

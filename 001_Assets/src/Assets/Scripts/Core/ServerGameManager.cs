@@ -309,6 +309,13 @@ public class ServerGameManager : NetworkBehaviour
 
         PlayerInfo playerInfo = new PlayerInfo(clientId, playerGlobalId, playerName, clanTag);
         playerInfo.status = PlayerInfo.PlayerStatus.Done;
+        // Сдавшийся остаётся сдавшимся и после реконнекта.
+        PlayerInfo previous = reconnection ? playersList.Values.FirstOrDefault(p => p.PlayerGlobalId == playerGlobalId) : null;
+        if (previous != null)
+        {
+            playerInfo.Surrendered = previous.Surrendered;
+            playerInfo.SurrenderedAtTurn = previous.SurrenderedAtTurn;
+        }
 
         // Назначаем слот
         if (expectedPlayers.Count > 0)
@@ -343,7 +350,7 @@ public class ServerGameManager : NetworkBehaviour
             playersList.Add(clientId, playerInfo);
         }
 
-        playerMoves[clientId] = reconnection && ExecuteMode.Value;
+        playerMoves[clientId] = (reconnection && ExecuteMode.Value) || playerInfo.Surrendered;
         if (reconnection)
             MatchRecorder.RecordPlayerConnection(playerInfo, true);
         Debug.Log($"[ServerGameManager] Player '{playerName}' hello. Connected: {playersList.Count}/{ServerSettings.Instance.maxPlayers.Value} team={playerInfo.TeamId} color={playerInfo.ColorId}");
@@ -555,6 +562,13 @@ public class ServerGameManager : NetworkBehaviour
         ServerSettings.Instance.timerMoveEnable.Value = false;
 
         StopPlayerMoveTimer();
+        // Ход, прерванный концом матча (сдача), больше не исполняется и очков не начисляет.
+        ExecuteMode.Value = false;
+        if (executionTimeoutRoutine != null)
+        {
+            StopCoroutine(executionTimeoutRoutine);
+            executionTimeoutRoutine = null;
+        }
         taskRegistry.StopAll();
         PublishTurnProgress(forceStopped: true);
 
@@ -1267,10 +1281,10 @@ public class ServerGameManager : NetworkBehaviour
         foreach (UnitData unit in AllUnitsInGame)
             unit.PublishChargesPreview();
 
-        // Новый ход: отключившиеся считаются уже сдавшими.
+        // Новый ход: отключившиеся и сдавшиеся считаются уже сдавшими ход.
         foreach (ulong clientId in playerMoves.Keys.ToList())
         {
-            playerMoves[clientId] = playersList.TryGetValue(clientId, out PlayerInfo player) && !player.IsConnected;
+            playerMoves[clientId] = playersList.TryGetValue(clientId, out PlayerInfo player) && (!player.IsConnected || player.Surrendered);
         }
     }
 

@@ -6,7 +6,7 @@ using UnityEngine;
 // Координаты - как в HexMetrics: hexMap[x, z], x - столбец, z - строка.
 public class HexGridManagerRuntime : MonoBehaviour
 {
-    public static HexGridManagerRuntime Instance { get; private set; }
+    public static HexGridManagerRuntime Instance { get; set; }
 
     public GameObject areaObject;                                   // объект "MapArea" сцены карты: родитель клеток
     public HexCellRuntime[,] hexMap = new HexCellRuntime[0, 0];

@@ -262,6 +262,7 @@ public class FreeFlyCamera2 : MonoBehaviour
         {
             transform.position = _initPosition;
             transform.eulerAngles = _initRotation;
+            currentYaw = 0f;   // поворот средней кнопкой отсчитывается заново от начального
         }
 
         

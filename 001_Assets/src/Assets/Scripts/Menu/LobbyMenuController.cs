@@ -485,6 +485,7 @@ public class LobbyMenuController : MonoBehaviour
 
         if (lobby.status == "server_ready")
         {
+            currentLobby = lobby; // отряд и чат команды — из этого снимка лобби
             ConnectToGameServer(lobby);
             return;
         }
@@ -1462,7 +1463,12 @@ public class LobbyMenuController : MonoBehaviour
         }
         catch (Exception ex)
         {
+            MenuScreenKit.SetStatus(lobbyStatusLabel, ex.Message, true);
             Debug.LogError(ex);
+            if (currentLobby != null)
+            {
+                ApplyLobbyToUI(currentLobby);
+            }
         }
     }
 

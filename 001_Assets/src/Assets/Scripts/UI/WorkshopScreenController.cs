@@ -43,6 +43,8 @@ namespace Assets.Scripts.UI
         // of a later one: every LoadAsync picks the next token and only the newest may apply.
         private int showToken;
         private IVisualElementScheduledItem ticker;
+        // The ticker's re-fetch still in flight: the next tick waits for it instead of starting another.
+        private bool tickFetchPending;
 
         // Busy bay views that the ticker updates; rebuilt by Render.
         private readonly List<LiveRepair> liveRepairs = new List<LiveRepair>();
@@ -523,7 +525,7 @@ namespace Assets.Scripts.UI
 
         // Ticker: local countdown only. Never runs while an action is in flight (busy),
         // and re-fetches once a wait reached zero so completed repairs land.
-        private void Tick()
+        private async void Tick()
         {
             if (!IsVisible || busy || inventory == null || liveRepairs.Count == 0)
                 return;
@@ -536,8 +538,12 @@ namespace Assets.Scripts.UI
                     anyFinished = true;
             }
 
-            if (anyFinished)
-                LoadAsync(++showToken, keepStatus: true);
+            if (anyFinished && !tickFetchPending)
+            {
+                tickFetchPending = true;
+                await LoadAsync(++showToken, keepStatus: true);
+                tickFetchPending = false;
+            }
         }
 
         private void UpdateLive(LiveRepair live)
@@ -550,11 +556,11 @@ namespace Assets.Scripts.UI
             // Bar drains by whichever path finishes first: battles done or time served.
             float battleFraction = inventory.repair_battles > 0
                 ? (float)unit.repair_battles_left / inventory.repair_battles
-                : 0f;
+                : 1f;
             float timeFraction = inventory.repair_seconds > 0
                 ? (float)left / inventory.repair_seconds
-                : 0f;
-            float barFraction = Mathf.Clamp01(Mathf.Max(battleFraction, timeFraction));
+                : 1f;
+            float barFraction = Mathf.Clamp01(Mathf.Min(battleFraction, timeFraction));
 
             live.fill.style.width = new Length((1f - barFraction) * 100f, LengthUnit.Percent);
         }

@@ -96,8 +96,8 @@ namespace Assets.Scripts.UnitCommands
             if (!ww.unitTags.Contains("Guarding"))
             {
                 ww.unitTags.Add("Guarding");
+                guardingSetByAssault = true;   // снимаем в конце хода только свою охрану
             }
-            guardingSetByAssault = true;
         }
 
         /// <summary>

@@ -112,15 +112,16 @@ namespace Assets.Scripts.UnitCommands
 
                         if (!attackedPairs.Contains(pairKey) && RaycastToUnit(firePoint.transform.position, targetUnit, ww))
                         {
+                            // турель и выстрел — в клетку, где стоит поражённый юнит
                             yield return StartCoroutine(RotateTurretSmoothly(weapon,
-                                cellToAttack.transform.position,
+                                cell.transform.position,
                                 turretRotationSpeed));
                             
                             Assets.Scripts.MatchRecord.MatchRecorder.RecordShot(ww, cell, attackPower, GetType().Name);
 
                             targetUnit.ChangeHealth(-attackPower, ww.getPlayerInfo(), false, "attack_alternative", ww);
                             ShootStart(firePoint.transform.position,
-                                weapon.rotation, cellToAttack.transform.position, 0f, cellToAttack);
+                                weapon.rotation, cell.transform.position, 0f, cell);
                             
                             attackedPairs.Add(pairKey);
                             

@@ -149,7 +149,7 @@ namespace Assets.Scripts.UnitCommands
                 if (!cell.isOK()) continue;
 
                 var hexDistance = MapDefiners.HexMetrics.HexDistance(ww.location.getCubeCoordinates(), cell.getCubeCoordinates());
-                if (hexDistance >= minDistance && (hexDistance - minDistance) * CostPerCell + commandScore <= ServerSettings.Instance.maxCostPerMove.Value)
+                if (hexDistance > minDistance && (hexDistance - minDistance) * CostPerCell + commandScore <= ServerSettings.Instance.maxCostPerMove.Value)
                 {
                     resultCells.Add(cell);
                 }
@@ -284,15 +284,15 @@ namespace Assets.Scripts.UnitCommands
             float horizontalDist = horizontalDir.magnitude;
             float heightDiff = targetPos.y - startPos.y; // Высота цели относительно стартовой точки
 
-            // Устанавливаем apexHeight минимум на уровень heightDiff для обеспечения достижения цели
-            apexHeight = Mathf.Max(apexHeight, heightDiff / 2f);
+            // Апекс минимум на уровне heightDiff для обеспечения достижения цели; настройка выстрела не меняется
+            float apex = Mathf.Max(apexHeight, heightDiff);
 
             // Рассчитываем начальную вертикальную скорость
-            float yVelocity = Mathf.Sqrt(2 * g * apexHeight);
+            float yVelocity = Mathf.Sqrt(2 * g * apex);
             float tUp = yVelocity / g;
 
             // временной этап расчета траектории пули
-            float tDown = Mathf.Sqrt(2 * (apexHeight - heightDiff) / g);
+            float tDown = Mathf.Sqrt(2 * (apex - heightDiff) / g);
             float totalFlightTime = tUp + tDown;
 
 

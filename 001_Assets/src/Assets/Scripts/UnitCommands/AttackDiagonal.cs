@@ -252,7 +252,7 @@ namespace Assets.Scripts.UnitCommands
                 float t = Mathf.Clamp01(elapsed / duration);
                 Vector3 euler = Quaternion.Slerp(initialRotation, targetRotation, t).eulerAngles;
                 weapon.rotation = Quaternion.Euler(0, euler.y, 0);
-                yield return null;
+                yield return new WaitForNetworkTick(1);   // elapsed растёт на тик, а не на кадр
             }
             weapon.rotation = Quaternion.Euler(0, targetRotation.eulerAngles.y, 0);
         }

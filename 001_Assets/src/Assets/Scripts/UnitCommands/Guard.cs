@@ -84,6 +84,7 @@ namespace Assets.Scripts.UnitCommands
         public override void VisualisationHide()
         {
             if (iconObject == null) return;
+            Destroy(iconObject.GetComponent<SpriteRenderer>().sharedMaterial);   // материал создан в Visualise
             Destroy(iconObject);
             iconObject = null;
         }

@@ -152,10 +152,10 @@ namespace Assets.Scripts.UnitCommands
                 if (cell.slopeDirection != HexMetrics.EdgeDirection.None) continue;
 
                 if ((cell.unitData != null) && (cell.unitData.isBuilding) && (!(cell.unitData is UnitContainer))) continue; // для перемещения нельзя выбирать ячейки с зданиями, кроме контейнеров
-                List<HexCellRuntime> way = GameMapController.getWay(ww.location, cell, CheckWayCells);
+                List<HexCellRuntime> way = GameMapController.getWay(startCell, cell, CheckWayCells);
                 if (way == null || way.Count == 0) continue; // если пути нет, то ячейка не подходит
-                if (way.Count - 1 > MaxDistanceForStep) continue;
-                if (CostPerCell + commandScore + FixCost > ServerSettings.Instance.maxCostPerMove.Value) continue; // затраты больше, чем юнит может позволить себе за ход
+                if (pathCost + way.Count - 1 > MaxDistanceForStep) continue;
+                if ((way.Count - 1) * CostPerCell + commandScore + FixCost > ServerSettings.Instance.maxCostPerMove.Value) continue; // затраты больше, чем юнит может позволить себе за ход
 
                 res.Add(cell);
             }

@@ -82,9 +82,9 @@ namespace Assets.Scripts.UnitCommands
 							yield return base.Execute(new List<HexCellRuntime> { cell });
 						}
 					}
-					// Drop the route cells this command will no longer cover.
-					lastIndex -= TakePendingRouteCut();
 				}
+				// Drop the route cells this command will no longer cover.
+				lastIndex -= TakePendingRouteCut();
 			}
 			ww.RunAnimation("idle");
 		}

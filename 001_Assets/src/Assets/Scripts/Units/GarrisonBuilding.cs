@@ -43,7 +43,7 @@ namespace Assets.Scripts.Units
 
             foreach (var cell in visibleCells)
             {
-                if (oldOwner != null && oldOwner.TeamId != newOwner.TeamId && oldOwner.TeamId != 0)
+                if (oldOwner != null && (newOwner == null || oldOwner.TeamId != newOwner.TeamId) && oldOwner.TeamId != 0)
                 {
                     if (cell.isVisibleForPlayer(oldOwner))
                     {
@@ -84,7 +84,7 @@ namespace Assets.Scripts.Units
 
             //обновляем визуал флага
             if(flagRenderer != null)
-                flagRenderer.material.color = newOwner.TeamId == 0 ? 
+                flagRenderer.material.color = newOwner == null || newOwner.TeamId == 0 ? 
                     Color.white : PlayerColorPalette.GetUnityColor(newOwner.ColorId);
         }
 

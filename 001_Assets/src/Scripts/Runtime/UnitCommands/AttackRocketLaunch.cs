@@ -166,6 +166,7 @@ namespace Assets.Scripts.UnitCommands
             ww.DeclareCharges(this, attackTargetCells.Count);
             int allowed = ww.ChargesLeft(this);
             if (allowed < 0 || allowed > attackTargetCells.Count) allowed = attackTargetCells.Count;
+            attackTargetCells = attackTargetCells.GetRange(0, allowed);   // ракеты падают только туда, куда их запустили
             for (int i = 0; i < allowed; i++)
             {
                 // Юнит выведен из строя — прекращаем атаку
@@ -259,6 +260,7 @@ namespace Assets.Scripts.UnitCommands
             // Запускаем падение ракет на все выбранные цели
             foreach (var cell in way)
             {
+                if (cell == null) continue;   // пустая цель: ракета не падает
                 StartCoroutine(RocketFallCoroutine(cell, rocketLaunchHeight, fallDuration, angleDegrees));
                 yield return new WaitForSeconds(0.5f);
             }
@@ -440,12 +442,12 @@ namespace Assets.Scripts.UnitCommands
             float horizontalDistance = deltaPos.magnitude;
             float deltaHeight = targetPos.y - startPos.y;
 
-            // Апекс траектории (необходимо ограничить)
-            apexHeight = Mathf.Max(apexHeight, deltaHeight / 2.0f);
+            // Апекс траектории (необходимо ограничить): не ниже цели; настройка не меняется
+            float apex = Mathf.Max(apexHeight, deltaHeight);
 
             // Расчёт времени подъёма и спуска
-            float timeUp = Mathf.Sqrt(2.0f * gravity* apexHeight) / gravity;
-            float timeDown = Mathf.Sqrt(2.0f * (apexHeight - deltaHeight) / gravity);
+            float timeUp = Mathf.Sqrt(2.0f * gravity* apex) / gravity;
+            float timeDown = Mathf.Sqrt(2.0f * (apex - deltaHeight) / gravity);
             float totalTime = timeUp + timeDown;
 
             // Горизонтальная скорость

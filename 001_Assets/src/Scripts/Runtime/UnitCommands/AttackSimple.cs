@@ -116,7 +116,7 @@ namespace Assets.Scripts.UnitCommands
                 if(!(priorityUnitToAttack.isDead() || !priorityUnitToAttack.location.isVisibleForTeam(ww.getPlayerTeam())))
                 {
                     int distance = HexMetrics.HexDistance(ww.location.getCubeCoordinates(), priorityUnitToAttack.location.getCubeCoordinates());
-                    if (distance > 0 && distance < MaxDistanceForStep && UnitCommand.RaycastToUnit(getWeaponPos(), priorityUnitToAttack, ww))
+                    if (distance > 0 && distance <= MaxDistanceForStep && UnitCommand.RaycastToUnit(getWeaponPos(), priorityUnitToAttack, ww))
                     {
                         return priorityUnitToAttack.location;
                     }
@@ -270,6 +270,7 @@ namespace Assets.Scripts.UnitCommands
             if (currentPathLine)
             {
                 currentPathLine.transform.SetParent(null);
+                Object.DestroyImmediate(currentPathLine.GetComponent<LineRenderer>().sharedMaterial);
                 Object.DestroyImmediate(currentPathLine);
                 currentPathLine = null;
             }
@@ -311,7 +312,7 @@ namespace Assets.Scripts.UnitCommands
                 Quaternion currentRot = Quaternion.Slerp(initialRotation, targetRotation, t);
                 Vector3 eulers = currentRot.eulerAngles;
                 weapon.rotation = Quaternion.Euler(0f, eulers.y, 0f);
-                yield return null;
+                yield return new WaitForNetworkTick(1);   // elapsed растёт на тик, а не на кадр
             }
 
             Vector3 finalEulers = targetRotation.eulerAngles;

@@ -187,7 +187,8 @@ namespace Assets.Scripts
                     if (HexGridManagerRuntime.Instance == null)
                     {
                         // Проверяем, есть ли объект в сцене
-                        if (FindObjectOfType<HexGridManagerRuntime>() == null)
+                        HexGridManagerRuntime.Instance = FindObjectOfType<HexGridManagerRuntime>();
+                        if (HexGridManagerRuntime.Instance == null)
                         {
                             Debug.LogError("HexGridManagerRuntime не найден в сцене!");
                             return;

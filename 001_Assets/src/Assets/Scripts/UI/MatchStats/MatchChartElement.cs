@@ -199,9 +199,10 @@ namespace Assets.Scripts.UI.MatchStats
 
         string FormatValue(float value)
         {
+            // деления сетки бывают дробными (2000 / 4, 1 / 4) — подпись не округляется до целого
             if (!IntegerAxis && value >= 1000f)
-                return Mathf.RoundToInt(value / 1000f) + "k";
-            return Mathf.RoundToInt(value).ToString();
+                return (value / 1000f).ToString("0.##") + "k";
+            return value.ToString("0.##");
         }
     }
 }

@@ -186,6 +186,7 @@ namespace Assets.Scripts.UI.MatchStats
             if (snapshotStats != null)
             {
                 loadToken++;
+                refreshButton?.SetEnabled(true); // загрузка, которую сменил этот снимок, кнопку уже не вернёт
                 Apply(snapshotStats);
                 SetStatus(SnapshotStatusText());
                 LoadCreditsForSnapshotAsync(matchId, loadToken, MaxCreditsAttempts);
@@ -621,6 +622,8 @@ namespace Assets.Scripts.UI.MatchStats
         {
             var byTeam = new Dictionary<int, MatchChartElement.Series>();
             var result = new List<MatchChartElement.Series>();
+            if (stats.turns == null)
+                return result; // походового таймлайна нет — графики без точек
 
             foreach (MatchStatsTurn t in stats.turns)
             {

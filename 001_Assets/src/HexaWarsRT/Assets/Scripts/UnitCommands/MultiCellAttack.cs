@@ -80,7 +80,7 @@ namespace Assets.Scripts.UnitCommands
         public override IEnumerator Execute(List<HexCellRuntime> way, OptionClass options = null)
         {
             bool passive = options != null && options.passiveMode;
-            if (!passive && (way == null || way.Count == 0)) yield break;
+            if (way == null || (!passive && way.Count == 0)) yield break;   // без списка клеток стрелять некуда
 
             if (way.Count > maxAttacksForActiveStep) way = way.GetRange(0, maxAttacksForActiveStep);
             float capacityScale = AttackTimeScale();
@@ -130,7 +130,7 @@ namespace Assets.Scripts.UnitCommands
         {
             List<HexCellRuntime> possibleCells = null;
             List<HexCellRuntime> result = new List<HexCellRuntime>();
-            if (ww.commandItem != null && ww.commandItem.way != null)
+            if (ww.commandItem != null && ww.commandItem.way != null && ww.commandItem.way.Count > 0)
             {
                 var resultWay = new List<HexCellRuntime>(ww.commandItem.way);
                 if (resultWay.Count >= maxAttacksForActiveStep) 

@@ -9,7 +9,7 @@ namespace Assets.Scripts.UnitCommands
 
         public OptionClass Clone()
         {
-            return new OptionClass() {keyShiftPressed = keyShiftPressed, delayBeforeStart = delayBeforeStart, passiveMode = passiveMode};
+            return new OptionClass() {keyShiftPressed = keyShiftPressed, delayBeforeStart = delayBeforeStart, passiveMode = passiveMode, isTrack = isTrack};
         }
     }
 }

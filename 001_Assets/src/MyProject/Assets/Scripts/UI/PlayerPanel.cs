@@ -63,11 +63,9 @@ namespace Assets.Scripts.UI
             if (Instance != this)
                 return;
 
-            if (ServerGameManager.Instance != null)
-            {
-                ServerGameManager.ExecuteMode.OnValueChanged -= OnExecuteModeChanged;
-                ServerGameManager.moveTimer.OnValueChanged -= OnMoveTimerChanged;
-            }
+            // ExecuteMode и moveTimer статические: отписываемся, даже если менеджер уже уничтожен
+            ServerGameManager.ExecuteMode.OnValueChanged -= OnExecuteModeChanged;
+            ServerGameManager.moveTimer.OnValueChanged -= OnMoveTimerChanged;
 
             Instance = null;
         }

@@ -145,8 +145,9 @@ namespace Assets.Scripts.UnitCommands
             ServerGameManager.Instance.OnTurnEnd.AddListener(OnTurnEnd);
         }
 
-        public void OnDestroy()
+        public override void OnDestroy()
         {
+            base.OnDestroy();
             //  Отписывание от события при удалении юнита с арены
             if (ServerGameManager.Instance != null)
                 ServerGameManager.Instance.OnTurnStart.RemoveListener(OnTurnStart);
@@ -208,6 +209,7 @@ namespace Assets.Scripts.UnitCommands
             // child — otherwise it lingers a frame after Destroy and shows the
             // attack beam as a stray full-height segment after firing.
             currentPathLine.transform.SetParent(null);
+            DestroyImmediate(currentPathLine.GetComponent<LineRenderer>().sharedMaterial);   // материал создан в CreateLineRenderer
             DestroyImmediate(currentPathLine);
             currentPathLine = null;
         }

@@ -63,7 +63,8 @@ namespace Assets.Scripts.MapDefiners
             for (int i = 0; i < hits.Length; i++)
             {        
                 // Дай клетку из обьекта или его родителя
-                HexCell cell = hits[i].collider.GetComponent<HexCell>() ?? hits[i].collider.GetComponentInParent<HexCell>();
+                HexCell cell = hits[i].collider.GetComponent<HexCell>();
+                if (cell == null) cell = hits[i].collider.GetComponentInParent<HexCell>();   // == у Unity видит и «ненастоящий» null
                 if (cell != null)
                 {
                     nearestCell = cell;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Specialized;
+using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -47,13 +48,17 @@ namespace Assets.Scripts.NakamaDir
                 throw new InvalidOperationException("itch.io client id is not set");
             int port = redirectPort > 0 ? redirectPort : LoopbackRedirect.FreePort();
             string redirect = $"http://127.0.0.1:{port}{CallbackPath}";
+            // state приходит назад с токеном: чужой запрос на loopback-порт его не знает
+            string state = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
             Task<NameValueCollection> wait = LoopbackRedirect.WaitAsync(port, CallbackPath, "access_token", ct);
             UnityEngine.Application.OpenURL(AuthorizeUrl + "?client_id=" + Uri.EscapeDataString(clientId)
-                + "&scope=profile&response_type=token&redirect_uri=" + Uri.EscapeDataString(redirect));
+                + "&scope=profile&response_type=token&redirect_uri=" + Uri.EscapeDataString(redirect) + "&state=" + state);
             onStatus?.Invoke("Sign in on the itch.io page in your browser...");
             NameValueCollection answer = await wait;
             if (answer["error"] != null)
                 throw new Exception("itch.io refused: " + answer["error"]);
+            if (answer["state"] != state)
+                throw new Exception("itch.io answered a different sign-in request");
             return new ItchToken { Token = answer["access_token"], Source = ItchTokenSource.Browser };
         }
 
