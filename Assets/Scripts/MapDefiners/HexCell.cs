@@ -677,7 +677,7 @@ namespace Assets.Scripts.MapDefiners
             _glowLR.useWorldSpace = false;
             _glowLR.textureMode = LineTextureMode.Stretch;
 
-            var rnd = _glowLR as Renderer;
+            var rnd = _glowLR;
             rnd.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;  // <- prevents light probe work
             rnd.receiveShadows = false;
 
@@ -775,7 +775,7 @@ namespace Assets.Scripts.MapDefiners
             }
         }
 
-        // ALSO: make sure auto-driven polish does NOT override a Manual cell
+        // make sure auto-driven polish does NOT override a Manual cell
         public void ApplyAutoPassabilityDecision(CellPassability autoPass)
         {
             if (passabilityOrigin == PassabilityOrigin.Auto && passability != autoPass)

@@ -15,7 +15,7 @@ namespace Assets.Scripts.MapDefiners
         [Header("Placement")]
         public HexCell location;
 
-        // [ТЗ 1.7] Продвинутая система контроля здоровья
+        // Продвинутая система контроля здоровья
         public enum HealthControlType
         {
             FullHealth,                         // 1. Стартуем со здоровьем полность. Чиним до полного при ремонте от источника
@@ -29,7 +29,7 @@ namespace Assets.Scripts.MapDefiners
         public int maxHealth;
         public int currentHealth;
         
-        // [ТЗ 1.3] Автоматический пересчет ячейки при каждом перемещении
+        // Автоматический пересчет ячейки при каждом перемещении
         public Vector2Int locationCoords = new Vector2Int(-1, -1);
 
         [Tooltip("Дальность поиска вниз (Raycast) при привязке к клетке.")]
