@@ -164,13 +164,13 @@ public class GameMapController
             return 0;
 
         int line_penalty = int.MaxValue;
-        Vector3 cubeCourse = cell.getCubeCoordinates();
+        Vector3 cellCube = cell.getCubeCoordinates();
 
         foreach (HexCellRuntime point in idealLine)
         {
             if (point == null)
                 continue;
-            int currentDistance = HexMetrics.HexDistance(cubeCourse, point.getCubeCoordinates());
+            int currentDistance = HexMetrics.HexDistance(cellCube, point.getCubeCoordinates());
             if (currentDistance < line_penalty)
                 line_penalty = currentDistance;
 
@@ -206,9 +206,9 @@ public class GameMapController
 
     private static int HeuristicCostEstimate(HexCellRuntime from, HexCellRuntime to)
     {
-        Vector3 cubeCourse = from.getCubeCoordinates();
+        Vector3 cubeFrom = from.getCubeCoordinates();
         Vector3 cubeTo = to.getCubeCoordinates();
-        return HexMetrics.HexDistance(cubeCourse, cubeTo);
+        return HexMetrics.HexDistance(cubeFrom, cubeTo);
     }
 
     private static List<HexCellRuntime> ReconstructPath(Dictionary<HexCellRuntime, HexCellRuntime> cameFrom, HexCellRuntime current)

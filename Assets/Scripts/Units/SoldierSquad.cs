@@ -53,9 +53,9 @@ namespace Assets.Scripts.Units
             return GetSlotPosition(soldiers[Random.Range(0, soldiers.Count)].slotIndex);
         }
 
-        public override void ChangeHealth(float deltaHealthPoints, PlayerInfo causerPlayerId = null, bool groupModify = false, string source = null, UnitData causerUnit = null)
+        public override void ChangeHealth(float deltaHealthPoints, PlayerInfo causerPlayerInfo = null, bool groupModify = false, string source = null, UnitData causerUnit = null)
         {
-            base.ChangeHealth(deltaHealthPoints, causerPlayerId, groupModify, source, causerUnit);
+            base.ChangeHealth(deltaHealthPoints, causerPlayerInfo, groupModify, source, causerUnit);
             if (IsServer && IsSpawned && deltaHealthPoints != 0f)
                 SpreadHealthOverSoldiers();
         }

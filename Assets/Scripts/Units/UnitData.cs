@@ -418,7 +418,7 @@ using static Assets.Scripts.MapDefiners.HexMetrics;
                 {
                     ChangeHealth(0);
                 }
-                public virtual void ChangeHealth(float deltaHealthPoints, PlayerInfo causerPlayerId = null, bool groupModify = false, string source = null, UnitData causerUnit = null) //сервер может менять здоровье или запрашивать изменения здоровья у строений
+                public virtual void ChangeHealth(float deltaHealthPoints, PlayerInfo causerPlayerInfo = null, bool groupModify = false, string source = null, UnitData causerUnit = null) //сервер может менять здоровье или запрашивать изменения здоровья у строений
                 {
                     if (IsServer)
                     {
@@ -443,7 +443,7 @@ using static Assets.Scripts.MapDefiners.HexMetrics;
                                     this,
                                     CurrentHealth.Value - oldHealth,
                                     CurrentHealth.Value,
-                                    causerPlayerId,
+                                    causerPlayerInfo,
                                     source);
                                 RegisterHealthStats(CurrentHealth.Value - oldHealth, causerUnit);
                             }
@@ -453,7 +453,7 @@ using static Assets.Scripts.MapDefiners.HexMetrics;
                         return;
                     if (CurrentHealth.Value <= 0 && IsServer)
                     {
-                        StartCoroutine(Collapse(causerPlayerId));
+                        StartCoroutine(Collapse(causerPlayerInfo));
                     }
                     UpdateHealthView();
                 }
@@ -640,7 +640,7 @@ using static Assets.Scripts.MapDefiners.HexMetrics;
                     if (routine == null)
                         return null;
 
-                    if (parent != null && parent.Depth + 1 > 4)
+                    if (parent != null && parent.Depth + 1 > UnitTask.MaxDepth)
                     {
                         Debug.LogWarning($"[UnitData] {unitName}: слишком глубокий каскад задач, {(command != null ? command.GetType().Name : "routine")} не запущена");
                         return null;
@@ -821,14 +821,12 @@ using static Assets.Scripts.MapDefiners.HexMetrics;
                     float est = track && commandType != null
                         ? commandType.EstimateDuration(commandItem.way, commandItem.options)
                         : 0f;
-                    var task = RunTask(
+                    return RunTask(
                         commandType,
                         routine,
                         track ? TaskKind.Command : TaskKind.Passive,
                         source: commandItem != null ? commandItem.source : "",
                         estimatedDuration: est);
-
-                    return task;
                 }
 
                 // Останавливает задачу со всеми вложенными сабтасками.
@@ -886,7 +884,7 @@ using static Assets.Scripts.MapDefiners.HexMetrics;
                     ForceStopAllTasks();
                 }
 
-                public virtual IEnumerator Collapse(PlayerInfo causerPlayerId)
+                public virtual IEnumerator Collapse(PlayerInfo causerPlayerInfo)
                 {
                     if (!IsServer || _collapseStarted)
                     {
@@ -915,7 +913,7 @@ using static Assets.Scripts.MapDefiners.HexMetrics;
 
                     yield return new WaitForNetworkTick(1); // чтобы была хотя бы одна проверка видимости на сервере
 
-                    OnUnitCollapse?.Invoke(this, causerPlayerId);
+                    OnUnitCollapse?.Invoke(this, causerPlayerInfo);
 
                     yield return new WaitForNetworkTick(1);
 
@@ -925,7 +923,7 @@ using static Assets.Scripts.MapDefiners.HexMetrics;
                     UnitCollapseClientRpc();
 
                     // Событие уничтожения юнита для игрового лога.
-                    Assets.Scripts.GameLog.GameLogger.GameLogEventDto collapseEvent = Assets.Scripts.GameLog.GameLogger.CreateUnitDestroyedEvent(this, causerPlayerId);
+                    Assets.Scripts.GameLog.GameLogger.GameLogEventDto collapseEvent = Assets.Scripts.GameLog.GameLogger.CreateUnitDestroyedEvent(this, causerPlayerInfo);
                     if (collapseEvent != null && ClientManager.Instance != null)
                     {
                         ClientManager.Instance.PublishGameLogEvent(collapseEvent);
