@@ -75,8 +75,8 @@ namespace Assets.Scripts.UnitCommands
                 ww.unitTags.Remove("Guarding");
             }
 
-            var assaultActive = new OptionClass { passiveMode = true };
-            Spawn(attackCommand.Execute(null, assaultActive), TaskKind.Active, attackCommand, -1f, "assault_reaction", null, assaultActive);
+            var attackOptions = new OptionClass { passiveMode = true };
+            Spawn(attackCommand.Execute(null, attackOptions), TaskKind.Active, attackCommand, -1f, "assault_reaction", null, attackOptions);
         }
 
         public override void ForceStopExecute()
@@ -118,10 +118,10 @@ namespace Assets.Scripts.UnitCommands
         /// </summary>
         public override void Visualise()
         {
-            var possible = VisualisedCommand;
-            if (possible != null && possible.way != null && possible.way.Count > 0)
+            var item = VisualisedCommand;
+            if (item != null && item.way != null && item.way.Count > 0)
             {
-                DrawPathLine(possible.way, PlanColor(0.6f));
+                DrawPathLine(item.way, PlanColor(0.6f));
             }
         }
     }

@@ -22,17 +22,17 @@ namespace Assets.Scripts.UnitCommands
             if ((options != null) && options.keyShiftPressed && (ww.commandItem != null) && (ww.commandItem.way != null))
             {
                 cells = new List<HexCellRuntime>(ww.commandItem.way);
-                var c1 = false;
+                var isNeighbor = false;
                 foreach (var cell in cells)
                 {
                     if (MapDefiners.HexMetrics.HexDistance(cell.getCubeCoordinates(), targetCell.getCubeCoordinates()) == 1)
                     {
-                        c1 = true;
+                        isNeighbor = true;
                         break;
                     }
                 }
 
-                if (c1)
+                if (isNeighbor)
                 {
                     cells.Add(targetCell);
                 }
@@ -191,9 +191,9 @@ namespace Assets.Scripts.UnitCommands
             // рисуем отдельные зоны
             if ((recentCommandItem?.way != null) && (recentCommandItem.way.Count > 0))
             {
-                foreach (var way in recentCommandItem.way)
+                foreach (var cell in recentCommandItem.way)
                 {
-                    way.SetSelectionHighlight(false);
+                    cell.SetSelectionHighlight(false);
                 }
             }
         }
@@ -205,9 +205,9 @@ namespace Assets.Scripts.UnitCommands
             // рисуем отдельные зоны
             if ((recentCommandItem?.way != null) && (recentCommandItem.way.Count > 0))
             {
-                foreach (var way in recentCommandItem.way)
+                foreach (var cell in recentCommandItem.way)
                 {
-                    way.SetSelectionHighlight(true);
+                    cell.SetSelectionHighlight(true);
                 }
             }
         }

@@ -227,9 +227,9 @@ namespace Assets.Scripts.UnitCommands
             // рисуем отдельные зоны
             if ((recentCommandItem != null) && (recentCommandItem.way != null))
             {
-                foreach (var way in recentCommandItem.way)
+                foreach (var cell in recentCommandItem.way)
                 {
-                    way.SetSelectionHighlight(false);
+                    cell.SetSelectionHighlight(false);
                 }
             }
 
@@ -253,9 +253,9 @@ namespace Assets.Scripts.UnitCommands
             }
 
             // рисуем отдельные зоны
-            foreach (var way in recentCommandItem.way)
+            foreach (var wayCell in recentCommandItem.way)
             {
-                way.SetSelectionHighlight(true);
+                wayCell.SetSelectionHighlight(true);
             }
 
             var cell = recentCommandItem.way[0];

@@ -167,8 +167,8 @@ namespace Assets.Scripts.UnitCommands
 
                 yield return StartCoroutine(RotateTurretSmoothly(weapon, targetCell.transform.position, turretRotationSpeed));
 
-                Vector3 spawnPos = targetCell.transform.position + new Vector3(0, 9, 0);
-                ShootStart(firePoint.transform.position, weapon.rotation, spawnPos, attackPower, targetCell);
+                Vector3 targetPos = targetCell.transform.position + new Vector3(0, 9, 0);
+                ShootStart(firePoint.transform.position, weapon.rotation, targetPos, attackPower, targetCell);
 
                 yield return new WaitForSeconds(UsesTurnTimeBudget ? TimePerWorkUnit : attackDelayAfterShoot);
             }
@@ -213,8 +213,8 @@ namespace Assets.Scripts.UnitCommands
             var recentCommandItem = VisualisedCommand;
             if (recentCommandItem?.way == null || recentCommandItem.way.Count == 0) return;
 
-            foreach (var way in recentCommandItem.way)
-                way.SetSelectionHighlight(true);
+            foreach (var cell in recentCommandItem.way)
+                cell.SetSelectionHighlight(true);
 
             var posPath = new List<HexCellRuntime> { ww.location };
             posPath.AddRange(recentCommandItem.way);
@@ -225,8 +225,8 @@ namespace Assets.Scripts.UnitCommands
         {
             var recentCommandItem = VisualisedCommand;
             if (recentCommandItem?.way != null)
-                foreach (var way in recentCommandItem.way)
-                    way.SetSelectionHighlight(false);
+                foreach (var cell in recentCommandItem.way)
+                    cell.SetSelectionHighlight(false);
             base.VisualisationHide();
         }
 

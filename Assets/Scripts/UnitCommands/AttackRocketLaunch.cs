@@ -5,7 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using Unity.Netcode; // Добавлено для спавна объектов
+using Unity.Netcode; // для спавна объектов
 
 namespace Assets.Scripts.UnitCommands
 {
@@ -222,10 +222,9 @@ namespace Assets.Scripts.UnitCommands
             netObj.Spawn();
             
             // Позиции анимации
-            float h = rocketLaunchHeight;
             float elapsed = 0f;
             Vector3 startPos = firePoint.transform.position;
-            Vector3 endPos = startPos + Vector3.up * h;
+            Vector3 endPos = startPos + Vector3.up * rocketLaunchHeight;
             while (elapsed < launchDuration)
             {
                 float t = elapsed / launchDuration; // равномерный прогресс

@@ -186,7 +186,7 @@ namespace Assets.Scripts.UnitCommands
             int i = 0;
             while (i < allowed && (!passive || ServerGameManager.isExecuteMode()))
             {
-                int n = i++;
+                i++;
                 ww.SpendCharge(this);
                 if (passive)
                 {
@@ -214,7 +214,7 @@ namespace Assets.Scripts.UnitCommands
                     // остановить стрельбу если юнит выведен из строя
                     if (ww.DisfunctionalUnit)
                         yield break;
-                    int n1 = shootQnt++;
+                    int shotIndex = shootQnt++;
                     Vector3 aimPoint = cellToAttack.transform.position + new Vector3(0, 9f, 0);
                     // AttackGroupModify == false: выстрел целится в случайного бойца отряда-цели
                     if (!AttackGroupModify)
@@ -223,7 +223,7 @@ namespace Assets.Scripts.UnitCommands
                         if (sq != null && sq.GetSoldierCount() > 0)
                             aimPoint = sq.GetRandomAimPoint() + new Vector3(0, 9f, 0);
                     }
-                    ShootOnce(n1, weapon.rotation, aimPoint,
+                    ShootOnce(shotIndex, weapon.rotation, aimPoint,
                         passive ? attackPowerPassive : attackPower,
                         cellToAttack);
                     yield return new WaitForSeconds(shotInterval);

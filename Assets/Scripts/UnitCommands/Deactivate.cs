@@ -103,18 +103,18 @@ namespace Assets.Scripts.UnitCommands
             {
                 // Проезд съедает инициативу как Move: стоимость клеток, по которым едет
                 // машина, не должна быть дороже лимита
-                int commandScoreWithFix = ServerSettings.Instance.maxCostPerMove.Value - commandScore - FixCost;
-                if (commandScoreWithFix < 0)
+                int scoreLeft = ServerSettings.Instance.maxCostPerMove.Value - commandScore - FixCost;
+                if (scoreLeft < 0)
                 {
                     return cells;
                 }
                 int moveCost = moveCommand != null ? moveCommand.CostPerCell : 0;
                 if (moveCost > 0)
                 {
-                    int score = (commandScoreWithFix / moveCost) + MaxDistanceForStep - stepsAlreadyUsed;
-                    if (score < limit)
+                    int affordableDistance = (scoreLeft / moveCost) + MaxDistanceForStep - stepsAlreadyUsed;
+                    if (affordableDistance < limit)
                     {
-                        limit = score;
+                        limit = affordableDistance;
                     }
                 }
             }

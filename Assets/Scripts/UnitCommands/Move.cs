@@ -66,10 +66,10 @@ namespace Assets.Scripts.UnitCommands
             if (u.getPlayerTeam() != ww.getPlayerTeam()) return false;
 
             if (!u.HasActiveTask()) return false;     // союзник ничего не выполняет
-            CommandItem mine = u.commandItem;
-            if (mine == null || !(mine.CommandType is Move)) return false;      // союзник не движется
-            if (mine.way == null || mine.way.Count < 2) return false;            // пути нет
-            return mine.way.Last() != cell;                                    // клетка - не конец его пути
+            CommandItem allyCommand = u.commandItem;
+            if (allyCommand == null || !(allyCommand.CommandType is Move)) return false;      // союзник не движется
+            if (allyCommand.way == null || allyCommand.way.Count < 2) return false;            // пути нет
+            return allyCommand.way.Last() != cell;                                    // клетка - не конец его пути
         }
 
         // решает, ждать ли освобождения клетки: за ожидание с конца пути отсекается одна клетка
@@ -232,7 +232,7 @@ namespace Assets.Scripts.UnitCommands
         public override IEnumerator Execute(List<HexCellRuntime> way, OptionClass options = null)
         {
             bool fastBreak = false;
-            float tickDt = 1f / (float)NetworkManager.NetworkConfig.TickRate;
+            float tickDt = 1f / NetworkManager.NetworkConfig.TickRate;
 
             if (ww != null)
             {

@@ -92,19 +92,19 @@ namespace Assets.Scripts.UnitCommands
         
         public void ScanStartAction(HexCellRuntime targetCell)
         {
-            var addedToVisibilityArray = addedToVisibility.Select(cell => cell.OffsetCoordinates)
+            var addedToVisibilityCoords = addedToVisibility.Select(cell => cell.OffsetCoordinates)
                 .ToList();
 
-            ScanStart(addedToVisibilityArray.ToArray(), targetCell.OffsetCoordinates);
-            ScanStartClientRpc(addedToVisibilityArray.ToArray(), targetCell.OffsetCoordinates, ww.getPlayerInfo().ClientId);
+            ScanStart(addedToVisibilityCoords.ToArray(), targetCell.OffsetCoordinates);
+            ScanStartClientRpc(addedToVisibilityCoords.ToArray(), targetCell.OffsetCoordinates, ww.getPlayerInfo().ClientId);
         }
 
         public void ScanStopAction()
         {
-            var addedToVisibilityArray = addedToVisibility.Select(cell => cell.OffsetCoordinates)
+            var addedToVisibilityCoords = addedToVisibility.Select(cell => cell.OffsetCoordinates)
                 .ToList();
-            ScanStop(addedToVisibilityArray.ToArray());
-            ScanStopClientRpc(addedToVisibilityArray.ToArray(), ww.getPlayerInfo().ClientId);
+            ScanStop(addedToVisibilityCoords.ToArray());
+            ScanStopClientRpc(addedToVisibilityCoords.ToArray(), ww.getPlayerInfo().ClientId);
         }
         
         [ClientRpc]

@@ -52,8 +52,7 @@ namespace Assets.Scripts.UnitCommands.GroupCommands
             {
                 while (i < allowed && (!passive || ServerGameManager.isExecuteMode()))
                 {
-                    int a = i;
-                    i = a + 1;
+                    i++;
                     ww.SpendCharge(this);
 
                     // Подготовка цели
@@ -87,8 +86,7 @@ namespace Assets.Scripts.UnitCommands.GroupCommands
                         {
                             yield break;
                         }
-                        a = shootQnt;
-                        shootQnt = a + 1;
+                        shootQnt++;
                         FireVolley(squad, squadView, cellToAttack, passive);
 
                         // Legacy shot cadence; budget-time weapons fire once per charge.

@@ -52,24 +52,24 @@ internal class GroupAttackFromBuilding : AttackSimple
 			Debug.LogError("GroupAttackFromBuilding command can be used only by UnitContainer units.");
 			return null;
 		}
-		List<HexCellRuntime> list;
+		List<HexCellRuntime> cells;
 		if (ww.commandItem != null && ww.commandItem.way != null)
 		{
-			list = new List<HexCellRuntime>(ww.commandItem.way);
-			list.Add(targetCell);
+			cells = new List<HexCellRuntime>(ww.commandItem.way);
+			cells.Add(targetCell);
 		}
 		else
 		{
-			list = new List<HexCellRuntime> { targetCell };
+			cells = new List<HexCellRuntime> { targetCell };
 		}
-		if (list.Count <= garrison.GetSoldierCount())
+		if (cells.Count <= garrison.GetSoldierCount())
 		{
 			CommandItem commandItem = new CommandItem();
 			commandItem.CommandType = this;
-			commandItem.way = list;
+			commandItem.way = cells;
 			if (ww.commandItem == null)
 			{
-				commandItem.Cost = distance * list.Count;
+				commandItem.Cost = distance * cells.Count;
 			}
 			else
 			{
@@ -193,22 +193,22 @@ internal class GroupAttackFromBuilding : AttackSimple
 		Vector3 targetCenter = target.getWorldCoordCenter();
 		foreach (GameObject firePosition in FirePositions)
 		{
-			if (!(firePosition == null) && !(firePosition.tag == "placed"))
+			if (firePosition != null && firePosition.tag != "placed")
 			{
-				Vector3 normalized = (target.transform.position - firePosition.transform.position).normalized;
+				Vector3 direction = (target.transform.position - firePosition.transform.position).normalized;
 				float distance = Vector3.Distance(firePosition.transform.position, target.transform.position);
-				if (Physics.Raycast(firePosition.transform.position, normalized, out RaycastHit hit, distance) && hit.collider != null)
+				if (Physics.Raycast(firePosition.transform.position, direction, out RaycastHit hit, distance) && hit.collider != null)
 				{
-					Transform transform = hit.collider.transform;
-					if (transform == ww.transform || transform.IsChildOf(ww.transform))
+					Transform hitTransform = hit.collider.transform;
+					if (hitTransform == ww.transform || hitTransform.IsChildOf(ww.transform))
 					{
 						continue;
 					}
 				}
-				float sqrMagnitude = (firePosition.transform.position - targetCenter).sqrMagnitude;
-				if (sqrMagnitude < closestDistance)
+				float sqrDistance = (firePosition.transform.position - targetCenter).sqrMagnitude;
+				if (sqrDistance < closestDistance)
 				{
-					closestDistance = sqrMagnitude;
+					closestDistance = sqrDistance;
 					closest = firePosition;
 				}
 			}
@@ -275,11 +275,11 @@ internal class GroupAttackFromBuilding : AttackSimple
 		{
 			cellsInRange = GameMapController.GetCellsInCubeRange(ww.location, MaxDistanceForStep);
 		}
-		foreach (HexCellRuntime item in cellsInRange)
+		foreach (HexCellRuntime cell in cellsInRange)
 		{
-			if (item.isOK() && !(item == ww.location) && HexMetrics.HexDistance(ww.location.getCubeCoordinates(), item.getCubeCoordinates()) + commandScore <= ServerSettings.Instance.maxCostPerMove.Value)
+			if (cell.isOK() && cell != ww.location && HexMetrics.HexDistance(ww.location.getCubeCoordinates(), cell.getCubeCoordinates()) + commandScore <= ServerSettings.Instance.maxCostPerMove.Value)
 			{
-				result.Add(item);
+				result.Add(cell);
 			}
 		}
 		return result;
@@ -291,9 +291,9 @@ internal class GroupAttackFromBuilding : AttackSimple
 		if (visualisedCommand?.way != null && visualisedCommand.way.Count > 0)
 		{
 			base.VisualisationHide();
-			foreach (HexCellRuntime item in visualisedCommand.way)
+			foreach (HexCellRuntime cell in visualisedCommand.way)
 			{
-				item.SetSelectionHighlight(false);
+				cell.SetSelectionHighlight(false);
 			}
 		}
 	}
@@ -304,9 +304,9 @@ internal class GroupAttackFromBuilding : AttackSimple
 		if (visualisedCommand?.way != null && visualisedCommand.way.Count > 0)
 		{
 			base.Visualise();
-			foreach (HexCellRuntime item in visualisedCommand.way)
+			foreach (HexCellRuntime cell in visualisedCommand.way)
 			{
-				item.SetSelectionHighlight(true);
+				cell.SetSelectionHighlight(true);
 			}
 		}
 	}

@@ -51,38 +51,38 @@ internal class LeaveContainer : UnitCommand
 		{
 			return null;
 		}
-		List<HexCellRuntime> list;
+		List<HexCellRuntime> path;
 		if (options != null && options.keyShiftPressed && ww.commandItem != null && ww.commandItem.way != null)
 		{
-			list = new List<HexCellRuntime>(ww.commandItem.way);
-			List<HexCellRuntime> source = GameMapController.getWay(list.Last(), targetCell, CheckWayCells);
-			list.AddRange(source.Skip(1));
+			path = new List<HexCellRuntime>(ww.commandItem.way);
+			List<HexCellRuntime> wayToTarget = GameMapController.getWay(path.Last(), targetCell, CheckWayCells);
+			path.AddRange(wayToTarget.Skip(1));
 		}
 		else
 		{
-			list = GameMapController.getWay(ww.location, targetCell, CheckWayCells);
+			path = GameMapController.getWay(ww.location, targetCell, CheckWayCells);
 		}
-		if (list.Count == 0)
+		if (path.Count == 0)
 		{
 			return null;
 		}
-		if (ServerSettings.Instance.withoutMoveLimit.Value || list.Count - 1 <= maxDistance)
+		if (ServerSettings.Instance.withoutMoveLimit.Value || path.Count - 1 <= maxDistance)
 		{
-			foreach (HexCellRuntime item in list)
+			foreach (HexCellRuntime cell in path)
 			{
-				if (!item.isOK())
+				if (!cell.isOK())
 				{
 					return null;
 				}
 			}
-			if ((int)targetCell.slopeDirection != -1)
+			if (targetCell.slopeDirection != HexMetrics.EdgeDirection.None)
 			{
 				return null;
 			}
 			return new CommandItem
 			{
-				way = list,
-				Cost = (list.Count - 1) * costPerCell,
+				way = path,
+				Cost = (path.Count - 1) * costPerCell,
 				CommandType = this,
 				TargetCell = targetCell
 			};
@@ -106,19 +106,19 @@ internal class LeaveContainer : UnitCommand
 
 	public override List<HexCellRuntime> GetPossibleCells(int commandScore = -1)
 	{
-		List<HexCellRuntime> list = new List<HexCellRuntime>();
+		List<HexCellRuntime> result = new List<HexCellRuntime>();
 		if (ww.commandItem != null)
 		{
-			return list;
+			return result;
 		}
-		foreach (HexCellRuntime item in GameMapController.GetCellsInCubeRange(ww.location, MaxDistanceForStep))
+		foreach (HexCellRuntime cell in GameMapController.GetCellsInCubeRange(ww.location, MaxDistanceForStep))
 		{
-			if (item.isOK() && !(item == ww.location) && HexMetrics.HexDistance(ww.location.getCubeCoordinates(), item.getCubeCoordinates()) * CostPerCell + commandScore <= ServerSettings.Instance.maxCostPerMove.Value)
+			if (cell.isOK() && cell != ww.location && HexMetrics.HexDistance(ww.location.getCubeCoordinates(), cell.getCubeCoordinates()) * CostPerCell + commandScore <= ServerSettings.Instance.maxCostPerMove.Value)
 			{
-				list.Add(item);
+				result.Add(cell);
 			}
 		}
-		return list;
+		return result;
 	}
 
 	public override IEnumerator Execute(List<HexCellRuntime> way, OptionClass options = null)
