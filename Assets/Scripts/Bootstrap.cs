@@ -177,8 +177,8 @@ namespace Assets.Scripts
                     if (result.Scene.Scene.IsValid())
                         SceneManager.SetActiveScene(result.Scene.Scene);
                     DynamicGI.UpdateEnvironment();
-                    GameObject statObjects = GameObject.Find("MapArea");
-                    if (statObjects == null)
+                    GameObject mapAreaObject = GameObject.Find("MapArea");
+                    if (mapAreaObject == null)
                     {
                         Debug.LogError("MapArea object not found in the scene!");
                         return;
@@ -197,7 +197,7 @@ namespace Assets.Scripts
                     }
 
                     RemoveEditorCellsFromMapScene();
-                    HexGridManagerRuntime.Instance.areaObject = statObjects;
+                    HexGridManagerRuntime.Instance.areaObject = mapAreaObject;
                     HexGridManagerRuntime.Instance.GenerateMapFromDefinition(result.MapDefinition);
 
                     // точки спавна берём из определения карты

@@ -580,10 +580,10 @@ public static class ExternalMapLoader
         if (normalizedInternalId.StartsWith("Library/com.unity.addressables/aa/", StringComparison.OrdinalIgnoreCase))
         {
             string token = "/" + buildTarget + "/";
-            int latestIndex = normalizedInternalId.IndexOf(token, StringComparison.OrdinalIgnoreCase);
-            if (latestIndex >= 0)
+            int tokenIndex = normalizedInternalId.IndexOf(token, StringComparison.OrdinalIgnoreCase);
+            if (tokenIndex >= 0)
             {
-                string relativeTail = normalizedInternalId.Substring(latestIndex + token.Length);
+                string relativeTail = normalizedInternalId.Substring(tokenIndex + token.Length);
                 return mapRootPrefix + relativeTail;
             }
         }

@@ -104,9 +104,8 @@ namespace Assets.Scripts
             int PlayersReadyCounter = 0;
             foreach (KeyValuePair<ulong, PlayerInfo> p in ServerGameManager.Instance.playersList)
             {
-                ulong clientID = p.Key;
-                PlayerInfo _p = p.Value;
-                if (_p.status == PlayerInfo.PlayerStatus.Done || _p.IsConnected == false)
+                PlayerInfo player = p.Value;
+                if (player.status == PlayerInfo.PlayerStatus.Done || player.IsConnected == false)
                 {
                     PlayersReadyCounter++;
                 }
@@ -124,11 +123,10 @@ namespace Assets.Scripts
         {
             foreach (KeyValuePair<ulong, PlayerInfo> p in ServerGameManager.Instance.playersList)
             {
-                ulong clientID = p.Key;
-                PlayerInfo _p = p.Value;
-                if (_p.IsConnected == true)
+                PlayerInfo player = p.Value;
+                if (player.IsConnected == true)
                 {
-                    _p.status = _value;
+                    player.status = _value;
                 }
             }
         }

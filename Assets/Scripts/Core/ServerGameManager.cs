@@ -127,7 +127,6 @@ public class ServerGameManager : NetworkBehaviour
                 return direct;
             foreach (var keyvalue in Instance.playersList)
             {
-                ulong tClientId = keyvalue.Key;
                 PlayerInfo player = keyvalue.Value;
                 if (player.PlayerGlobalId == ClientManager.InfoAboutMe.PlayerGlobalId)
                     return player;
@@ -522,7 +521,7 @@ public class ServerGameManager : NetworkBehaviour
         if (winners.Count >= 2)
         {
             Debug.Log($"[ServerGameManager] Условие победы выполнили сразу несколько команд ({string.Join(", ", winners)}) — ничья.");
-            GameFinish(0, EndReasonDraw);
+            GameFinish(DrawTeamId, EndReasonDraw);
         }
         else if (winners.Count == 1)
         {
@@ -533,7 +532,7 @@ public class ServerGameManager : NetworkBehaviour
         else if (anyElimination)
         {
             Debug.Log("[ServerGameManager] Взаимное уничтожение important-юнитов без набранных очков — ничья.");
-            GameFinish(0, EndReasonDraw);
+            GameFinish(DrawTeamId, EndReasonDraw);
         }
     }
 
@@ -822,7 +821,7 @@ public class ServerGameManager : NetworkBehaviour
         else
         {
             Debug.Log("[ServerGameManager] Сдались все — ничья.");
-            GameFinish(0, EndReasonDraw);
+            GameFinish(DrawTeamId, EndReasonDraw);
         }
         return true;
     }
@@ -1406,7 +1405,7 @@ public class ServerGameManager : NetworkBehaviour
             moveTimer.Value -= 1;
         }
         // Короткая пауза для ходов, пришедших в последний момент.
-        yield return new WaitForSeconds(2);
+        yield return new WaitForSeconds(lateSubmitGraceSeconds);
 
         if (ExecuteMode.Value || GameFinished)
         {

@@ -81,7 +81,7 @@ namespace Assets.Scripts.GameLog
                 unitName = !string.IsNullOrEmpty(destroyedUnit.unitName)
                     ? destroyedUnit.unitName
                     : destroyedUnit.name,
-                unitNetworkId = destroyedUnit.IsSpawned ? (ulong)destroyedUnit.NetworkObjectId : 0,
+                unitNetworkId = destroyedUnit.IsSpawned ? destroyedUnit.NetworkObjectId : 0,
                 cell = cell,
                 payload = string.Empty,
             };

@@ -293,22 +293,22 @@ public class FreeFlyCamera2 : MonoBehaviour
 
         Plane groundPlane = new Plane(Vector3.up, terrainMin);
         Vector3 viewportCenter = new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0f);
-        Vector3 viewportLeft = new Vector3(Screen.width * 0.5f, 0f, 0f);
-        Vector3 viewportRight = new Vector3(Screen.width * 0.5f, Screen.height, 0f);
-        Vector3 viewportBottom = new Vector3(0f, Screen.height * 0.5f, 0f);
-        Vector3 viewportTop = new Vector3(Screen.width, Screen.height * 0.5f, 0f);
+        Vector3 viewportBottom = new Vector3(Screen.width * 0.5f, 0f, 0f);
+        Vector3 viewportTop = new Vector3(Screen.width * 0.5f, Screen.height, 0f);
+        Vector3 viewportLeft = new Vector3(0f, Screen.height * 0.5f, 0f);
+        Vector3 viewportRight = new Vector3(Screen.width, Screen.height * 0.5f, 0f);
 
         Ray centerRay = cam.ScreenPointToRay(viewportCenter);
-        Ray leftRay = cam.ScreenPointToRay(viewportLeft);
-        Ray rightRay = cam.ScreenPointToRay(viewportRight);
         Ray bottomRay = cam.ScreenPointToRay(viewportBottom);
         Ray topRay = cam.ScreenPointToRay(viewportTop);
+        Ray leftRay = cam.ScreenPointToRay(viewportLeft);
+        Ray rightRay = cam.ScreenPointToRay(viewportRight);
 
         bool centerHit = groundPlane.Raycast(centerRay, out float centerDist);
-        bool leftHit = groundPlane.Raycast(leftRay, out float leftDist);
-        bool rightHit = groundPlane.Raycast(rightRay, out float rightDist);
         bool bottomHit = groundPlane.Raycast(bottomRay, out float bottomDist);
         bool topHit = groundPlane.Raycast(topRay, out float topDist);
+        bool leftHit = groundPlane.Raycast(leftRay, out float leftDist);
+        bool rightHit = groundPlane.Raycast(rightRay, out float rightDist);
 
         if (!centerHit)
         {
@@ -323,36 +323,36 @@ public class FreeFlyCamera2 : MonoBehaviour
         Vector3 cameraToCenter = centerPoint - transform.position;
 
         float adjustedCenterZ = centerPoint.z;
-        adjustedCenterZ = (leftHit && rightHit) ? centerPoint.z : Mathf.Clamp(centerPoint.z, minZ, maxZ);
+        adjustedCenterZ = (bottomHit && topHit) ? centerPoint.z : Mathf.Clamp(centerPoint.z, minZ, maxZ);
 
         Vector3 adjustedCenterPoint = new Vector3(centerPoint.x, centerPoint.y, adjustedCenterZ);
         Vector3 requiredCameraPosition = adjustedCenterPoint - cameraToCenter;
 
         float requiredShiftZ = 0f;
-        if (leftHit)
+        if (bottomHit)
         {
-            Vector3 leftPoint = leftRay.GetPoint(leftDist);
-            if (leftPoint.z < minZ)
+            Vector3 bottomPoint = bottomRay.GetPoint(bottomDist);
+            if (bottomPoint.z < minZ)
             {
-                requiredShiftZ = minZ - leftPoint.z;
+                requiredShiftZ = minZ - bottomPoint.z;
             }
-            else if (leftPoint.z > maxZ)
+            else if (bottomPoint.z > maxZ)
             {
-                requiredShiftZ = maxZ - leftPoint.z;
+                requiredShiftZ = maxZ - bottomPoint.z;
             }
         }
 
-        if (rightHit)
+        if (topHit)
         {
-            Vector3 rightPoint = rightRay.GetPoint(rightDist);
+            Vector3 topPoint = topRay.GetPoint(topDist);
             float allowedMinZ = minZ;
             float allowedMaxZ = maxZ;
 
-            if (leftHit)
+            if (bottomHit)
             {
-                Vector3 leftPoint = leftRay.GetPoint(leftDist);
-                float overscrollAmount = Mathf.Abs(rightPoint.z - leftPoint.z) * Mathf.Max(0f, topOverscrollFactor);
-                if (rightPoint.z >= leftPoint.z)
+                Vector3 bottomPoint = bottomRay.GetPoint(bottomDist);
+                float overscrollAmount = Mathf.Abs(topPoint.z - bottomPoint.z) * Mathf.Max(0f, topOverscrollFactor);
+                if (topPoint.z >= bottomPoint.z)
                 {
                     allowedMaxZ += overscrollAmount;
                 }
@@ -362,13 +362,13 @@ public class FreeFlyCamera2 : MonoBehaviour
                 }
             }
 
-            if (rightPoint.z < allowedMinZ)
+            if (topPoint.z < allowedMinZ)
             {
-                requiredShiftZ = allowedMinZ - rightPoint.z;
+                requiredShiftZ = allowedMinZ - topPoint.z;
             }
-            else if (rightPoint.z > allowedMaxZ)
+            else if (topPoint.z > allowedMaxZ)
             {
-                requiredShiftZ = allowedMaxZ - rightPoint.z;
+                requiredShiftZ = allowedMaxZ - topPoint.z;
             }
         }
 
@@ -376,28 +376,28 @@ public class FreeFlyCamera2 : MonoBehaviour
 
         // Calculate shift for left/right (X)
         float requiredShiftX = 0f;
-        if (bottomHit && topHit)
+        if (leftHit && rightHit)
         {
             // Both viewport edges hit floor - check distance
-            Vector3 leftPoint = bottomRay.GetPoint(bottomDist);
-            Vector3 rightPoint = topRay.GetPoint(topDist);
+            Vector3 leftPoint = leftRay.GetPoint(leftDist);
+            Vector3 rightPoint = rightRay.GetPoint(rightDist);
             float leftX = Mathf.Min(leftPoint.x, rightPoint.x);
             float rightX = Mathf.Max(leftPoint.x, rightPoint.x);
             
             float visibleWidth = rightX - leftX;
             float overscaleAmount = visibleWidth * Mathf.Max(0f, sideOverscrollFactor);
-            float maxAllowedX = minX - overscaleAmount;
+            float minAllowedX = minX - overscaleAmount;
             float maxAllowedRightX = maxX + overscaleAmount;
             
-            if (visibleWidth >= (maxAllowedRightX - maxAllowedX))
+            if (visibleWidth >= (maxAllowedRightX - minAllowedX))
             {
                 // Too wide to fit - center on map
                 requiredShiftX = (minX + maxX) * 0.5f - (leftX + rightX) * 0.5f;
             }
-            else if (leftX < maxAllowedX)
+            else if (leftX < minAllowedX)
             {
                 // Left point out of bound
-                requiredShiftX = maxAllowedX - leftX;
+                requiredShiftX = minAllowedX - leftX;
             }
             else if (rightX > maxAllowedRightX)
             {
@@ -408,17 +408,17 @@ public class FreeFlyCamera2 : MonoBehaviour
         else
         {
             // Edge cases - only one edge hit floor
-            if (bottomHit)
+            if (leftHit)
             {
-                Vector3 leftPoint = bottomRay.GetPoint(bottomDist);
+                Vector3 leftPoint = leftRay.GetPoint(leftDist);
                 if (leftPoint.x < minX)
                 {
                     requiredShiftX = minX - leftPoint.x;
                 }
             }
-            if (topHit)
+            if (rightHit)
             {
-                Vector3 rightPoint = topRay.GetPoint(topDist);
+                Vector3 rightPoint = rightRay.GetPoint(rightDist);
                 if (rightPoint.x > maxX)
                 {
                     requiredShiftX = maxX - rightPoint.x;

@@ -36,9 +36,9 @@ public class CommandItem
         if (way != null && way.Count > 0)
         {
             command.way = new List<Vector2Int>();
-            foreach (var way_ in way)
+            foreach (var cell in way)
             {
-                command.way.Add(way_.OffsetCoordinates);
+                command.way.Add(cell.OffsetCoordinates);
             }
         }
 
@@ -143,9 +143,9 @@ public class CommandItem
            return null;
         }
 
-        CommandItem commandItem = new()
+        return new CommandItem
         {
-            CommandType = (UnitCommand)uCommand,
+            CommandType = uCommand,
             TargetCell = command.HaveTarget
                 ? HexGridManagerRuntime.Instance.GetHexCell(command.TargetCoordinates)
                 : null,
@@ -156,8 +156,6 @@ public class CommandItem
                 : null,
             source = "player"
         };
-
-        return commandItem;
     }
 
     public CommandItem Clone()
