@@ -434,8 +434,7 @@ public class LobbyMenuController : MonoBehaviour
     {
         try
         {
-            UnitCatalogResponse catalogResult = await MyNakamaManager.Instance.GetUnitCatalogAsync(currentLobby?.lobby_id);
-            unitCatalog = catalogResult;
+            unitCatalog = await MyNakamaManager.Instance.GetUnitCatalogAsync(currentLobby?.lobby_id);
             if (IsCasualMatch())
             {
                 // Casual battles take the squad straight from the catalogue,
@@ -451,8 +450,7 @@ public class LobbyMenuController : MonoBehaviour
                 RefreshUnitSelect();
                 return;
             }
-            InventoryResponse garageResult = await MyNakamaManager.Instance.GetInventoryAsync();
-            garage = garageResult;
+            garage = await MyNakamaManager.Instance.GetInventoryAsync();
             squadNotice = "";
         }
         catch (Exception ex)
@@ -1075,10 +1073,10 @@ public class LobbyMenuController : MonoBehaviour
         }
         string mapName = lobby.map_info != null ? lobby.map_info.MapName : "";
         int maxPlayers = lobby.map_info != null ? lobby.map_info.MaxPlayers : 0;
-        int humanPlayers = lobby.players != null ? lobby.players.Length : 0;
+        int playerCount = lobby.players != null ? lobby.players.Length : 0;
         string players = maxPlayers > 0
-            ? string.Format("Seats: {0}/{1}", humanPlayers, maxPlayers)
-            : string.Format("Players: {0}", humanPlayers);
+            ? string.Format("Seats: {0}/{1}", playerCount, maxPlayers)
+            : string.Format("Players: {0}", playerCount);
         lobbySubtitleLabel.text = mapName + "  ·  Host: " + lobby.creator_username + "  ·  " + players;
     }
 

@@ -231,9 +231,9 @@ namespace Assets.Scripts.UI
             GameResultPanel.SetActive(true);
             txtYouWin.SetActive(true);
 
-            TMP_Text b = txtYouWin.GetComponentInChildren<TMP_Text>(true);
-            if (b != null)
-                b.text = "Draw!";
+            TMP_Text resultText = txtYouWin.GetComponentInChildren<TMP_Text>(true);
+            if (resultText != null)
+                resultText.text = "Draw!";
         }
        
       

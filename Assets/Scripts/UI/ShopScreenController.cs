@@ -211,8 +211,8 @@ namespace Assets.Scripts.UI
             VisualElement card = new VisualElement();
             card.AddToClassList("mm-card");
 
-            int portraitSlot = item.script == "grant_unit" ? item.@params.unit_type : 0;
-            card.Add(MenuScreenKit.CardHead(portraitSlot, item.title, DetailLine(item), ""));
+            int portraitUnitType = item.script == "grant_unit" ? item.@params.unit_type : 0;
+            card.Add(MenuScreenKit.CardHead(portraitUnitType, item.title, DetailLine(item), ""));
 
             if (!string.IsNullOrEmpty(item.description))
             {

@@ -71,15 +71,15 @@ namespace Assets.Scripts.UI
             PlayerPrefs.SetString("Map selected", selectedMap); //Запоминаем последнюю выбранную карту
 
             Debug.LogWarning(" using defaults for ServerGameConfig and slots settings");
-            ServerGameConfig sgc = ServerGameConfig.Default(mapName: selectedMap, maxPlayers: 2);
-            ServerGameManager.Instance.ApplyServerConfig(sgc);
-            List<ExpectedPlayerSlot> slots = BuildSlotsFromMapMeta(sgc.MaxPlayers);
+            ServerGameConfig serverConfig = ServerGameConfig.Default(mapName: selectedMap, maxPlayers: 2);
+            ServerGameManager.Instance.ApplyServerConfig(serverConfig);
+            List<ExpectedPlayerSlot> slots = BuildDefaultSlots(serverConfig.MaxPlayers);
             ServerGameManager.Instance.PrepareExpectedPlayers(slots);
             ServerGameManager.Instance.StartGameServer(7777);
         }
 
         // Строит временный список ExpectedPlayerSlot с пустыми именами и перемешанными цветами.
-        List<ExpectedPlayerSlot> BuildSlotsFromMapMeta(int playerCount)
+        List<ExpectedPlayerSlot> BuildDefaultSlots(int playerCount)
         {
             // Перемешиваем цвета Фишера-Йетса — каждый запуск сервера дает свое распределение цветов.
             List<int> colorPool = new List<int>();

@@ -475,8 +475,8 @@ namespace Assets.Scripts.UI
 
         private static string SubtitleFor(SquadPickItem item)
         {
-            bool flag = !string.IsNullOrEmpty(item.Name) && item.Name != item.TypeLabel;
-            return MenuScreenKit.JoinParts(flag ? item.Name : "", item.Summary);
+            bool showName = !string.IsNullOrEmpty(item.Name) && item.Name != item.TypeLabel;
+            return MenuScreenKit.JoinParts(showName ? item.Name : "", item.Summary);
         }
 
         private int CountInSquad(SquadPickItem item)

@@ -34,12 +34,12 @@ namespace Assets.Scripts.UI
             hostObject = new GameObject("[UnitSelectScreen]");
             hostObject.SetActive(false);
             UnityEngine.Object.DontDestroyOnLoad(hostObject);
-            UIDocument uIDocument = hostObject.AddComponent<UIDocument>();
-            uIDocument.panelSettings = panelSettings;
-            uIDocument.visualTreeAsset = visualTreeAsset;
+            UIDocument document = hostObject.AddComponent<UIDocument>();
+            document.panelSettings = panelSettings;
+            document.visualTreeAsset = visualTreeAsset;
             EnsureEventSystem();
             hostObject.SetActive(true);
-            screen.Initialize(uIDocument.rootVisualElement);
+            screen.Initialize(document.rootVisualElement);
             screen.SelectionSubmitted -= OnSelectionSubmitted;
             screen.SelectionSubmitted += OnSelectionSubmitted;
             screen.ResetSelection();
@@ -70,12 +70,12 @@ namespace Assets.Scripts.UI
 
         private void EnsureEventSystem()
         {
-            if (!(EventSystem.current != null))
+            if (EventSystem.current == null)
             {
-                GameObject gameObject = new GameObject("[UnitSelectEventSystem]");
-                gameObject.transform.SetParent(hostObject.transform, worldPositionStays: false);
-                gameObject.AddComponent<EventSystem>();
-                gameObject.AddComponent<StandaloneInputModule>();
+                GameObject eventSystemObject = new GameObject("[UnitSelectEventSystem]");
+                eventSystemObject.transform.SetParent(hostObject.transform, worldPositionStays: false);
+                eventSystemObject.AddComponent<EventSystem>();
+                eventSystemObject.AddComponent<StandaloneInputModule>();
             }
         }
 
@@ -83,11 +83,11 @@ namespace Assets.Scripts.UI
         {
             if (state != null)
             {
-                UnitSelectPlayerView unitSelectPlayerView = state.FindMe();
-                if (unitSelectPlayerView != null)
+                UnitSelectPlayerView me = state.FindMe();
+                if (me != null)
                 {
-                    unitSelectPlayerView.Units = units;
-                    unitSelectPlayerView.Ready = confirmed;
+                    me.Units = units;
+                    me.Ready = confirmed;
                 }
 
                 screen.Apply(state);
@@ -98,9 +98,9 @@ namespace Assets.Scripts.UI
                 return;
             }
 
-            Action<List<SquadPickItem>> action = confirmedCallback;
+            Action<List<SquadPickItem>> callback = confirmedCallback;
             Close();
-            action?.Invoke(units);
+            callback?.Invoke(units);
         }
     }
 }

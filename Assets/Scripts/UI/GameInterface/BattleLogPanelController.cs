@@ -279,9 +279,9 @@ namespace Assets.Scripts.UI.GameInterface
                 : "Control point";
 
             bool startedByMyTeam = myTeamId > 0 && dto.actorTeamId == myTeamId;
-            bool capturedFromMyTeam = myTeamId > 0
-                                      && dto.targetTeamId == myTeamId
-                                      && dto.actorTeamId != myTeamId;
+            bool capturingFromMyTeam = myTeamId > 0
+                                       && dto.targetTeamId == myTeamId
+                                       && dto.actorTeamId != myTeamId;
 
             string message;
             string color;
@@ -290,7 +290,7 @@ namespace Assets.Scripts.UI.GameInterface
                 message = "You started capturing " + pointName;
                 color = NeutralColorHex;
             }
-            else if (capturedFromMyTeam)
+            else if (capturingFromMyTeam)
             {
                 message = "Enemy started capturing " + pointName;
                 color = WarningColorHex;

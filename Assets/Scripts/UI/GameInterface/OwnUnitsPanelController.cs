@@ -473,7 +473,7 @@ namespace Assets.Scripts.UI.GameInterface
             if (isBuilding)
                 tile.AddToClassList("building-tile");
 
-            float hpPercent = unit.maxHealth > 0 ? (float)unit.getHealth() / unit.maxHealth : 0f;
+            float hpPercent = unit.maxHealth > 0 ? unit.getHealth() / unit.maxHealth : 0f;
             if (isSelected)
                 tile.AddToClassList("unit-tile-selected");
             else if (hpPercent < 0.5f)
@@ -603,7 +603,7 @@ namespace Assets.Scripts.UI.GameInterface
             {
                 var unit = kvp.Key;
                 var tile = kvp.Value;
-                float hpPercent = unit.maxHealth > 0 ? (float)unit.getHealth() / unit.maxHealth : 0f;
+                float hpPercent = unit.maxHealth > 0 ? unit.getHealth() / unit.maxHealth : 0f;
 
                 tile.RemoveFromClassList("unit-tile-selected");
                 tile.RemoveFromClassList("unit-tile-damaged");

@@ -422,7 +422,7 @@ namespace Assets.Scripts.UI.MatchStats
             string verdict;
             if (stats.status == "aborted")
                 verdict = "MATCH ABANDONED";
-            else if (stats.winner_team_id == 0)
+            else if (stats.winner_team_id == ServerGameManager.DrawTeamId)
                 verdict = "DRAW";
             else if (stats.is_winner == 1)
                 verdict = "VICTORY";
@@ -433,7 +433,7 @@ namespace Assets.Scripts.UI.MatchStats
 
             outcomeLabel.text = verdict;
             outcomeBox?.EnableInClassList("ms-outcome--win", stats.is_winner == 1);
-            outcomeBox?.EnableInClassList("ms-outcome--lose", stats.is_winner == 0 && stats.winner_team_id != 0);
+            outcomeBox?.EnableInClassList("ms-outcome--lose", stats.is_winner == 0 && stats.winner_team_id != ServerGameManager.DrawTeamId);
 
             ApplyReward(stats);
 
