@@ -15,12 +15,12 @@ public class ExpectedPlayerSlot
 
     public List<PlannedUnit> PlannedUnits = new List<PlannedUnit>();
 
-    public ExpectedPlayerSlot(string NameOfPlayer, string playerGlobalId, int colorIndex, int unitKind, int spawnSlotIndex, bool isBot)
+    public ExpectedPlayerSlot(string NameOfPlayer, string playerGlobalId, int colorIndex, int teamId, int spawnSlotIndex, bool isBot)
     {
         PlayerName = NameOfPlayer;
         PlayerGlobalId = playerGlobalId;
         ColorId = colorIndex;
-        TeamId = unitKind;
+        TeamId = teamId;
         SpawnIndex = spawnSlotIndex;
     }
 }

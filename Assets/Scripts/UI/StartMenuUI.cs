@@ -103,7 +103,7 @@ namespace Assets.Scripts.UI
                     NameOfPlayer: "",
                     playerGlobalId: "",
                     colorIndex: colorPool[i % colorPool.Count],
-                    unitKind: i + 1,
+                    teamId: i + 1,
                     spawnSlotIndex: i,
                     isBot: false));
             }

@@ -57,22 +57,22 @@ namespace Assets.Scripts.UnitCommands
 
             yield return base.Execute(way, options);
 
-            if (ww == null || ww.isDead()) yield break;
+            if (unitData == null || unitData.isDead()) yield break;
 
             EnterGuardMode();
 
-            if (!ww.unitTags.Contains("Guarding"))
+            if (!unitData.unitTags.Contains("Guarding"))
             {
                 yield break;
             }
 
-            if (attackCommand == null || ww.DisfunctionalUnit) yield break;
+            if (attackCommand == null || unitData.DisfunctionalUnit) yield break;
 
             if (attackCommand.GetAutoTarget() == null) yield break;
 
             if (!KeepGuardingAfterAttack)
             {
-                ww.unitTags.Remove("Guarding");
+                unitData.unitTags.Remove("Guarding");
             }
 
             var attackOptions = new OptionClass { passiveMode = true };
@@ -82,7 +82,7 @@ namespace Assets.Scripts.UnitCommands
         public override void ForceStopExecute()
         {
             base.ForceStopExecute();
-            if (ww == null || ww.isDead()) return;
+            if (unitData == null || unitData.isDead()) return;
             EnterGuardMode();
         }
 
@@ -91,11 +91,11 @@ namespace Assets.Scripts.UnitCommands
         /// </summary>
         private void EnterGuardMode()
         {
-            if (ww.DisfunctionalUnit) return;
-            if (ww.location == null || ww.location.unitData != ww) return;
-            if (!ww.unitTags.Contains("Guarding"))
+            if (unitData.DisfunctionalUnit) return;
+            if (unitData.location == null || unitData.location.unitData != unitData) return;
+            if (!unitData.unitTags.Contains("Guarding"))
             {
-                ww.unitTags.Add("Guarding");
+                unitData.unitTags.Add("Guarding");
                 guardingSetByAssault = true;   // снимаем в конце хода только свою охрану
             }
         }
@@ -109,7 +109,7 @@ namespace Assets.Scripts.UnitCommands
 
             if (!guardingSetByAssault) return;
             guardingSetByAssault = false;
-            if (ww != null) ww.unitTags.Remove("Guarding");
+            if (unitData != null) unitData.unitTags.Remove("Guarding");
         }
 
         /// <summary>

@@ -13,15 +13,15 @@ namespace Assets.Scripts.UnitCommands
         public override CommandItem Prepare(HexCellRuntime targetCell, OptionClass options = null)
         {
             // проверяем расстояние до цели
-            if (MapDefiners.HexMetrics.HexDistance(ww.location.getCubeCoordinates(), targetCell.getCubeCoordinates()) > MaxDistanceForStep)
+            if (MapDefiners.HexMetrics.HexDistance(unitData.location.getCubeCoordinates(), targetCell.getCubeCoordinates()) > MaxDistanceForStep)
                 return null;
 
             // 1- по умолчанию одиночный выстрел
             List<HexCellRuntime> cells;
             // 2- если выставленные команды и зажат шифт, то добавляем клетку.
-            if ((options != null) && options.keyShiftPressed && (ww.commandItem != null) && (ww.commandItem.way != null))
+            if ((options != null) && options.keyShiftPressed && (unitData.commandItem != null) && (unitData.commandItem.way != null))
             {
-                cells = new List<HexCellRuntime>(ww.commandItem.way);
+                cells = new List<HexCellRuntime>(unitData.commandItem.way);
                 var isNeighbor = false;
                 foreach (var cell in cells)
                 {
@@ -110,16 +110,16 @@ namespace Assets.Scripts.UnitCommands
 
                         var pairKey = (targetUnit.unitID, cell.OffsetCoordinates);
 
-                        if (!attackedPairs.Contains(pairKey) && RaycastToUnit(firePoint.transform.position, targetUnit, ww))
+                        if (!attackedPairs.Contains(pairKey) && RaycastToUnit(firePoint.transform.position, targetUnit, unitData))
                         {
                             // турель и выстрел — в клетку, где стоит поражённый юнит
                             yield return StartCoroutine(RotateTurretSmoothly(weapon,
                                 cell.transform.position,
                                 turretRotationSpeed));
                             
-                            Assets.Scripts.MatchRecord.MatchRecorder.RecordShot(ww, cell, attackPower, GetType().Name);
+                            Assets.Scripts.MatchRecord.MatchRecorder.RecordShot(unitData, cell, attackPower, GetType().Name);
 
-                            targetUnit.ChangeHealth(-attackPower, ww.getPlayerInfo(), false, "attack_alternative", ww);
+                            targetUnit.ChangeHealth(-attackPower, unitData.getPlayerInfo(), false, "attack_alternative", unitData);
                             ShootStart(firePoint.transform.position,
                                 weapon.rotation, cell.transform.position, 0f, cell);
                             
@@ -165,15 +165,15 @@ namespace Assets.Scripts.UnitCommands
 
         public override List<HexCellRuntime> GetPossibleCells(int commandScore = -1)
         {
-            var cells = GameMapController.GetCellsInCubeRange(ww.location, MaxDistanceForStep);
+            var cells = GameMapController.GetCellsInCubeRange(unitData.location, MaxDistanceForStep);
             var resultCells = new List<HexCellRuntime>();
 
             foreach (var cell in cells)
             {
                 if (!cell.isOK()) continue;
-                if (cell == ww.location) continue;
+                if (cell == unitData.location) continue;
 
-                var hexDistance = MapDefiners.HexMetrics.HexDistance(ww.location.getCubeCoordinates(), cell.getCubeCoordinates());
+                var hexDistance = MapDefiners.HexMetrics.HexDistance(unitData.location.getCubeCoordinates(), cell.getCubeCoordinates());
 
                 if (hexDistance * CostPerCell + commandScore <= ServerSettings.Instance.maxCostPerMove.Value)
                 {

@@ -61,14 +61,14 @@ namespace Assets.Scripts.UnitCommands
                 transform.rotation = Quaternion.LookRotation(dir);
 
             // Декларация выделенного заряда
-            ww.DeclareCharges(this, way.Count);
-            int allowed = ww.ChargesLeft(this);
+            unitData.DeclareCharges(this, way.Count);
+            int allowed = unitData.ChargesLeft(this);
             // Без лимита (<0) или больше числа клеток — стреляем по всем клеткам пути
             if (allowed < 0 || allowed > way.Count) allowed = way.Count;
 
             for (int index = 0; index < allowed; index++)
             {
-                ww.SpendCharge(this);
+                unitData.SpendCharge(this);
 
                 yield return new WaitForSeconds(ShotDelay);
                 ShootStart(transform.rotation, way[index].getWorldCoordCenter(), attackPower, way[index]);
@@ -81,7 +81,7 @@ namespace Assets.Scripts.UnitCommands
             {
                 if (firePoint != null)
                 {
-                    MatchRecorder.RecordShot(ww, targetCell, attackPower, GetType().Name);
+                    MatchRecorder.RecordShot(unitData, targetCell, attackPower, GetType().Name);
                     // позиционирование урона в точке стрельбы
                     var shootEffectInstance = Instantiate(shootEffect, firePoint.transform.position, Quaternion.identity);
                     shootEffectInstance.gameObject.layer = LayerMask.NameToLayer("EffectsLayer");
@@ -89,14 +89,14 @@ namespace Assets.Scripts.UnitCommands
                     // то, что будет летать до цели
                     var bullet = Instantiate(projectile, firePoint.transform.position, rotation);
                     var pr = bullet.GetComponent<Projectile>();
-                    pr.launchedUnit = ww;
+                    pr.launchedUnit = unitData;
                     pr.targetPosition = targetPosistion;
                     pr.shotType = Projectile.ShootType.Ballistic;
                     pr.speed = ballisticSpeed;
                     pr.apexHeight = apexHeight;
                     pr.attackPower = attackPower;
                     pr.groupModify = AttackGroupModify;
-                    pr.playerOwner = ww.getPlayerInfo();
+                    pr.playerOwner = unitData.getPlayerInfo();
                     
                     if (targetCell != null && pr is ProjectileFire fire)
                     {
@@ -115,9 +115,9 @@ namespace Assets.Scripts.UnitCommands
         {
             var resultCells = new List<HexCellRuntime>();
 
-            if ((ww.commandItem != null) && (ww.commandItem.way != null) && (ww.commandItem.way.Count > 0))
+            if ((unitData.commandItem != null) && (unitData.commandItem.way != null) && (unitData.commandItem.way.Count > 0))
             {
-                var way = ww.commandItem.way;
+                var way = unitData.commandItem.way;
 
                 if (way.Count >= maxCellsToSelect)
                 {
@@ -134,7 +134,7 @@ namespace Assets.Scripts.UnitCommands
                         if (way.Contains(cell)) continue;
                         if (resultCells.Contains(cell)) continue;
 
-                        var dist = MapDefiners.HexMetrics.HexDistance(ww.location.getCubeCoordinates(), cell.getCubeCoordinates());
+                        var dist = MapDefiners.HexMetrics.HexDistance(unitData.location.getCubeCoordinates(), cell.getCubeCoordinates());
                         if (dist > minDistance && dist <= maxDistance)
                             resultCells.Add(cell);
                     }
@@ -142,13 +142,13 @@ namespace Assets.Scripts.UnitCommands
                 return resultCells;
             }
 
-            var cells = GameMapController.GetCellsInCubeRange(ww.location, maxDistance);
+            var cells = GameMapController.GetCellsInCubeRange(unitData.location, maxDistance);
 
             foreach (var cell in cells)
             {
                 if (!cell.isOK()) continue;
 
-                var hexDistance = MapDefiners.HexMetrics.HexDistance(ww.location.getCubeCoordinates(), cell.getCubeCoordinates());
+                var hexDistance = MapDefiners.HexMetrics.HexDistance(unitData.location.getCubeCoordinates(), cell.getCubeCoordinates());
                 if (hexDistance > minDistance && (hexDistance - minDistance) * CostPerCell + commandScore <= ServerSettings.Instance.maxCostPerMove.Value)
                 {
                     resultCells.Add(cell);
@@ -161,11 +161,11 @@ namespace Assets.Scripts.UnitCommands
         public override CommandItem Prepare(HexCellRuntime targetCell, OptionClass options = null)
         {
             if (!canExecute.Value) return null;
-            var dist = MapDefiners.HexMetrics.HexDistance(ww.location.getCubeCoordinates(), targetCell.getCubeCoordinates());
+            var dist = MapDefiners.HexMetrics.HexDistance(unitData.location.getCubeCoordinates(), targetCell.getCubeCoordinates());
 
-            if ((ww.commandItem != null) && (ww.commandItem.way != null) && (ww.commandItem.way.Count > 0))
+            if ((unitData.commandItem != null) && (unitData.commandItem.way != null) && (unitData.commandItem.way.Count > 0))
             {
-                var cells = new List<HexCellRuntime>(ww.commandItem.way);
+                var cells = new List<HexCellRuntime>(unitData.commandItem.way);
                 if (cells.Contains(targetCell)) return null;
 
                 if ((dist <= minDistance) || (dist > maxDistance)) return null;
@@ -187,7 +187,7 @@ namespace Assets.Scripts.UnitCommands
 
                 item.CommandType = this;
                 item.way = cells;
-                item.Cost = ww.commandItem.Cost;
+                item.Cost = unitData.commandItem.Cost;
 
                 if (cells.Count < maxCellsToSelect)
                 {
@@ -218,7 +218,7 @@ namespace Assets.Scripts.UnitCommands
 
         // Prepare берёт стоимость по первой клетке: дальше минимальной дистанции
         public override int CalculateCost(List<HexCellRuntime> way, HexCellRuntime targetCell = null) => way == null || way.Count == 0 ? 0
-            : (MapDefiners.HexMetrics.HexDistance(ww.location.getCubeCoordinates(), way[0].getCubeCoordinates()) - minDistance) * CostPerCell;
+            : (MapDefiners.HexMetrics.HexDistance(unitData.location.getCubeCoordinates(), way[0].getCubeCoordinates()) - minDistance) * CostPerCell;
 
         public override void VisualisationHide()
         {
@@ -266,7 +266,7 @@ namespace Assets.Scripts.UnitCommands
             }
             else
             {
-                VisualizeBallisticTrajectory(ww.location.getWorldCoordCenter(), cell.getWorldCoordCenter(), lineColor);
+                VisualizeBallisticTrajectory(unitData.location.getWorldCoordCenter(), cell.getWorldCoordCenter(), lineColor);
             }
         }
 

@@ -59,9 +59,9 @@ namespace Assets.Scripts.UnitCommands
         public override CommandItem Prepare(HexCellRuntime targetCell, OptionClass options = null)
         {
             if (!canExecute.Value) return null;
-            var d = MapDefiners.HexMetrics.HexDistance(ww.location.getCubeCoordinates(), targetCell.getCubeCoordinates());
+            var d = MapDefiners.HexMetrics.HexDistance(unitData.location.getCubeCoordinates(), targetCell.getCubeCoordinates());
             if (d == 0 || d > MaxDistanceForStep) return null;
-            var cells = HexGridManagerRuntime.Instance.GetLineCells(ww.location, targetCell);
+            var cells = HexGridManagerRuntime.Instance.GetLineCells(unitData.location, targetCell);
             if (cells.Count == 0) return null;
             return new CommandItem()
             {
@@ -75,13 +75,13 @@ namespace Assets.Scripts.UnitCommands
 
         public override List<HexCellRuntime> GetPossibleCells(int commandScore = -1)
         {
-            if (ww.commandItem != null) return new List<HexCellRuntime>();
-            var cells = GameMapController.GetCellsInCubeRange(ww.location, MaxDistanceForStep);
+            if (unitData.commandItem != null) return new List<HexCellRuntime>();
+            var cells = GameMapController.GetCellsInCubeRange(unitData.location, MaxDistanceForStep);
             var result = new List<HexCellRuntime>();
             foreach (var c in cells)
             {
-                if (!c.isOK() || c == ww.location) continue;
-                if (MapDefiners.HexMetrics.HexDistance(ww.location.getCubeCoordinates(), c.getCubeCoordinates())
+                if (!c.isOK() || c == unitData.location) continue;
+                if (MapDefiners.HexMetrics.HexDistance(unitData.location.getCubeCoordinates(), c.getCubeCoordinates())
                     * CostPerCell + commandScore <= ServerSettings.Instance.maxCostPerMove.Value)
                     result.Add(c);
             }
@@ -95,7 +95,7 @@ namespace Assets.Scripts.UnitCommands
             _activeWay = way;
             _attacksDone = 0;
 
-            ww.DeclareCharges(this, maxAttacksForActiveStep);
+            unitData.DeclareCharges(this, maxAttacksForActiveStep);
 
             // Ищем башню; если её нет, вращаем весь юнит.
             Transform activeWeapon = transform.Find("tower");
@@ -105,7 +105,7 @@ namespace Assets.Scripts.UnitCommands
             // Следующие повороты делает ShotRoutine к конкретной цели.
             yield return StartCoroutine(RotateTurretSmoothly(activeWeapon, way.Last().transform.position, turretRotationSpeed));
 
-            ww.RunAnimation(animationName);
+            unitData.RunAnimation(animationName);
 
             while (ServerGameManager.ExecuteMode.Value && _attacksDone < maxAttacksForActiveStep)
             {
@@ -120,11 +120,11 @@ namespace Assets.Scripts.UnitCommands
                 foreach (var c in _activeWay)
                 {
                     if (c == null || c.unitData == null) continue;
-                    if (!c.isVisibleForPlayer(ww.getPlayerInfo())) continue;
+                    if (!c.isVisibleForPlayer(unitData.getPlayerInfo())) continue;
                     var targetUnit = c.unitData;
-                    if (targetUnit == ww) continue;
+                    if (targetUnit == unitData) continue;
                     if (!ServerSettings.Instance.UnitsFriendlyFire.Value
-                        && targetUnit.getPlayerTeam() == ww.getPlayerTeam()) continue;
+                        && targetUnit.getPlayerTeam() == unitData.getPlayerTeam()) continue;
                     cell = c;
                     break;
                 }
@@ -135,7 +135,7 @@ namespace Assets.Scripts.UnitCommands
                     yield return new WaitForSeconds(checkInterval);
             }
 
-            ww.PauseAnimation();
+            unitData.PauseAnimation();
             _activeWay = null;
             _attackCoroutine = null;
         }
@@ -154,16 +154,16 @@ namespace Assets.Scripts.UnitCommands
             while (ServerGameManager.isExecuteMode() && _attacksDone < maxAttacksForActiveStep)
             {
                 // Стоп-границы: смерть, дисфункция, цель невидима, цель — союзник, выстрелы кончились.
-                if (ww.isDead() || ww.DisfunctionalUnit) yield break;
-                if (!targetCell.isVisibleForPlayer(ww.getPlayerInfo())) yield break;
+                if (unitData.isDead() || unitData.DisfunctionalUnit) yield break;
+                if (!targetCell.isVisibleForPlayer(unitData.getPlayerInfo())) yield break;
 
                 var targetUnit = targetCell.unitData;
-                if (targetUnit == null || targetUnit == ww) yield break;
+                if (targetUnit == null || targetUnit == unitData) yield break;
                 if (!ServerSettings.Instance.UnitsFriendlyFire.Value
-                    && targetUnit.getPlayerTeam() == ww.getPlayerTeam()) yield break;
+                    && targetUnit.getPlayerTeam() == unitData.getPlayerTeam()) yield break;
 
                 _attacksDone++;
-                ww.SpendCharge(this);
+                unitData.SpendCharge(this);
 
                 yield return StartCoroutine(RotateTurretSmoothly(weapon, targetCell.transform.position, turretRotationSpeed));
 
@@ -178,7 +178,7 @@ namespace Assets.Scripts.UnitCommands
         {
             if (!IsServer) return;
 
-            MatchRecorder.RecordShot(ww, targetCell, atkPower, GetType().Name);
+            MatchRecorder.RecordShot(unitData, targetCell, atkPower, GetType().Name);
 
             if (shootEffect != null)
             {
@@ -188,13 +188,13 @@ namespace Assets.Scripts.UnitCommands
 
             var bullet = Instantiate(projectile, firePointPos, rotation);
             var pr = bullet.GetComponent<Projectile>();
-            pr.launchedUnit = ww;
+            pr.launchedUnit = unitData;
             pr.targetPosition = targetPosition;
             pr.shotType = Projectile.ShootType.Direct;
             pr.speed = projectileSpeed;
             pr.attackPower = atkPower;
             pr.groupModify = AttackGroupModify;
-            pr.playerOwner = ww.getPlayerInfo();
+            pr.playerOwner = unitData.getPlayerInfo();
 
             bullet.gameObject.layer = LayerMask.NameToLayer("EffectsLayer");
             Physics.IgnoreCollision(bullet.GetComponent<Collider>(), gameObject.GetComponent<Collider>());
@@ -216,7 +216,7 @@ namespace Assets.Scripts.UnitCommands
             foreach (var cell in recentCommandItem.way)
                 cell.SetSelectionHighlight(true);
 
-            var posPath = new List<HexCellRuntime> { ww.location };
+            var posPath = new List<HexCellRuntime> { unitData.location };
             posPath.AddRange(recentCommandItem.way);
             DrawPathLine(posPath, PlanColor(0.6f));
         }
@@ -261,7 +261,7 @@ namespace Assets.Scripts.UnitCommands
         {
             _activeWay = null;
             _attackCoroutine = null;
-            ww.PauseAnimation();
+            unitData.PauseAnimation();
         }
     }
 }

@@ -64,10 +64,10 @@ namespace Assets.Scripts.UnitCommands
             
             // Проверяем, что у юнита есть commandItem и way не null
             List<HexCellRuntime> way = null;
-            if (ww.commandItem != null && ww.commandItem.way != null)
+            if (unitData.commandItem != null && unitData.commandItem.way != null)
             {
                 // Копируем список, чтобы не модифицировать оригинал
-                way = new List<HexCellRuntime>(ww.commandItem.way);
+                way = new List<HexCellRuntime>(unitData.commandItem.way);
                 
                 // Добавляем targetCell, если он в пределах CanAttackNeighboorCells от первой цели и ещё не выбран
                 int distance = HexMetrics.HexDistance(way[0].getCubeCoordinates(), targetCell.getCubeCoordinates());
@@ -111,7 +111,7 @@ namespace Assets.Scripts.UnitCommands
                 return 0;
 
             // Начинаем с расстояния от юнита до первой цели
-            int totalCost = HexMetrics.HexDistance(ww.location.getCubeCoordinates(), way[0].getCubeCoordinates()) * CostPerCell;
+            int totalCost = HexMetrics.HexDistance(unitData.location.getCubeCoordinates(), way[0].getCubeCoordinates()) * CostPerCell;
             
             // Добавляем расстояния между остальными целями
             for (int i = 1; i < way.Count; i++)
@@ -157,23 +157,23 @@ namespace Assets.Scripts.UnitCommands
             attackTargetCells = way;
 
             MatchRecorder.RecordEvent("rocket_launch", new Dictionary<string, object> {
-                { "unit", MatchSnapshot.UnitRef(ww) },
+                { "unit", MatchSnapshot.UnitRef(unitData) },
                 { "targets", MatchSnapshot.Cells(attackTargetCells) },
                 { "power", attackPower },
             });
 
             // Выполняем ракетную атаку для каждой цели
-            ww.DeclareCharges(this, attackTargetCells.Count);
-            int allowed = ww.ChargesLeft(this);
+            unitData.DeclareCharges(this, attackTargetCells.Count);
+            int allowed = unitData.ChargesLeft(this);
             if (allowed < 0 || allowed > attackTargetCells.Count) allowed = attackTargetCells.Count;
             attackTargetCells = attackTargetCells.GetRange(0, allowed);   // ракеты падают только туда, куда их запустили
             for (int i = 0; i < allowed; i++)
             {
                 // Юнит выведен из строя — прекращаем атаку
-                if (ww.DisfunctionalUnit)
+                if (unitData.DisfunctionalUnit)
                     yield break;
                 var targetCell = way[i];
-                ww.SpendCharge(this);
+                unitData.SpendCharge(this);
                 if (targetCell == null)
                 {
                     yield return new WaitForSeconds(1f);
@@ -305,7 +305,7 @@ namespace Assets.Scripts.UnitCommands
             Debug.Log("Rocket hit at cell: " + cell.OffsetCoordinates.ToString());
 
             // Лог снаряда (тумбл + реплей)
-            MatchRecorder.RecordShot(ww, cell, attackPower, GetType().Name);
+            MatchRecorder.RecordShot(unitData, cell, attackPower, GetType().Name);
 
             if (explosureEffect)
             {
@@ -316,7 +316,7 @@ namespace Assets.Scripts.UnitCommands
 
             if (cell.unitData != null)
                 // attack the target
-                cell.unitData.ChangeHealth(-attackPower, ww.getPlayerInfo(), AttackGroupModify, "rocket", ww);
+                cell.unitData.ChangeHealth(-attackPower, unitData.getPlayerInfo(), AttackGroupModify, "rocket", unitData);
 
             yield return new WaitForNetworkTick();
 
@@ -336,13 +336,13 @@ namespace Assets.Scripts.UnitCommands
             List<HexCellRuntime> possibleCells = new List<HexCellRuntime>();
 
             // Если команда уже создана, доступные клетки - только в диапазоне CanAttackNeighboorCells от первой цели
-            if (ww.commandItem != null && ww.commandItem.way != null)
+            if (unitData.commandItem != null && unitData.commandItem.way != null)
             {
-                if(ww.commandItem.way.Count >= maxAttacksForActiveStep)
+                if(unitData.commandItem.way.Count >= maxAttacksForActiveStep)
                     return new List<HexCellRuntime>();
 
                 // Берем клетки, которые находятся в пределах CanAttackNeighboorCells от первой цели
-                cellsInRange = new List<HexCellRuntime>(GameMapController.GetCellsInCubeRange(new List<HexCellRuntime>(ww.commandItem.way)[0], CanAttackNeighboorCells));
+                cellsInRange = new List<HexCellRuntime>(GameMapController.GetCellsInCubeRange(new List<HexCellRuntime>(unitData.commandItem.way)[0], CanAttackNeighboorCells));
             }
             else
             {
@@ -353,10 +353,10 @@ namespace Assets.Scripts.UnitCommands
             // Подсчитываем количество существующих targets и берем первый target для нового path
             int commandItemWayCount = 0;
             HexCellRuntime commandItemFirstTarget = null;
-            if (ww.commandItem != null && ww.commandItem.way != null && ww.commandItem.way.Count > 0)
+            if (unitData.commandItem != null && unitData.commandItem.way != null && unitData.commandItem.way.Count > 0)
             {
-                commandItemWayCount = ww.commandItem.way.Count; // Если команда уже создана, важно только как изменится количество
-                commandItemFirstTarget = ww.commandItem.way[0]; // Берем первый target для нового path
+                commandItemWayCount = unitData.commandItem.way.Count; // Если команда уже создана, важно только как изменится количество
+                commandItemFirstTarget = unitData.commandItem.way[0]; // Берем первый target для нового path
             }
 
             // Фильтруем клетки по условиям
@@ -367,12 +367,12 @@ namespace Assets.Scripts.UnitCommands
                     continue;
 
                 // Исключаем позицию самого юнита с его ячейки
-                if (hexCell == ww.location)
+                if (hexCell == unitData.location)
                     continue;
 
                 // Используем первый path как от юнита (если команда не создана), так и от первого target (если команда создана)
                 int cellCost = commandItemFirstTarget == null 
-                    ? HexMetrics.HexDistance(ww.location.getCubeCoordinates(), hexCell.getCubeCoordinates()) * CostPerCell
+                    ? HexMetrics.HexDistance(unitData.location.getCubeCoordinates(), hexCell.getCubeCoordinates()) * CostPerCell
                     : HexMetrics.HexDistance(commandItemFirstTarget.getCubeCoordinates(), hexCell.getCubeCoordinates());
                 if (commandItemWayCount > 0)
                 {
@@ -409,14 +409,14 @@ namespace Assets.Scripts.UnitCommands
                 VisualizeBallisticTrajectory(firePoint.transform.position, targetCell.getWorldCoordCenter(), lineColor);
             else
                 // Иначе используем позицию юнита
-                VisualizeBallisticTrajectory(ww.location.getWorldCoordCenter(), targetCell.getWorldCoordCenter(), lineColor);
+                VisualizeBallisticTrajectory(unitData.location.getWorldCoordCenter(), targetCell.getWorldCoordCenter(), lineColor);
         }
 
         public override void VisualisationHide()
         {
             base.VisualisationHide();
             var item = VisualisedCommand;
-            if (ww == null || item == null || item.way == null)
+            if (unitData == null || item == null || item.way == null)
                 return;
             // Убираем подсветку с целей
             foreach (var cell in item.way)
@@ -471,7 +471,7 @@ namespace Assets.Scripts.UnitCommands
             lineRenderer.SetPositions(positions);
 
             // Подсвечиваем все клетки пути (их цели будут обстреляны)
-            foreach (var cell in ww.commandItem.way)
+            foreach (var cell in unitData.commandItem.way)
             {
                 cell.SetSelectionHighlight(true);
             }

@@ -71,7 +71,7 @@ namespace Assets.Scripts.UnitCommands
 
         public override CommandItem Prepare(HexCellRuntime targetCell, OptionClass options = null)
         {
-            int dist = HexMetrics.HexDistance(ww.location.getCubeCoordinates(), targetCell.getCubeCoordinates());
+            int dist = HexMetrics.HexDistance(unitData.location.getCubeCoordinates(), targetCell.getCubeCoordinates());
             if (dist <= MaxDistanceForStep)
             {
                 return new CommandItem()
@@ -90,12 +90,12 @@ namespace Assets.Scripts.UnitCommands
         public override int CalculateCost(List<HexCellRuntime> way, HexCellRuntime targetCell = null)
         {
             if (way == null || way.Count == 0) return FixCost;
-            return HexMetrics.HexDistance(ww.location.getCubeCoordinates(), way.Last().getCubeCoordinates()) * CostPerCell + FixCost;
+            return HexMetrics.HexDistance(unitData.location.getCubeCoordinates(), way.Last().getCubeCoordinates()) * CostPerCell + FixCost;
         }
 
         // сумма расстояний от юнита до клеток: так считают Prepare выстрелов по нескольким клеткам
         protected int DistanceSum(List<HexCellRuntime> way) =>
-            way == null ? 0 : way.Sum(c => HexMetrics.HexDistance(ww.location.getCubeCoordinates(), c.getCubeCoordinates()));
+            way == null ? 0 : way.Sum(c => HexMetrics.HexDistance(unitData.location.getCubeCoordinates(), c.getCubeCoordinates()));
 
         /// <summary>
         /// Точка турели юнита: позиция tower (оружия), а без неё — позиция юнита + 1.5 вверх.
@@ -103,9 +103,9 @@ namespace Assets.Scripts.UnitCommands
         /// </summary>
         public virtual Vector3 getWeaponPos()
         {
-            if (ww.tower == null)
-                return ww.transform.position + Vector3.up * 1.5f;
-            return ww.tower.transform.position;
+            if (unitData.tower == null)
+                return unitData.transform.position + Vector3.up * 1.5f;
+            return unitData.tower.transform.position;
         }
 
         public HexCellRuntime GetAutoTarget()
@@ -113,10 +113,10 @@ namespace Assets.Scripts.UnitCommands
             // Проверяем, что приоритетная цель ещё жива, видима и досягаема
             if (priorityUnitToAttack != null)
             {
-                if(!(priorityUnitToAttack.isDead() || !priorityUnitToAttack.location.isVisibleForTeam(ww.getPlayerTeam())))
+                if(!(priorityUnitToAttack.isDead() || !priorityUnitToAttack.location.isVisibleForTeam(unitData.getPlayerTeam())))
                 {
-                    int distance = HexMetrics.HexDistance(ww.location.getCubeCoordinates(), priorityUnitToAttack.location.getCubeCoordinates());
-                    if (distance > 0 && distance <= MaxDistanceForStep && UnitCommand.RaycastToUnit(getWeaponPos(), priorityUnitToAttack, ww))
+                    int distance = HexMetrics.HexDistance(unitData.location.getCubeCoordinates(), priorityUnitToAttack.location.getCubeCoordinates());
+                    if (distance > 0 && distance <= MaxDistanceForStep && UnitCommand.RaycastToUnit(getWeaponPos(), priorityUnitToAttack, unitData))
                     {
                         return priorityUnitToAttack.location;
                     }
@@ -128,7 +128,7 @@ namespace Assets.Scripts.UnitCommands
             // найдем ближайшего врага важного
             if (priorityUnitToAttack == null)
             {
-                var unitsAtRange = GameMapController.GetEnemyUnitsAtVisibleDistance(ww.location, MaxDistanceForStep, ww.getPlayerTeam());
+                var unitsAtRange = GameMapController.GetEnemyUnitsAtVisibleDistance(unitData.location, MaxDistanceForStep, unitData.getPlayerTeam());
                 if (unitsAtRange.Count > 0)
                 {
                     foreach (var uref in unitsAtRange)
@@ -139,12 +139,12 @@ namespace Assets.Scripts.UnitCommands
                             continue;
                         if (priorityUnitToAttack == null)
                         {
-                            if (UnitCommand.RaycastToUnit(getWeaponPos(), uref, ww))
+                            if (UnitCommand.RaycastToUnit(getWeaponPos(), uref, unitData))
                                 priorityUnitToAttack = uref;
                         }
-                        else if(HexMetrics.HexDistance(ww.location.getCubeCoordinates(), priorityUnitToAttack.location.getCubeCoordinates())
-                            > HexMetrics.HexDistance(ww.location.getCubeCoordinates(), uref.location.getCubeCoordinates()) )
-                            if (UnitCommand.RaycastToUnit(getWeaponPos(), uref, ww))
+                        else if(HexMetrics.HexDistance(unitData.location.getCubeCoordinates(), priorityUnitToAttack.location.getCubeCoordinates())
+                            > HexMetrics.HexDistance(unitData.location.getCubeCoordinates(), uref.location.getCubeCoordinates()) )
+                            if (UnitCommand.RaycastToUnit(getWeaponPos(), uref, unitData))
                                 priorityUnitToAttack = uref;
                     }
                     if (priorityUnitToAttack != null)
@@ -178,8 +178,8 @@ namespace Assets.Scripts.UnitCommands
 
             // Объявляем заряды на ход: при повторном запуске в том же ходу
             // используются только оставшиеся.
-            ww.DeclareCharges(this, ChargesPerTurn(passive));
-            int allowed = ww.ChargesLeft(this);
+            unitData.DeclareCharges(this, ChargesPerTurn(passive));
+            int allowed = unitData.ChargesLeft(this);
             if (allowed < 0) allowed = ChargesPerTurn(passive);
 
             // В пассивном режиме атакуем только пока идёт фаза исполнения.
@@ -187,7 +187,7 @@ namespace Assets.Scripts.UnitCommands
             while (i < allowed && (!passive || ServerGameManager.isExecuteMode()))
             {
                 i++;
-                ww.SpendCharge(this);
+                unitData.SpendCharge(this);
                 if (passive)
                 {
                     // auto search target
@@ -200,19 +200,19 @@ namespace Assets.Scripts.UnitCommands
                 }
 
                 // повернуть турель и стрелять
-                Transform weapon = ww.tower != null ? ww.tower : ww.transform;
+                Transform weapon = unitData.tower != null ? unitData.tower : unitData.transform;
                 yield return StartCoroutine(RotateTurretSmoothly(weapon, cellToAttack.transform.position, turretRotationSpeed));
                 int shootQnt = 0;
-                ww.RunAnimation(animationName);
+                unitData.RunAnimation(animationName);
 
                 // Выстрелы очереди
                 while (shootQnt < attackQueue && ServerGameManager.isExecuteMode())
                 {
                     // остановить стрельбу если юнит мертвый
-                    if (ww.isDead())
+                    if (unitData.isDead())
                         yield break;
                     // остановить стрельбу если юнит выведен из строя
-                    if (ww.DisfunctionalUnit)
+                    if (unitData.DisfunctionalUnit)
                         yield break;
                     int shotIndex = shootQnt++;
                     Vector3 aimPoint = cellToAttack.transform.position + new Vector3(0, 9f, 0);
@@ -230,32 +230,32 @@ namespace Assets.Scripts.UnitCommands
                 }
 
                 if (!keepAnimationBetweenQueues)
-                    ww.PauseAnimation();
+                    unitData.PauseAnimation();
                 yield return new WaitForSeconds(queueDelay);
             }
 
             // Останавливаем анимацию, сохранённую между очередями
             if (keepAnimationBetweenQueues)
-                ww.PauseAnimation();
+                unitData.PauseAnimation();
 
         }
 
         public override List<HexCellRuntime> GetPossibleCells(int commandScore = -1)
         {
-            if (ww.commandItem != null)
+            if (unitData.commandItem != null)
                 return new List<HexCellRuntime>();
 
-            var allCells = GameMapController.GetCellsInCubeRange(ww.location, MaxDistanceForStep);
+            var allCells = GameMapController.GetCellsInCubeRange(unitData.location, MaxDistanceForStep);
             var result = new List<HexCellRuntime>();
 
             foreach (var cell in allCells)
             {
                 if (!cell.isOK())
                     continue;
-                if (cell == ww.location)
+                if (cell == unitData.location)
                     continue;
                 // учёт дистанции (стоимости) для атаки
-                int cost = HexMetrics.HexDistance(ww.location.getCubeCoordinates(), cell.getCubeCoordinates()) * CostPerCell + FixCost;
+                int cost = HexMetrics.HexDistance(unitData.location.getCubeCoordinates(), cell.getCubeCoordinates()) * CostPerCell + FixCost;
                 if (cost + commandScore > ServerSettings.Instance.maxCostPerMove.Value)
                     continue;
 
@@ -281,12 +281,12 @@ namespace Assets.Scripts.UnitCommands
             // Рисуем линию ведомого пути
             var item = VisualisedCommand;
             if (item?.way != null && item.way.Count > 0)
-                DrawPathLine(new List<HexCellRuntime>() { ww.location, item.way.Last() }, PlanColor());
+                DrawPathLine(new List<HexCellRuntime>() { unitData.location, item.way.Last() }, PlanColor());
         }
 
         public IEnumerator AimWeaponAt(Vector3 targetPosition)
         {
-            Transform weapon = ww.tower != null ? ww.tower : ww.transform;
+            Transform weapon = unitData.tower != null ? unitData.tower : unitData.transform;
             yield return RotateTurretSmoothly(weapon, targetPosition, turretRotationSpeed);
         }
 
@@ -335,7 +335,7 @@ namespace Assets.Scripts.UnitCommands
                 return;
 
             // Лог снаряда
-            MatchRecorder.RecordShot(ww, targetCell, attackPower, GetType().Name);
+            MatchRecorder.RecordShot(unitData, targetCell, attackPower, GetType().Name);
 
             if (shootEffect != null)
             {
@@ -345,13 +345,13 @@ namespace Assets.Scripts.UnitCommands
 
             GameObject proj = Instantiate(projectile, firePointPos, rotation);
             var projectileData = proj.GetComponent<Projectile>();
-            projectileData.launchedUnit = ww; 
+            projectileData.launchedUnit = unitData; 
             projectileData.targetPosition = targetPosistion;
             projectileData.shotType = Projectile.ShootType.Direct;
             projectileData.speed = projectileSpeed;
             projectileData.attackPower = attackPower;
             projectileData.groupModify = AttackGroupModify;
-            projectileData.playerOwner = ww.getPlayerInfo(); // Устанавливаем владельца снаряда для защиты от дружественного огня
+            projectileData.playerOwner = unitData.getPlayerInfo(); // Устанавливаем владельца снаряда для защиты от дружественного огня
             proj.layer = LayerMask.NameToLayer("EffectsLayer");
 
             // Урон только по цели выстрела, не по проходящим юнитам
@@ -361,7 +361,7 @@ namespace Assets.Scripts.UnitCommands
                 float flightTime = Vector3.Distance(firePointPos, targetPosistion) / Mathf.Max(projectileSpeed, 1f);
                 if (attackPower > 0f)
                     ServerGameManager.Instance.StartCoroutine(
-                        DealDamageAfterFlight(ww, targetCell, flightTime, attackPower, AttackGroupModify));
+                        DealDamageAfterFlight(unitData, targetCell, flightTime, attackPower, AttackGroupModify));
             }
             else
             {
@@ -396,7 +396,7 @@ namespace Assets.Scripts.UnitCommands
 
         public override void ForceStopExecute()
         {
-            ww.PauseAnimation();
+            unitData.PauseAnimation();
         }
 
     }

@@ -41,7 +41,7 @@ namespace Assets.Scripts.UnitCommands
 
             if (firePointLeft == null && firePointRight == null)
             {
-                Debug.LogWarning($"AttackTwinGuns: у юнита {(ww != null ? ww.unitName : gameObject.name)} " +
+                Debug.LogWarning($"AttackTwinGuns: у юнита {(unitData != null ? unitData.unitName : gameObject.name)} " +
                                  $"не найдены дула ({firePointLeftName} / {firePointRightName}), стреляем из общей точки");
             }
         }
@@ -49,7 +49,7 @@ namespace Assets.Scripts.UnitCommands
         protected override IEnumerator RotateTurretSmoothly(Transform weapon, Vector3 targetPosition, float rotationSpeed = 20f)
         {
             // Корпус машины и режим без aimOverAnimation — как у базового класса
-            if (!aimOverAnimation || weapon == null || weapon == ww.transform)
+            if (!aimOverAnimation || weapon == null || weapon == unitData.transform)
             {
                 yield return base.RotateTurretSmoothly(weapon, targetPosition, rotationSpeed);
                 yield break;
@@ -57,7 +57,7 @@ namespace Assets.Scripts.UnitCommands
 
             Vector3 toTarget = targetPosition - weapon.position;
             toTarget.y = 0f;
-            Vector3 chassisForward = ww.transform.forward;
+            Vector3 chassisForward = unitData.transform.forward;
             chassisForward.y = 0f;
             if (toTarget.sqrMagnitude < 0.0001f || chassisForward.sqrMagnitude < 0.0001f)
             {

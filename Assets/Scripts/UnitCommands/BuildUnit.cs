@@ -28,7 +28,7 @@ namespace Assets.Scripts.UnitCommands
         }
         public override IEnumerator Execute(List<HexCellRuntime> way, OptionClass options = null)
         {
-            Debug.Log(Time.time + " CreateUnit couroutine started. wayLength: " + way.Count + " objLocation: " + ww.location);
+            Debug.Log(Time.time + " CreateUnit couroutine started. wayLength: " + way.Count + " objLocation: " + unitData.location);
 
             if (way.Count > 2)
             {
@@ -36,9 +36,9 @@ namespace Assets.Scripts.UnitCommands
                 yield return moveCommand.Execute(movePoints);
             }
 
-            if (!HexGridManagerRuntime.Instance.GetNeighbors(ww.location).Contains(way.Last()))
+            if (!HexGridManagerRuntime.Instance.GetNeighbors(unitData.location).Contains(way.Last()))
             {
-                Debug.Log(Time.time + " CreateUnit couroutine stopped. unit.location: " + ww.location + " way.Last(): " + way.Last().OffsetCoordinates + " possible collision");
+                Debug.Log(Time.time + " CreateUnit couroutine stopped. unit.location: " + unitData.location + " way.Last(): " + way.Last().OffsetCoordinates + " possible collision");
                 yield break;
             }
 
@@ -62,17 +62,17 @@ namespace Assets.Scripts.UnitCommands
                 unitTypeId = unitToBuildId,
                 location = finalCell.OffsetCoordinates
             };
-            var unit = Units.UnitManager.Instance.SpawnUnitOnHex(spec, ww.playerInfo.Value);
+            var unit = Units.UnitManager.Instance.SpawnUnitOnHex(spec, unitData.playerInfo.Value);
             if (unit == null)
             {
                 Debug.LogWarning(Time.time + " CreateUnit: не удалось построить юнита id " + unitToBuildId + " в клетке " + finalCell.OffsetCoordinates);
                 yield break;
             }
 
-            unit.SetStatsCreditTo(ww);
-            ww.BattleStats.unitsBuilt++;
+            unit.SetStatsCreditTo(unitData);
+            unitData.BattleStats.unitsBuilt++;
             MatchRecorder.RecordEvent("unit_built", new Dictionary<string, object> {
-                    { "builder", MatchSnapshot.UnitRef(ww) },
+                    { "builder", MatchSnapshot.UnitRef(unitData) },
                     { "unit", MatchSnapshot.UnitRef(unit) },
                     { "unit_type", unitToBuildId },
                     { "cell", finalCell.OffsetCoordinates },

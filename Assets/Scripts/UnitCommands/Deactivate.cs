@@ -77,9 +77,9 @@ namespace Assets.Scripts.UnitCommands
                 return cells;
             }
 
-            HexCellRuntime start = ww.location;
+            HexCellRuntime start = unitData.location;
             int stepsAlreadyUsed = 0;
-            CommandItem current = ww.commandItem;
+            CommandItem current = unitData.commandItem;
             if (current != null)
             {
                 // Продолжать можно только ход, спланированный этой же командой
@@ -155,7 +155,7 @@ namespace Assets.Scripts.UnitCommands
 
             // С зажатым Shift продолжаем ход, уже спланированный этой же командой;
             // иначе путь строится от текущей клетки машины.
-            CommandItem current = ww.commandItem;
+            CommandItem current = unitData.commandItem;
             List<HexCellRuntime> way;
             if (options != null && options.keyShiftPressed && current != null
                 && current.CommandType == this && current.way != null && current.way.Count > 0)
@@ -170,7 +170,7 @@ namespace Assets.Scripts.UnitCommands
             }
             else
             {
-                way = BuildSegment(ww.location, targetCell);
+                way = BuildSegment(unitData.location, targetCell);
                 if (way == null || way.Count == 0)
                 {
                     return null;
@@ -261,11 +261,11 @@ namespace Assets.Scripts.UnitCommands
                 return false;
             }
             // Свою клетку не деактивируем
-            if (cell == ww.location)
+            if (cell == unitData.location)
             {
                 return false;
             }
-            if (!cell.isVisibleForTeam(ww.getPlayerTeam()))
+            if (!cell.isVisibleForTeam(unitData.getPlayerTeam()))
             {
                 return false;
             }
@@ -288,19 +288,19 @@ namespace Assets.Scripts.UnitCommands
                 yield return moveCommand.Execute(way.Take(driven + 1).ToList());
             }
 
-            if (ww.isDead())
+            if (unitData.isDead())
             {
                 yield break;
             }
             // Если после проезда цель всё ещё вне радиуса — импульса не будет
-            int remaining = HexMetrics.HexDistance(ww.location.getCubeCoordinates(), targetCell.getCubeCoordinates());
+            int remaining = HexMetrics.HexDistance(unitData.location.getCubeCoordinates(), targetCell.getCubeCoordinates());
             if (remaining > MaxDistanceForStep)
             {
                 Debug.Log(
-                    $"[Deactivate] {ww.unitName}: после подъезда до цели {targetCell.OffsetCoordinates} " +
+                    $"[Deactivate] {unitData.unitName}: после подъезда до цели {targetCell.OffsetCoordinates} " +
                     $"осталось {remaining} клеток при радиусе действия {MaxDistanceForStep} — импульса не будет");
                 MatchRecorder.RecordEvent("deactivate_failed", new Dictionary<string, object> {
-                    { "unit", MatchSnapshot.UnitRef(ww) },
+                    { "unit", MatchSnapshot.UnitRef(unitData) },
                     { "target", targetCell.OffsetCoordinates },
                     { "distance", remaining },
                     { "reason", "out_of_range_after_move" },
@@ -308,7 +308,7 @@ namespace Assets.Scripts.UnitCommands
                 yield break;
             }
 
-            yield return ww.BeforeCommandExecute(this);
+            yield return unitData.BeforeCommandExecute(this);
 
             Vector3 dir = (targetCell.transform.position - transform.position).normalized;
             if (dir != Vector3.zero)
@@ -318,10 +318,10 @@ namespace Assets.Scripts.UnitCommands
 
             SpawnEffect(targetCell);
             Debug.Log(
-                $"[Deactivate] {ww.unitName} (команда {ww.getPlayerTeam()}, {ww.location.OffsetCoordinates}) " +
+                $"[Deactivate] {unitData.unitName} (команда {unitData.getPlayerTeam()}, {unitData.location.OffsetCoordinates}) " +
                 $"ставит зону деактивации на клетку {targetCell.OffsetCoordinates} до конца хода");
             MatchRecorder.RecordEvent("deactivate_zone", new Dictionary<string, object> {
-                    { "unit", MatchSnapshot.UnitRef(ww) },
+                    { "unit", MatchSnapshot.UnitRef(unitData) },
                     { "target", targetCell.OffsetCoordinates },
                 });
 
@@ -351,7 +351,7 @@ namespace Assets.Scripts.UnitCommands
         private bool TryApply(HexCellRuntime targetCell, bool delayed)
         {
             UnitData victim = targetCell.unitData;
-            if (victim == null || victim == ww || victim.isDead() || victim.IsDeactivated)
+            if (victim == null || victim == unitData || victim.isDead() || victim.IsDeactivated)
             {
                 return false;
             }
@@ -381,11 +381,11 @@ namespace Assets.Scripts.UnitCommands
                 : "";
             string how = delayed ? "вошёл в зону" : "накрыт импульсом";
             Debug.Log(
-                $"[Deactivate] {ww.unitName} (команда {ww.getPlayerTeam()}, {ww.location.OffsetCoordinates}) деактивировал " +
+                $"[Deactivate] {unitData.unitName} (команда {unitData.getPlayerTeam()}, {unitData.location.OffsetCoordinates}) деактивировал " +
                 $"{victim.unitName} (команда {victim.getPlayerTeam()}, {targetCell.OffsetCoordinates}, {how}) до конца хода: " +
                 $"сброшен приказ '{droppedCommand}', остановлено задач: {stoppedTasks}{pointNote}");
             MatchRecorder.RecordEvent("deactivate", new Dictionary<string, object> {
-                    { "unit", MatchSnapshot.UnitRef(ww) },
+                    { "unit", MatchSnapshot.UnitRef(unitData) },
                     { "target", targetCell.OffsetCoordinates },
                     { "target_unit", MatchSnapshot.UnitRef(victim) },
                     { "delayed", delayed },
@@ -403,7 +403,7 @@ namespace Assets.Scripts.UnitCommands
             {
                 return;
             }
-            PlayerInfo actor = ww.getPlayerInfo();
+            PlayerInfo actor = unitData.getPlayerInfo();
             PlayerInfo victimOwner = victim.getPlayerInfo();
             GameLog.GameLogger.GameLogEventDto dto = new GameLog.GameLogger.GameLogEventDto
             {
@@ -428,7 +428,7 @@ namespace Assets.Scripts.UnitCommands
         {
             if (deactivateEffect == null)
             {
-                Debug.LogWarning($"[Deactivate] {ww.unitName}: на команде не задан deactivateEffect — эффект не показан");
+                Debug.LogWarning($"[Deactivate] {unitData.unitName}: на команде не задан deactivateEffect — эффект не показан");
                 return;
             }
             vfx = Instantiate(deactivateEffect, targetCell.transform.position, Quaternion.identity);
@@ -438,7 +438,7 @@ namespace Assets.Scripts.UnitCommands
             if (netObj != null)
             {
                 netObj.location = targetCell;
-                netObj.playerOwner = ww.getPlayerInfo();
+                netObj.playerOwner = unitData.getPlayerInfo();
                 netObj.AlwaysVisible = true;
             }
             else
@@ -449,7 +449,7 @@ namespace Assets.Scripts.UnitCommands
             NetworkObject networkObject = vfx.GetComponent<NetworkObject>();
             if (networkObject != null)
             {
-                networkObject.SpawnWithOwnership(ww.getPlayerInfo().ClientId);
+                networkObject.SpawnWithOwnership(unitData.getPlayerInfo().ClientId);
             }
             else
             {
@@ -495,7 +495,7 @@ namespace Assets.Scripts.UnitCommands
             List<HexCellRuntime> way = new List<HexCellRuntime>(item.way);
             if (way.Count < 2)
             {
-                way.Insert(0, ww.location);
+                way.Insert(0, unitData.location);
             }
             DrawPathLine(way, PlanColor(0.5f));
         }

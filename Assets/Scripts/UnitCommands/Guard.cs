@@ -33,7 +33,7 @@ namespace Assets.Scripts.UnitCommands
         // выставляет юниту признак охраны
         private void SetGuarding()
         {
-            if (!ww.unitTags.Contains("Guarding")) ww.unitTags.Add("Guarding");
+            if (!unitData.unitTags.Contains("Guarding")) unitData.unitTags.Add("Guarding");
         }
 
         // возвращает спрайт иконки команды, перекрашенный в белый, с сохранённой альфой (ленивое создание)
@@ -65,13 +65,13 @@ namespace Assets.Scripts.UnitCommands
 
             // иконка дочерняя юниту; масштаб родителя гасим делением
             iconObject = new GameObject("GuardIcon");
-            iconObject.transform.SetParent(ww.transform, false);
-            Vector3 parentScale = ww.transform.lossyScale;
+            iconObject.transform.SetParent(unitData.transform, false);
+            Vector3 parentScale = unitData.transform.lossyScale;
             iconObject.transform.localScale = new Vector3(
                 iconScale / Mathf.Max(parentScale.x, 0.0001f),
                 iconScale / Mathf.Max(parentScale.y, 0.0001f),
                 iconScale / Mathf.Max(parentScale.z, 0.0001f));
-            iconObject.transform.position = ww.transform.position + Vector3.up * iconHeight;
+            iconObject.transform.position = unitData.transform.position + Vector3.up * iconHeight;
 
             // белый спрайт + материал обычного спрайта, цвет — от игрока
             SpriteRenderer sr = iconObject.AddComponent<SpriteRenderer>();
@@ -116,7 +116,7 @@ namespace Assets.Scripts.UnitCommands
         // выполняет команду: юнит встаёт в охрану
         public override IEnumerator Execute(List<HexCellRuntime> way, OptionClass options = null)
         {
-            Debug.Log("Guard command executed for unit " + ww.unitName);
+            Debug.Log("Guard command executed for unit " + unitData.unitName);
             SetGuarding();
             yield break;
         }
@@ -124,7 +124,7 @@ namespace Assets.Scripts.UnitCommands
         // снимает охрану, если она не включена по умолчанию
         public override void ForceStopExecute()
         {
-            if (!ByDefaultEnabled && ww.unitTags.Contains("Guarding")) ww.unitTags.Remove("Guarding");
+            if (!ByDefaultEnabled && unitData.unitTags.Contains("Guarding")) unitData.unitTags.Remove("Guarding");
         }
 
         public override Dictionary<string, string> GetCommandDetails()

@@ -32,7 +32,7 @@ namespace Assets.Scripts.UnitCommands
             if (attackCommand == null)
                 attackCommand = GetComponent<AttackSimple>();   // первая атака на юните
             if (attackCommand == null)
-                Debug.LogError("GuardAxes: у юнита " + (ww != null ? ww.unitName : gameObject.name) + " нет команды атаки, охранять оси нечем");
+                Debug.LogError("GuardAxes: у юнита " + (unitData != null ? unitData.unitName : gameObject.name) + " нет команды атаки, охранять оси нечем");
         }
 
         // целевых клеток у команды нет
@@ -58,11 +58,11 @@ namespace Assets.Scripts.UnitCommands
         {
             if (attackCommand == null) yield break;
 
-            ww.DeclareCharges(attackCommand, attackCommand.ChargesPerTurn(false));
-            while (ServerGameManager.isExecuteMode() && ww.ChargesLeft(attackCommand) != 0)
+            unitData.DeclareCharges(attackCommand, attackCommand.ChargesPerTurn(false));
+            while (ServerGameManager.isExecuteMode() && unitData.ChargesLeft(attackCommand) != 0)
             {
                 // погибший или выведенный из строя юнит больше не охраняет
-                if (ww.isDead() || ww.DisfunctionalUnit) break;
+                if (unitData.isDead() || unitData.DisfunctionalUnit) break;
 
                 HexCellRuntime targetCell = FindEnemyInZone();
                 if (targetCell == null)
@@ -89,9 +89,9 @@ namespace Assets.Scripts.UnitCommands
         HexCellRuntime FindEnemyInZone()
         {
             HexGridManagerRuntime grid = HexGridManagerRuntime.Instance;
-            if (grid == null || ww.location == null) return null;
+            if (grid == null || unitData.location == null) return null;
 
-            Vector3 origin = ww.location.getCubeCoordinates();
+            Vector3 origin = unitData.location.getCubeCoordinates();
             HexCellRuntime closest = null;
             int closestDistance = int.MaxValue;   // расстояние до ближайшей найденной цели
 
@@ -120,11 +120,11 @@ namespace Assets.Scripts.UnitCommands
         private bool IsValidTarget(HexCellRuntime cell)
         {
             Units.UnitData u = cell.unitData;
-            if (u == null || u == ww || u.isDead()) return false;
-            if (!cell.isVisibleForPlayer(ww.getPlayerInfo())) return false;
+            if (u == null || u == unitData || u.isDead()) return false;
+            if (!cell.isVisibleForPlayer(unitData.getPlayerInfo())) return false;
             if (u.getPlayerTeam() == 0) return false;
             if (u is Units.IsCapturable) return false;
-            if (u.getPlayerTeam() == ww.getPlayerTeam()) return false;
+            if (u.getPlayerTeam() == unitData.getPlayerTeam()) return false;
             return true;
         }
 
@@ -133,7 +133,7 @@ namespace Assets.Scripts.UnitCommands
         {
             List<HexCellRuntime> cellsInZone = new List<HexCellRuntime>();
             HexGridManagerRuntime grid = HexGridManagerRuntime.Instance;
-            if (originCell == null) originCell = ww.location;
+            if (originCell == null) originCell = unitData.location;
             if (grid == null || originCell == null) return cellsInZone;
 
             Vector3 origin = originCell.getCubeCoordinates();
@@ -185,7 +185,7 @@ namespace Assets.Scripts.UnitCommands
         {
             if (attackTask != null)
             {
-                if (ww != null) ww.StopTask(attackTask);   // останавливаем только свою задачу стрельбы
+                if (unitData != null) unitData.StopTask(attackTask);   // останавливаем только свою задачу стрельбы
                 attackTask = null;
             }
             if (attackCommand != null)

@@ -62,8 +62,8 @@ namespace Assets.Scripts.UnitCommands
         protected bool IsPassingAllyInCell(HexCellRuntime cell)
         {
             Assets.Scripts.Units.UnitData u = cell != null ? cell.unitData : null;
-            if (u == null || u == ww || u.isBuilding || u.isDead()) return false;
-            if (u.getPlayerTeam() != ww.getPlayerTeam()) return false;
+            if (u == null || u == unitData || u.isBuilding || u.isDead()) return false;
+            if (u.getPlayerTeam() != unitData.getPlayerTeam()) return false;
 
             if (!u.HasActiveTask()) return false;     // союзник ничего не выполняет
             CommandItem allyCommand = u.commandItem;
@@ -82,7 +82,7 @@ namespace Assets.Scripts.UnitCommands
             if (routeCellsLeft >= 0) routeCellsLeft--;
             MatchRecorder.RecordEvent("move_wait", new Dictionary<string, object>
             {
-                { "unit", MatchSnapshot.UnitRef(ww) },
+                { "unit", MatchSnapshot.UnitRef(unitData) },
                 { "cell", cell.OffsetCoordinates },
                 { "blocker", MatchSnapshot.UnitRef(cell.unitData) },
                 { "route_left", cellsLeft - 1 }
@@ -97,7 +97,7 @@ namespace Assets.Scripts.UnitCommands
             float waited = 0f;
             while (waited < waitDuration)
             {
-                if (ww.isDead() || cell.isFree()) yield break;
+                if (unitData.isDead() || cell.isFree()) yield break;
                 yield return new WaitForNetworkTick(1);
                 waited += tickDt;
             }
@@ -126,15 +126,15 @@ namespace Assets.Scripts.UnitCommands
             HexCellRuntime startCell;
             int pathCost = 0; //   затраты на уже запланированный путь
             int effectiveMaxDistance = MaxDistanceForStep;
-            if (ww.commandItem != null && ww.commandItem.way != null && ww.commandItem.way.Count > 0)
+            if (unitData.commandItem != null && unitData.commandItem.way != null && unitData.commandItem.way.Count > 0)
             {
-                startCell = ww.commandItem.way.Last();
-                pathCost = ww.commandItem.way.Count - 1;
+                startCell = unitData.commandItem.way.Last();
+                pathCost = unitData.commandItem.way.Count - 1;
                 effectiveMaxDistance = MaxDistanceForStep - pathCost;
             }
             else
             {
-                startCell = this.ww.location;
+                startCell = this.unitData.location;
             }
             if (!ServerSettings.Instance.withoutMoveLimit.Value)
             {
@@ -148,7 +148,7 @@ namespace Assets.Scripts.UnitCommands
             foreach (var cell in cellsInCubeRange)
             {
                 if (!cell.isOK()) continue; // пустые ячейки не подходят
-                if ((cell == ww.location)) continue; // текущая клетка юнита не подходит
+                if ((cell == unitData.location)) continue; // текущая клетка юнита не подходит
                 if (cell.slopeDirection != HexMetrics.EdgeDirection.None) continue;
 
                 if ((cell.unitData != null) && (cell.unitData.isBuilding) && (!(cell.unitData is UnitContainer))) continue; // для перемещения нельзя выбирать ячейки с зданиями, кроме контейнеров
@@ -171,15 +171,15 @@ namespace Assets.Scripts.UnitCommands
 
             if (!canExecute.Value) return null;
 
-            if ((options != null) && (options.keyShiftPressed) && (ww.commandItem != null) && (ww.commandItem.way != null))
+            if ((options != null) && (options.keyShiftPressed) && (unitData.commandItem != null) && (unitData.commandItem.way != null))
             {
-                way = new List<HexCellRuntime>(ww.commandItem.way);
-                List<HexCellRuntime> addedWay = BuildWay(ww.commandItem.way.Last(), targetCell);
+                way = new List<HexCellRuntime>(unitData.commandItem.way);
+                List<HexCellRuntime> addedWay = BuildWay(unitData.commandItem.way.Last(), targetCell);
                 way.AddRange(addedWay.Skip(1));
             }
             else
             {
-                way = BuildWay(ww.location, targetCell);
+                way = BuildWay(unitData.location, targetCell);
             }
 
             if (way.Count == 0)
@@ -211,7 +211,7 @@ namespace Assets.Scripts.UnitCommands
             if ((to.unitData != null) && (to.unitData.isBuilding))
             {
                 UnitContainer container = to.unitData as UnitContainer;
-                if ((container != null) && (container.canContainUnitTypes != null) && container.canContainUnitTypes.Contains(ww.unitID))
+                if ((container != null) && (container.canContainUnitTypes != null) && container.canContainUnitTypes.Contains(unitData.unitID))
                 {
                     return true;
                 }
@@ -220,7 +220,7 @@ namespace Assets.Scripts.UnitCommands
             else
             if (to.passability == MapDefiners.HexCell.CellPassability.InfantryOnly)
             {
-                if (ww is Assets.Scripts.Units.SoldierSquad)// пехотный отряд проходит и такие клетки
+                if (unitData is Assets.Scripts.Units.SoldierSquad)// пехотный отряд проходит и такие клетки
                 {
                     return true;
                 }
@@ -234,25 +234,25 @@ namespace Assets.Scripts.UnitCommands
             bool fastBreak = false;
             float tickDt = 1f / NetworkManager.NetworkConfig.TickRate;
 
-            if (ww != null)
+            if (unitData != null)
             {
-                ww.unitTags.Remove("Guarding");                                 // начав движение, юнит перестаёт охранять
+                unitData.unitTags.Remove("Guarding");                                 // начав движение, юнит перестаёт охранять
             }
 
             if ((options != null) && (options.delayBeforeStart > 0))
             {
                 yield return new WaitForSeconds(options.delayBeforeStart);
             }
-            ww.RunAnimation(animationName);
+            unitData.RunAnimation(animationName);
 
             int lastIndex = way.Count - 1;   // конец пути может укоротиться на лету при ожиданиях
             for (int i = 0; i <= lastIndex; i++)
             {
                 HexCellRuntime wayCell = way[i];
-                if (ww.isDead())
+                if (unitData.isDead())
                 {
-                    if (ww.location != null && ww.location.unitData == ww)           // погибший юнит освобождает клетку
-                        ww.location.unitData = null;
+                    if (unitData.location != null && unitData.location.unitData == unitData)           // погибший юнит освобождает клетку
+                        unitData.location.unitData = null;
                     yield break;
                 }
                 if (fastBreak) break;
@@ -260,7 +260,7 @@ namespace Assets.Scripts.UnitCommands
                 if (wayCell.unitData != null && wayCell.unitData.isBuilding && i == lastIndex)
                 {
                     UnitContainer container = wayCell.unitData as UnitContainer;
-                    if (container != null) container.AcceptUnitInContainer(ww);
+                    if (container != null) container.AcceptUnitInContainer(unitData);
                     yield break;
                 }   // конец пути в здании - юнит входит в контейнер
 
@@ -268,7 +268,7 @@ namespace Assets.Scripts.UnitCommands
                 while (!arrived && !fastBreak)
                 {
                     Vector3 startPosition = this.transform.position;
-                    Vector3 targetPosition = wayCell.transform.position + ww.ShiftInCell;
+                    Vector3 targetPosition = wayCell.transform.position + unitData.ShiftInCell;
                     float totalDistance = Vector3.Distance(startPosition, targetPosition);
                     float stepSpeed = ResolveStepSpeed(totalDistance);
 
@@ -286,14 +286,14 @@ namespace Assets.Scripts.UnitCommands
                             this.transform.rotation = Quaternion.Slerp(this.transform.rotation, lookRotation, rotationSpeed * tickDt);
                         } // Движение юнита
 
-                        if (!retreat && ww.location != wayCell && Vector3.Distance(startPosition, this.transform.position) >= totalDistance / 3f)
+                        if (!retreat && unitData.location != wayCell && Vector3.Distance(startPosition, this.transform.position) >= totalDistance / 3f)
                         {  // пройдя треть шага, юнит занимает следующую клетку
-                            if (!ww.changeCell(wayCell, false))
+                            if (!unitData.changeCell(wayCell, false))
                             {
                                 int cellsLeft = routeCellsLeft >= 0 ? routeCellsLeft : lastIndex - i + 1;
                                 waitAndRetry = TryTakeWaitTime(wayCell, cellsLeft); // ждать ли освобождения клетки
                                 retreat = true;
-                                targetPosition = ww.location.transform.position + ww.ShiftInCell;  // клетка занята - возвращаемся в свою
+                                targetPosition = unitData.location.transform.position + unitData.ShiftInCell;  // клетка занята - возвращаемся в свою
                             }
                         }
                         yield return new WaitForNetworkTick(1);
@@ -311,10 +311,10 @@ namespace Assets.Scripts.UnitCommands
                         do
                         {
                             yield return WaitForBusyCell(wayCell, totalDistance, tickDt);
-                            if (ww.isDead())
+                            if (unitData.isDead())
                             {
-                                if (ww.location != null && ww.location.unitData == ww)
-                                    ww.location.unitData = null;  
+                                if (unitData.location != null && unitData.location.unitData == unitData)
+                                    unitData.location.unitData = null;  
                                 yield break;
                             }
                             if (routeCellsLeft < 0) lastIndex -= TakePendingRouteCut();   // укорачиваем путь на время ожидания
@@ -331,7 +331,7 @@ namespace Assets.Scripts.UnitCommands
             }
 
             if (IdleAfterMove())
-                ww.RunAnimation("idle");
+                unitData.RunAnimation("idle");
         }
 
         // переводить ли юнит в idle после движения; наследник может вернуть false, чтобы не прерывать свою анимацию
@@ -344,8 +344,8 @@ namespace Assets.Scripts.UnitCommands
         private void AlignUnitToTerrain(float tickDt)
         {
             // позиции передних точек
-            Vector3 posLeft = ww.frontLeft.transform.position;
-            Vector3 posRight = ww.frontRight.transform.position;
+            Vector3 posLeft = unitData.frontLeft.transform.position;
+            Vector3 posRight = unitData.frontRight.transform.position;
 
             // высота террейна под точками
             float leftY = Terrain.activeTerrain.SampleHeight(posLeft);
@@ -359,9 +359,9 @@ namespace Assets.Scripts.UnitCommands
 
             // нормаль поверхности по третьей (задней) точке, если она есть
             Vector3 normal;
-            if (ww.backLeft != null)
+            if (unitData.backLeft != null)
             {
-                Vector3 posBack = ww.backLeft.transform.position;
+                Vector3 posBack = unitData.backLeft.transform.position;
                 float backY = Terrain.activeTerrain.SampleHeight(posBack);
                 posBack.y = backY;
 
@@ -395,7 +395,7 @@ namespace Assets.Scripts.UnitCommands
         // при принудительной остановке юнит переходит в idle
         public override void ForceStopExecute()
         {
-            ww.RunAnimation("idle");
+            unitData.RunAnimation("idle");
         }
     }
 }

@@ -39,7 +39,7 @@ namespace Assets.Scripts.UnitCommands
 			for (int i = 0; i <= lastIndex; i++)
 			{
 				HexCellRuntime cell = way[i];
-				if (cell == ww.location)
+				if (cell == unitData.location)
 				{
 					continue;
 				}
@@ -62,7 +62,7 @@ namespace Assets.Scripts.UnitCommands
 							attackTask = Spawn(attackCommand.Execute(new List<HexCellRuntime> { enemyCell }, attackOptions), TaskKind.Active, attackCommand, -1f, "move_and_attack", new List<HexCellRuntime> { enemyCell }, attackOptions);
 							attacked = true;
 						}
-						if (cell == ww.location)
+						if (cell == unitData.location)
 						{
 							continue;
 						}
@@ -71,7 +71,7 @@ namespace Assets.Scripts.UnitCommands
 					}
 					else //can't attack in move, send attack action to the enemy cell
 					{
-						if (UnitCommand.RaycastToUnit(attackCommand.getWeaponPos(), enemyCell.unitData, ww))
+						if (UnitCommand.RaycastToUnit(attackCommand.getWeaponPos(), enemyCell.unitData, unitData))
 						{
 							yield return attackCommand.Execute(new List<HexCellRuntime> { enemyCell }, new OptionClass { passiveMode = true });
 							yield break;
@@ -86,7 +86,7 @@ namespace Assets.Scripts.UnitCommands
 				// Drop the route cells this command will no longer cover.
 				lastIndex -= TakePendingRouteCut();
 			}
-			ww.RunAnimation("idle");
+			unitData.RunAnimation("idle");
 		}
 
 		// The attack keeps the unit on-site after the walk.

@@ -25,12 +25,12 @@ namespace Assets.Scripts.UnitCommands
         public override CommandItem Prepare(HexCellRuntime targetCell, OptionClass options = null)
         {
             List<HexCellRuntime> resultWay;
-            int unitDist = HexMetrics.HexDistance(ww.location.getCubeCoordinates(), targetCell.getCubeCoordinates());
+            int unitDist = HexMetrics.HexDistance(unitData.location.getCubeCoordinates(), targetCell.getCubeCoordinates());
             if (unitDist > MaxDistanceForStep) return null;
 
-            if (ww.commandItem != null && ww.commandItem.way != null)
+            if (unitData.commandItem != null && unitData.commandItem.way != null)
             {
-                resultWay = new List<HexCellRuntime>(ww.commandItem.way);
+                resultWay = new List<HexCellRuntime>(unitData.commandItem.way);
 
                 bool canInsert = false;
                 foreach (var item in resultWay)
@@ -60,10 +60,10 @@ namespace Assets.Scripts.UnitCommands
             CommandItem command = new CommandItem();
             command.CommandType = this;
             command.way = resultWay;
-            if (ww.commandItem == null)
+            if (unitData.commandItem == null)
                 command.Cost = unitDist * resultWay.Count;
             else
-                command.Cost = ww.commandItem.Cost + unitDist;
+                command.Cost = unitData.commandItem.Cost + unitDist;
             if (resultWay.Count < maxAttacksForActiveStep)
             {
                 command.options = new OptionClass
@@ -87,15 +87,15 @@ namespace Assets.Scripts.UnitCommands
             float shotInterval = LegacyShotInterval * capacityScale;
             float queueDelay = attackDelayAfterShoot * capacityScale;
 
-            ww.DeclareCharges(this, way.Count);
-            int allowed = ww.ChargesLeft(this);
+            unitData.DeclareCharges(this, way.Count);
+            int allowed = unitData.ChargesLeft(this);
             if (allowed < 0 || allowed > way.Count) allowed = way.Count;
 
             for (int i = 0; i < allowed; i++)
             {
                 if (passive && !ServerGameManager.isExecuteMode()) break;
                 HexCellRuntime cellToAttack = way[i];
-                ww.SpendCharge(this);
+                unitData.SpendCharge(this);
                 if (passive)
                 {
                     cellToAttack = GetAutoTarget();
@@ -113,7 +113,7 @@ namespace Assets.Scripts.UnitCommands
                 int shootQnt = 0;
                 while (shootQnt < attackQueue && ServerGameManager.isExecuteMode())
                 {
-                    if (ww.DisfunctionalUnit) yield break;
+                    if (unitData.DisfunctionalUnit) yield break;
                     shootQnt++;
                     var targetPos = cellToAttack.transform.position + new Vector3(0, 9, 0);
                     
@@ -130,9 +130,9 @@ namespace Assets.Scripts.UnitCommands
         {
             List<HexCellRuntime> possibleCells = null;
             List<HexCellRuntime> result = new List<HexCellRuntime>();
-            if (ww.commandItem != null && ww.commandItem.way != null && ww.commandItem.way.Count > 0)
+            if (unitData.commandItem != null && unitData.commandItem.way != null && unitData.commandItem.way.Count > 0)
             {
-                var resultWay = new List<HexCellRuntime>(ww.commandItem.way);
+                var resultWay = new List<HexCellRuntime>(unitData.commandItem.way);
                 if (resultWay.Count >= maxAttacksForActiveStep) 
                     return new List<HexCellRuntime>();
                 
@@ -143,7 +143,7 @@ namespace Assets.Scripts.UnitCommands
                     if (possibleCells == null) possibleCells = new List<HexCellRuntime>();
                     foreach (var hexCellRuntime in cellsInRange)
                     {
-                        if (!possibleCells.Contains(hexCellRuntime) && HexMetrics.HexDistance(ww.location.getCubeCoordinates(),hexCellRuntime.getCubeCoordinates()) <= MaxDistanceForStep)
+                        if (!possibleCells.Contains(hexCellRuntime) && HexMetrics.HexDistance(unitData.location.getCubeCoordinates(),hexCellRuntime.getCubeCoordinates()) <= MaxDistanceForStep)
                         {
                             possibleCells.Add(hexCellRuntime);
                         }
@@ -154,14 +154,14 @@ namespace Assets.Scripts.UnitCommands
             else
             {
                 possibleCells =
-                    GameMapController.GetCellsInCubeRange(ww.location, MaxDistanceForStep);
+                    GameMapController.GetCellsInCubeRange(unitData.location, MaxDistanceForStep);
             }
 
             foreach (var cell in possibleCells)
             {
-                if (cell.isOK() && cell != ww.location )
+                if (cell.isOK() && cell != unitData.location )
                 {
-                    var fullDist = HexMetrics.HexDistance(ww.location.getCubeCoordinates(),
+                    var fullDist = HexMetrics.HexDistance(unitData.location.getCubeCoordinates(),
                         cell.getCubeCoordinates());
                     if (fullDist + commandScore <= ServerSettings.Instance.maxCostPerMove.Value)
                         result.Add(cell);

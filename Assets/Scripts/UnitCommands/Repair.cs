@@ -41,7 +41,7 @@ namespace Assets.Scripts.UnitCommands
 
         public override IEnumerator Execute(List<HexCellRuntime> way, OptionClass options = null)
         {
-            Debug.Log(Time.time + " Heal courutine started. wayLength: " + way.Count + " objLocation: " + ww.location);
+            Debug.Log(Time.time + " Heal courutine started. wayLength: " + way.Count + " objLocation: " + unitData.location);
 
             if (way.Count > 2)
             {
@@ -50,7 +50,7 @@ namespace Assets.Scripts.UnitCommands
             }
 
             HexCellRuntime targetCell = way.Last();
-            if (!HexGridManagerRuntime.Instance.GetNeighbors(ww.location).Contains(targetCell)) yield break; // не доехал до цели: чинить нечем, как в BuildUnit
+            if (!HexGridManagerRuntime.Instance.GetNeighbors(unitData.location).Contains(targetCell)) yield break; // не доехал до цели: чинить нечем, как в BuildUnit
             Vector3 directionToTarget = (targetCell.transform.position - transform.position).normalized;
             if (directionToTarget != Vector3.zero)
             {
@@ -61,7 +61,7 @@ namespace Assets.Scripts.UnitCommands
             for (int i = 0; i < HealIterations; i++)
             {
                 yield return new WaitForSeconds(1f);
-                if (targetCell.unitData != null && targetCell.unitData.getPlayerTeam() == ww.getPlayerTeam())
+                if (targetCell.unitData != null && targetCell.unitData.getPlayerTeam() == unitData.getPlayerTeam())
                 {
                     unitForHeal = targetCell.unitData;
                     if (vfx == null)
@@ -70,14 +70,14 @@ namespace Assets.Scripts.UnitCommands
                             unitForHeal.transform);
                         vfx.layer = LayerMask.NameToLayer("EffectsLayer");
                         vfx.GetComponent<SomeNetworkObject>().location = unitForHeal.location;
-                        vfx.GetComponent<SomeNetworkObject>().playerOwner = ww.getPlayerInfo();
+                        vfx.GetComponent<SomeNetworkObject>().playerOwner = unitData.getPlayerInfo();
                         NetworkObject networkObject = vfx.GetComponent<NetworkObject>();
-                        if (networkObject != null) networkObject.SpawnWithOwnership(ww.getPlayerInfo().ClientId);
+                        if (networkObject != null) networkObject.SpawnWithOwnership(unitData.getPlayerInfo().ClientId);
                     }
 
                     unitForHeal.DisfunctionalUnit = true;
-                    unitForHeal.ChangeHealth(healAdd, ww.getPlayerInfo(), false, "repair",
-                        ww);
+                    unitForHeal.ChangeHealth(healAdd, unitData.getPlayerInfo(), false, "repair",
+                        unitData);
                 }
                 else yield return new WaitForSeconds(.5f);
             }

@@ -59,14 +59,14 @@ namespace Assets.Scripts.UnitCommands
             if (way == null || way.Count == 0) yield break;
             HexCellRuntime targetCell = way.Last();
 
-            addedToVisibility = GameMapController.GetCellsInCubeRange(targetCell, ScanRadius).Except(ww.visibleCells).ToList(); // свой обзор скан не трогает
+            addedToVisibility = GameMapController.GetCellsInCubeRange(targetCell, ScanRadius).Except(unitData.visibleCells).ToList(); // свой обзор скан не трогает
 
             // Match record: one snapshot per Scan session with the scanner, the target
             // and the cells that become visible.
             {
                 var fields = new System.Collections.Generic.Dictionary<string, object>
                 {
-                    { "unit", Assets.Scripts.MatchRecord.MatchSnapshot.UnitRef(ww) },
+                    { "unit", Assets.Scripts.MatchRecord.MatchSnapshot.UnitRef(unitData) },
                     { "target", targetCell.OffsetCoordinates },
                     { "radius", ScanRadius },
                     { "cells", Assets.Scripts.MatchRecord.MatchSnapshot.Cells(addedToVisibility) },
@@ -80,9 +80,9 @@ namespace Assets.Scripts.UnitCommands
             vfx = Instantiate(scanEffect, cell.transform.position, Quaternion.identity);
             vfx.layer = LayerMask.NameToLayer("EffectsLayer");
             vfx.GetComponent<SomeNetworkObject>().location = targetCell;
-            vfx.GetComponent<SomeNetworkObject>().playerOwner = ww.getPlayerInfo();
+            vfx.GetComponent<SomeNetworkObject>().playerOwner = unitData.getPlayerInfo();
             NetworkObject networkObject = vfx.GetComponent<NetworkObject>();
-            if (networkObject != null) networkObject.SpawnWithOwnership(ww.getPlayerInfo().ClientId);
+            if (networkObject != null) networkObject.SpawnWithOwnership(unitData.getPlayerInfo().ClientId);
             
             yield return new WaitForSeconds(scanAnimationTime);
 
@@ -96,7 +96,7 @@ namespace Assets.Scripts.UnitCommands
                 .ToList();
 
             ScanStart(addedToVisibilityCoords.ToArray(), targetCell.OffsetCoordinates);
-            ScanStartClientRpc(addedToVisibilityCoords.ToArray(), targetCell.OffsetCoordinates, ww.getPlayerInfo().ClientId);
+            ScanStartClientRpc(addedToVisibilityCoords.ToArray(), targetCell.OffsetCoordinates, unitData.getPlayerInfo().ClientId);
         }
 
         public void ScanStopAction()
@@ -104,7 +104,7 @@ namespace Assets.Scripts.UnitCommands
             var addedToVisibilityCoords = addedToVisibility.Select(cell => cell.OffsetCoordinates)
                 .ToList();
             ScanStop(addedToVisibilityCoords.ToArray());
-            ScanStopClientRpc(addedToVisibilityCoords.ToArray(), ww.getPlayerInfo().ClientId);
+            ScanStopClientRpc(addedToVisibilityCoords.ToArray(), unitData.getPlayerInfo().ClientId);
         }
         
         [ClientRpc]
@@ -132,10 +132,10 @@ namespace Assets.Scripts.UnitCommands
             foreach (var item in addedToVisibility)
             {
                 HexCellRuntime hexCell = HexGridManagerRuntime.Instance.GetHexCell(item);
-                ww.AddVisibilityCells(hexCell);
+                unitData.AddVisibilityCells(hexCell);
             }
 
-            UnitData.OnUnitVisibilityZoneChanged?.Invoke(ww);
+            UnitData.OnUnitVisibilityZoneChanged?.Invoke(unitData);
         }
 
         public void ScanStop(Vector2Int[] removeFromVisibility)
@@ -143,10 +143,10 @@ namespace Assets.Scripts.UnitCommands
             foreach (var item in removeFromVisibility)
             {
                 HexCellRuntime hexCell = HexGridManagerRuntime.Instance.GetHexCell(item);
-                ww.RemoveFromVisibilityCells(hexCell);
+                unitData.RemoveFromVisibilityCells(hexCell);
             }
 
-            UnitData.OnUnitVisibilityZoneChanged?.Invoke(ww);
+            UnitData.OnUnitVisibilityZoneChanged?.Invoke(unitData);
         }
 
 
@@ -156,10 +156,10 @@ namespace Assets.Scripts.UnitCommands
                 ? targetCell
                 : (way != null && way.Count > 0 ? way.Last() : null);
 
-            if (destination == null || ww == null || ww.location == null)
+            if (destination == null || unitData == null || unitData.location == null)
                 return FixCost;
 
-            int hexDist = HexMetrics.HexDistance(ww.location.getCubeCoordinates(), destination.getCubeCoordinates());
+            int hexDist = HexMetrics.HexDistance(unitData.location.getCubeCoordinates(), destination.getCubeCoordinates());
             return FixCost + CostPerCell * hexDist;
         }
 
@@ -168,13 +168,13 @@ namespace Assets.Scripts.UnitCommands
             List<HexCellRuntime> result = new List<HexCellRuntime>();
 
             // Не разрешаем Scan, если юнит уже занят другой командой
-            if (ww.commandItem != null)
+            if (unitData.commandItem != null)
                 return result;
 
             foreach (var cell in HexGridManagerRuntime.Instance.hexMap)
             {
-                int hexDist = HexMetrics.HexDistance(ww.location.getCubeCoordinates(), cell.getCubeCoordinates());
-                if (hexDist >= ww.visibilityRadius && cell.isOK() &&
+                int hexDist = HexMetrics.HexDistance(unitData.location.getCubeCoordinates(), cell.getCubeCoordinates());
+                if (hexDist >= unitData.visibilityRadius && cell.isOK() &&
                     hexDist * CostPerCell + FixCost + commandScore <= ServerSettings.Instance.maxCostPerMove.Value)
                     result.Add(cell);
             }
@@ -185,8 +185,8 @@ namespace Assets.Scripts.UnitCommands
         public override CommandItem Prepare(HexCellRuntime targetCell, OptionClass options = null)
         {
             if (!canExecute.Value) return null;
-            int hexDist = HexMetrics.HexDistance(ww.location.getCubeCoordinates(), targetCell.getCubeCoordinates());
-            if (hexDist < ww.visibilityRadius)
+            int hexDist = HexMetrics.HexDistance(unitData.location.getCubeCoordinates(), targetCell.getCubeCoordinates());
+            if (hexDist < unitData.visibilityRadius)
                 return null;
             CommandItem command = new CommandItem();
             command.CommandType = this;
@@ -210,7 +210,7 @@ namespace Assets.Scripts.UnitCommands
 
             HexCellRuntime destCell = visualisedCommand.way.Last();
 
-            VisualizeBallisticTrajectory(ww.location.getWorldCoordCenter(), destCell.getWorldCoordCenter(), 50,
+            VisualizeBallisticTrajectory(unitData.location.getWorldCoordCenter(), destCell.getWorldCoordCenter(), 50,
                 PlanColor(0.5f));
         }
         

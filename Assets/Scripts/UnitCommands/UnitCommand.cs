@@ -21,7 +21,7 @@ namespace Assets.Scripts.UnitCommands
     public abstract class UnitCommand : NetworkBehaviour
     {
 
-        protected UnitData ww;
+        protected UnitData unitData;
         protected GameObject currentPathLine;
 
         //  Unit command:
@@ -117,7 +117,7 @@ namespace Assets.Scripts.UnitCommands
             float estimatedDuration = -1f, string source = "",
             List<HexCellRuntime> way = null, OptionClass options = null)
         {
-            if (ww == null)
+            if (unitData == null)
             {
                 return null;
             }
@@ -128,16 +128,16 @@ namespace Assets.Scripts.UnitCommands
             }
             // Если у команды уже есть запущенная задача — передаём её новой, чтобы
             // запись заменилась, а не появился короткоживущий дубликат.
-            UnitTask previous = ww.FindRunningTask(this);
-            return ww.RunTask(runner, routine, kind, previous, source, estimatedDuration);
+            UnitTask previous = unitData.FindRunningTask(this);
+            return unitData.RunTask(runner, routine, kind, previous, source, estimatedDuration);
         }
 
         public virtual void Awake()
         {
             // Получаем UnitData компонент, который находится на том же объекте
-            ww = GetComponent<UnitData>();
+            unitData = GetComponent<UnitData>();
 
-            if (ww == null)
+            if (unitData == null)
             {
                 Debug.LogError("UnitCommand can not receive UnitData");
             }
@@ -162,7 +162,7 @@ namespace Assets.Scripts.UnitCommands
         /// <param name="unit"></param>
         public void setUnit(UnitData unit)
         {
-            this.ww = unit;
+            this.unitData = unit;
         }
 
         /// <summary>
@@ -171,7 +171,7 @@ namespace Assets.Scripts.UnitCommands
         /// <returns></returns>
         public UnitData getUnit()
         {
-            return ww;
+            return unitData;
         }
 
         public abstract List<HexCellRuntime> GetPossibleCells(int commandScore = -1);
@@ -220,7 +220,7 @@ namespace Assets.Scripts.UnitCommands
         /// Размещение, которое нужно отображать сейчас: план тиммейта, если он задан,
         /// иначе — свой план юнита.
         /// </summary>
-        protected CommandItem VisualisedCommand => allyPlanItem != null ? allyPlanItem : ww?.commandItem;
+        protected CommandItem VisualisedCommand => allyPlanItem != null ? allyPlanItem : unitData?.commandItem;
 
         /// <summary>
         /// Отобразить план команды другого тиммейта.
@@ -254,7 +254,7 @@ namespace Assets.Scripts.UnitCommands
         /// </summary>
         protected Color PlanColor(float alpha = 0.5f)
         {
-            var owner = ww != null ? ww.getPlayerInfo() : null;
+            var owner = unitData != null ? unitData.getPlayerInfo() : null;
             Color color = owner == null || owner.TeamId == 0
                 ? PlayerColorPalette.NeutralColor
                 : PlayerColorPalette.GetUnityColor(owner.ColorId);

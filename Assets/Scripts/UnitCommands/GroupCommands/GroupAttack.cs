@@ -13,7 +13,7 @@ namespace Assets.Scripts.UnitCommands.GroupCommands
 
         public override IEnumerator Execute(List<HexCellRuntime> way, OptionClass options = null)
         {
-            SoldierSquad squad = ww as SoldierSquad;
+            SoldierSquad squad = unitData as SoldierSquad;
 
             if (squad == null)
             {
@@ -41,8 +41,8 @@ namespace Assets.Scripts.UnitCommands.GroupCommands
             }
 
             int i = 0;
-            ww.DeclareCharges(this, ChargesPerTurn(passive));
-            int allowed = ww.ChargesLeft(this);
+            unitData.DeclareCharges(this, ChargesPerTurn(passive));
+            int allowed = unitData.ChargesLeft(this);
             if (allowed < 0)
             {
                 allowed = ChargesPerTurn(passive);
@@ -53,7 +53,7 @@ namespace Assets.Scripts.UnitCommands.GroupCommands
                 while (i < allowed && (!passive || ServerGameManager.isExecuteMode()))
                 {
                     i++;
-                    ww.SpendCharge(this);
+                    unitData.SpendCharge(this);
 
                     // Подготовка цели
                     if (passive)
@@ -69,7 +69,7 @@ namespace Assets.Scripts.UnitCommands.GroupCommands
                     }
 
                     // Если юнит умер во время выполнения очереди — завершаем
-                    if (ww.isDead() || ww.DisfunctionalUnit || squad.GetSoldierCount() == 0)
+                    if (unitData.isDead() || unitData.DisfunctionalUnit || squad.GetSoldierCount() == 0)
                     {
                         yield break;
                     }
@@ -82,7 +82,7 @@ namespace Assets.Scripts.UnitCommands.GroupCommands
                     while (shootQnt < attackQueue && ServerGameManager.isExecuteMode())
                     {
                         // Если юнит умер во время выполнения очереди — завершаем
-                        if (ww.isDead() || ww.DisfunctionalUnit)
+                        if (unitData.isDead() || unitData.DisfunctionalUnit)
                         {
                             yield break;
                         }
@@ -159,14 +159,14 @@ namespace Assets.Scripts.UnitCommands.GroupCommands
 
         public override Vector3 getWeaponPos()
         {
-            return ww.transform.position + Vector3.up * 13f;
+            return unitData.transform.position + Vector3.up * 13f;
         }
 
         public override void ForceStopExecute()
         {
             if (IsServer)
             {
-                SoldierSquad squad = ww as SoldierSquad;
+                SoldierSquad squad = unitData as SoldierSquad;
                 if (squad != null)
                 {
                     squad.combatTargetCoords.Value = new Vector2Int(-1, -1);

@@ -17,12 +17,12 @@ internal class GroupAttackFromBuilding : AttackSimple
 	public override void OnNetworkSpawn()
 	{
 		base.OnNetworkSpawn();
-		(ww as GarrisonBuilding).OnSoldiersChanged += UpdateCanExecuteStatus;
+		(unitData as GarrisonBuilding).OnSoldiersChanged += UpdateCanExecuteStatus;
 	}
 
 	public override void OnNetworkDespawn()
 	{
-		GarrisonBuilding garrison = ww as GarrisonBuilding;
+		GarrisonBuilding garrison = unitData as GarrisonBuilding;
 		if (garrison != null)
 		{
 			garrison.OnSoldiersChanged -= UpdateCanExecuteStatus;
@@ -32,7 +32,7 @@ internal class GroupAttackFromBuilding : AttackSimple
 
 	private void UpdateCanExecuteStatus()
 	{
-		GarrisonBuilding garrison = ww as GarrisonBuilding;
+		GarrisonBuilding garrison = unitData as GarrisonBuilding;
 		if (garrison != null)
 		{
 			canExecute.Value = garrison.GetSoldierCount() > 0;
@@ -41,21 +41,21 @@ internal class GroupAttackFromBuilding : AttackSimple
 
 	public override CommandItem Prepare(HexCellRuntime targetCell, OptionClass options = null)
 	{
-		int distance = HexMetrics.HexDistance(ww.location.getCubeCoordinates(), targetCell.getCubeCoordinates());
+		int distance = HexMetrics.HexDistance(unitData.location.getCubeCoordinates(), targetCell.getCubeCoordinates());
 		if (distance > MaxDistanceForStep)
 		{
 			return null;
 		}
-		GarrisonBuilding garrison = ww as GarrisonBuilding;
+		GarrisonBuilding garrison = unitData as GarrisonBuilding;
 		if (garrison == null)
 		{
 			Debug.LogError("GroupAttackFromBuilding command can be used only by UnitContainer units.");
 			return null;
 		}
 		List<HexCellRuntime> cells;
-		if (ww.commandItem != null && ww.commandItem.way != null)
+		if (unitData.commandItem != null && unitData.commandItem.way != null)
 		{
-			cells = new List<HexCellRuntime>(ww.commandItem.way);
+			cells = new List<HexCellRuntime>(unitData.commandItem.way);
 			cells.Add(targetCell);
 		}
 		else
@@ -67,13 +67,13 @@ internal class GroupAttackFromBuilding : AttackSimple
 			CommandItem commandItem = new CommandItem();
 			commandItem.CommandType = this;
 			commandItem.way = cells;
-			if (ww.commandItem == null)
+			if (unitData.commandItem == null)
 			{
 				commandItem.Cost = distance * cells.Count;
 			}
 			else
 			{
-				commandItem.Cost = ww.commandItem.Cost + distance;
+				commandItem.Cost = unitData.commandItem.Cost + distance;
 			}
 			commandItem.options = new OptionClass
 			{
@@ -88,7 +88,7 @@ internal class GroupAttackFromBuilding : AttackSimple
 
 	public override IEnumerator Execute(List<HexCellRuntime> way, OptionClass options = null)
 	{
-		GarrisonBuilding unitGroup = ww as GarrisonBuilding;
+		GarrisonBuilding unitGroup = unitData as GarrisonBuilding;
 		if (unitGroup == null || unitGroup.GetSoldierCount() == 0)
 		{
 			yield break;
@@ -96,8 +96,8 @@ internal class GroupAttackFromBuilding : AttackSimple
 		if (options != null && options.passiveMode)
 		{
 			int step = 0;
-			ww.DeclareCharges(this, ChargesPerTurn(true));
-			int allowed = ww.ChargesLeft(this);
+			unitData.DeclareCharges(this, ChargesPerTurn(true));
+			int allowed = unitData.ChargesLeft(this);
 			if (allowed < 0)
 			{
 				allowed = maxAttacksForPassiveStep;
@@ -105,8 +105,8 @@ internal class GroupAttackFromBuilding : AttackSimple
 			while (ServerGameManager.isExecuteMode() && step < allowed)
 			{
 				step++;
-				ww.SpendCharge(this);
-				if (ww.isDead() || unitGroup.GetSoldierCount() == 0)
+				unitData.SpendCharge(this);
+				if (unitData.isDead() || unitGroup.GetSoldierCount() == 0)
 				{
 					yield break;
 				}
@@ -141,8 +141,8 @@ internal class GroupAttackFromBuilding : AttackSimple
 		_activeAttacks = 0;
 		if (ownCharges)
 		{
-			ww.DeclareCharges(this, rounds);
-			int chargesLeft = ww.ChargesLeft(this);
+			unitData.DeclareCharges(this, rounds);
+			int chargesLeft = unitData.ChargesLeft(this);
 			if (chargesLeft >= 0 && chargesLeft < rounds)
 			{
 				rounds = chargesLeft;
@@ -200,7 +200,7 @@ internal class GroupAttackFromBuilding : AttackSimple
 				if (Physics.Raycast(firePosition.transform.position, direction, out RaycastHit hit, distance) && hit.collider != null)
 				{
 					Transform hitTransform = hit.collider.transform;
-					if (hitTransform == ww.transform || hitTransform.IsChildOf(ww.transform))
+					if (hitTransform == unitData.transform || hitTransform.IsChildOf(unitData.transform))
 					{
 						continue;
 					}
@@ -234,11 +234,11 @@ internal class GroupAttackFromBuilding : AttackSimple
 			{
 				if (countCharges)
 				{
-					ww.SpendCharge(this);
+					unitData.SpendCharge(this);
 				}
 				for (int shot = 0; shot < attackQueue; shot++)
 				{
-					if (!ServerGameManager.isExecuteMode() || ww.isDead())
+					if (!ServerGameManager.isExecuteMode() || unitData.isDead())
 					{
 						yield break;
 					}
@@ -263,9 +263,9 @@ internal class GroupAttackFromBuilding : AttackSimple
 		List<HexCellRuntime> cellsInRange = null;
 		List<HexCellRuntime> result = new List<HexCellRuntime>();
 		List<HexCellRuntime> plannedCells = new List<HexCellRuntime>();
-		if (ww.commandItem != null && ww.commandItem.way != null)
+		if (unitData.commandItem != null && unitData.commandItem.way != null)
 		{
-			plannedCells = new List<HexCellRuntime>(ww.commandItem.way);
+			plannedCells = new List<HexCellRuntime>(unitData.commandItem.way);
 			if (plannedCells.Count >= maxAttacksForActiveStep)
 			{
 				return new List<HexCellRuntime>();
@@ -273,11 +273,11 @@ internal class GroupAttackFromBuilding : AttackSimple
 		}
 		if (plannedCells.Count < maxAttacksForActiveStep)
 		{
-			cellsInRange = GameMapController.GetCellsInCubeRange(ww.location, MaxDistanceForStep);
+			cellsInRange = GameMapController.GetCellsInCubeRange(unitData.location, MaxDistanceForStep);
 		}
 		foreach (HexCellRuntime cell in cellsInRange)
 		{
-			if (cell.isOK() && cell != ww.location && HexMetrics.HexDistance(ww.location.getCubeCoordinates(), cell.getCubeCoordinates()) + commandScore <= ServerSettings.Instance.maxCostPerMove.Value)
+			if (cell.isOK() && cell != unitData.location && HexMetrics.HexDistance(unitData.location.getCubeCoordinates(), cell.getCubeCoordinates()) + commandScore <= ServerSettings.Instance.maxCostPerMove.Value)
 			{
 				result.Add(cell);
 			}

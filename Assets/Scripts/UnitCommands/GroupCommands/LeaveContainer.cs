@@ -12,12 +12,12 @@ internal class LeaveContainer : UnitCommand
 	public override void OnNetworkSpawn()
 	{
 		base.OnNetworkSpawn();
-		(ww as GarrisonBuilding).OnSoldiersChanged += UpdateCanExecuteStatus;
+		(unitData as GarrisonBuilding).OnSoldiersChanged += UpdateCanExecuteStatus;
 	}
 
 	public override void OnNetworkDespawn()
 	{
-		GarrisonBuilding garrison = ww as GarrisonBuilding;
+		GarrisonBuilding garrison = unitData as GarrisonBuilding;
 		if (garrison != null)
 		{
 			garrison.OnSoldiersChanged -= UpdateCanExecuteStatus;
@@ -27,7 +27,7 @@ internal class LeaveContainer : UnitCommand
 
 	private void UpdateCanExecuteStatus()
 	{
-		GarrisonBuilding garrison = ww as GarrisonBuilding;
+		GarrisonBuilding garrison = unitData as GarrisonBuilding;
 		if (garrison != null)
 		{
 			canExecute.Value = garrison.GetSoldierCount() > 0;
@@ -42,7 +42,7 @@ internal class LeaveContainer : UnitCommand
 		{
 			return null;
 		}
-		UnitContainer container = ww as UnitContainer;
+		UnitContainer container = unitData as UnitContainer;
 		if (container == null)
 		{
 			return null;
@@ -52,15 +52,15 @@ internal class LeaveContainer : UnitCommand
 			return null;
 		}
 		List<HexCellRuntime> path;
-		if (options != null && options.keyShiftPressed && ww.commandItem != null && ww.commandItem.way != null)
+		if (options != null && options.keyShiftPressed && unitData.commandItem != null && unitData.commandItem.way != null)
 		{
-			path = new List<HexCellRuntime>(ww.commandItem.way);
+			path = new List<HexCellRuntime>(unitData.commandItem.way);
 			List<HexCellRuntime> wayToTarget = GameMapController.getWay(path.Last(), targetCell, CheckWayCells);
 			path.AddRange(wayToTarget.Skip(1));
 		}
 		else
 		{
-			path = GameMapController.getWay(ww.location, targetCell, CheckWayCells);
+			path = GameMapController.getWay(unitData.location, targetCell, CheckWayCells);
 		}
 		if (path.Count == 0)
 		{
@@ -95,7 +95,7 @@ internal class LeaveContainer : UnitCommand
 		UnitContainer unitContainer = to.unitData as UnitContainer;
 		if (unitContainer != null)
 		{
-			if (unitContainer.canContainUnitTypes != null && unitContainer.canContainUnitTypes.Contains(ww.unitID))
+			if (unitContainer.canContainUnitTypes != null && unitContainer.canContainUnitTypes.Contains(unitData.unitID))
 			{
 				return true;
 			}
@@ -107,13 +107,13 @@ internal class LeaveContainer : UnitCommand
 	public override List<HexCellRuntime> GetPossibleCells(int commandScore = -1)
 	{
 		List<HexCellRuntime> result = new List<HexCellRuntime>();
-		if (ww.commandItem != null)
+		if (unitData.commandItem != null)
 		{
 			return result;
 		}
-		foreach (HexCellRuntime cell in GameMapController.GetCellsInCubeRange(ww.location, MaxDistanceForStep))
+		foreach (HexCellRuntime cell in GameMapController.GetCellsInCubeRange(unitData.location, MaxDistanceForStep))
 		{
-			if (cell.isOK() && cell != ww.location && HexMetrics.HexDistance(ww.location.getCubeCoordinates(), cell.getCubeCoordinates()) * CostPerCell + commandScore <= ServerSettings.Instance.maxCostPerMove.Value)
+			if (cell.isOK() && cell != unitData.location && HexMetrics.HexDistance(unitData.location.getCubeCoordinates(), cell.getCubeCoordinates()) * CostPerCell + commandScore <= ServerSettings.Instance.maxCostPerMove.Value)
 			{
 				result.Add(cell);
 			}
@@ -123,7 +123,7 @@ internal class LeaveContainer : UnitCommand
 
 	public override IEnumerator Execute(List<HexCellRuntime> way, OptionClass options = null)
 	{
-		GarrisonBuilding self = ww as GarrisonBuilding;
+		GarrisonBuilding self = unitData as GarrisonBuilding;
 		if (self == null)
 		{
 			yield break;
