@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using Unity.Netcode;
 using UnityEngine;
-using static UnityEngine.GraphicsBuffer;
 
 public class PlayerInfo : INetworkSerializable, IEquatable<PlayerInfo>
 {

@@ -7,7 +7,6 @@ using System.Linq;
 using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
-using static Assets.Scripts.MessageData;
 
 namespace Assets.Scripts
 {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Assets.Scripts.POI;
 using Assets.Scripts.Units;
 using UnityEngine;
 

@@ -1,7 +1,6 @@
 using Assets.Scripts.MapDefiners;
 using Assets.Scripts.MatchRecord;
 using Assets.Scripts.Units;
-using HexaWars.Common;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Assets.Scripts;
 using Assets.Scripts.MapDefiners;
-using Common;
 using Unity.Netcode;
 using UnityEngine;
 

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Assets.Scripts;
 using Unity.Netcode;
-using Common;
 using Unity.Collections;
 using UnityEngine;
 using UnityEngine.Events;

@@ -1,4 +1,3 @@
-using Assets.Scripts.HexCombat;
 using Assets.Scripts.UnitCommands;
 using System.Collections;
 using Unity.Netcode;

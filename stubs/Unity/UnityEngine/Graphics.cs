@@ -195,8 +195,6 @@ namespace UnityEngine
     {
         public Camera worldCamera { get; set; }
     }
-
-    public sealed class GraphicsBuffer { }
 }
 
 namespace UnityEngine.Rendering
