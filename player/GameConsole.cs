@@ -255,7 +255,7 @@ namespace HexaWars.Player
                 Input.HoldKeyForNextClick(key);
             foreach (VisualElement root in ShownRoots())
             {
-                VisualElement focused = root.panel?.focusedElement;
+                VisualElement focused = root.panel?.focusController.focusedElement;
                 if (focused != null && IsShown(focused))
                     focused.SendEvent(new KeyDownEvent { keyCode = key });
             }

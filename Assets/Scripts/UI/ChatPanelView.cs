@@ -32,7 +32,7 @@ namespace Assets.Scripts.UI
             get
             {
                 foreach (ChatPanelView view in shownViews)
-                    if (view.input != null && view.input.panel != null && view.input.panel.focusedElement == view.input)
+                    if (view.input != null && view.input.panel != null && view.input.panel.focusController.focusedElement == view.input)
                         return true;
                 return false;
             }

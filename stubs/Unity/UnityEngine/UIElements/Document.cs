@@ -8,13 +8,17 @@ namespace UnityEngine.UIElements
 {
     public interface IPanel
     {
-        VisualElement focusedElement { get; }
+        FocusController focusController { get; }
+    }
+
+    public class FocusController
+    {
+        public VisualElement focusedElement { get; internal set; }
     }
 
     internal sealed class BasePanel : IPanel
     {
-        public VisualElement focused;
-        public VisualElement focusedElement => focused;
+        public FocusController focusController { get; } = new FocusController();
     }
 
     internal sealed class RootElement : VisualElement

@@ -102,7 +102,7 @@ namespace UnityEngine.UIElements
             generateVisualContent(ctx);
         }
 
-        public void Focus() { if (panel is BasePanel p) p.focused = this; }
+        public void Focus() { if (panel is BasePanel p) p.focusController.focusedElement = this; }
 
         // ---- events ----
         public void RegisterCallback<TEventType>(EventCallback<TEventType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown)
