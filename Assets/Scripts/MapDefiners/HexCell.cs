@@ -74,7 +74,6 @@ namespace Assets.Scripts.MapDefiners
         // --- Draw/rebuild the visual ---
         public void DrawCell()
         {
-            var mr = GetComponent<MeshRenderer>();
             var col = GetComponent<Collider>();
 
             // Hide and disable collider when blocked (headless SAFE)
@@ -677,19 +676,18 @@ namespace Assets.Scripts.MapDefiners
             _glowLR.useWorldSpace = false;
             _glowLR.textureMode = LineTextureMode.Stretch;
 
-            var rnd = _glowLR;
-            rnd.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;  // <- prevents light probe work
-            rnd.receiveShadows = false;
+            _glowLR.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;  // <- prevents light probe work
+            _glowLR.receiveShadows = false;
 
             _glowLR.generateLightingData = false;  // avoids auto-generating lightmap data
 
             // Render on top of tiles/terrain
-            rnd.sortingOrder = 100;
+            _glowLR.sortingOrder = 100;
 
             // Material serves as the glow shader/quad
-            rnd.sharedMaterial = GetGlowMaterial();
+            _glowLR.sharedMaterial = GetGlowMaterial();
 
-            rnd.enabled = false; // keep off until we draw it
+            _glowLR.enabled = false; // keep off until we draw it
             return _glowLR;
         }
 
