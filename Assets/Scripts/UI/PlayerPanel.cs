@@ -109,7 +109,6 @@ namespace Assets.Scripts.UI
         {
             TMP_Text txt = txtExecuteMode.GetComponent<TMP_Text>();
             if (txt != null) {
-                var finishButton = getFinishMoveButton();
                 if (newValue) {
                     txt.text = "Execute mode";
                 } else {

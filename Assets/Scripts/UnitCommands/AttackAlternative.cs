@@ -65,9 +65,6 @@ namespace Assets.Scripts.UnitCommands
             var operationDt = 0.5f;
             var emptyShotTimer = 0f;
 
-            var tickRate = NetworkManager.NetworkConfig.TickRate;
-            var tickDt = 1f / tickRate;
-
 
             var passive = options != null && options.passiveMode;
 

@@ -135,8 +135,6 @@ namespace Assets.Scripts.UnitCommands
 
         public override IEnumerator Execute(List<HexCellRuntime> way, OptionClass options = null)
         {
-            float tickDt = 1f / NetworkManager.NetworkConfig.TickRate;
-
             // Проверяем, что команда не пассивная
             if (options == null || !options.passiveMode)
             {

@@ -160,7 +160,6 @@ namespace Assets.Scripts.UnitCommands
         public override IEnumerator Execute(List<HexCellRuntime> way, OptionClass options = null)
         {
             HexCellRuntime cellToAttack = null;
-            float tickDt = 1f / NetworkManager.NetworkConfig.TickRate;
 
             bool passive = options != null && options.passiveMode;
             if (!passive)
