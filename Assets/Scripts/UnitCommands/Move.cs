@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using System.Linq;
 using Assets.Scripts.Units;
-using UnityEngine.Playables;
 using Assets.Scripts.MatchRecord;
 using Assets.Scripts.MapDefiners;
 

@@ -42,9 +42,3 @@ namespace UnityEngine.Events
         public void Invoke(T0 arg0, T1 arg1) { foreach (UnityAction<T0, T1> a in Listeners) a(arg0, arg1); }
     }
 }
-
-namespace UnityEngine.Playables
-{
-    // Imported by Move.cs and nothing of it used: Timeline's PlayableDirector is art direction.
-    public enum PlayState { Paused, Playing }
-}
